@@ -261,7 +261,7 @@ namespace CEActRecognition
                     }
                 });
                 // The batch runs on an MTA thread, and Join blocks Execute until that thread ends.
-                t.SetApartmentState(ApartmentState.MTA);
+                t.TrySetApartmentState(ApartmentState.MTA);
                 t.Start();
                 t.Join();
                 if (exThread != null)

@@ -737,7 +737,7 @@ namespace CEActRecognition.Engines
             finally
             {
                 frDocument?.Close();
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(frDocument);
+                Marshal.FinalReleaseComObject(frDocument);
                 frDocument = null;
                 GC.WaitForPendingFinalizers();
             }
