@@ -1,0 +1,18 @@
+using System;
+
+namespace CECommon.Attributes
+{
+    /// <summary>
+    /// Position of a setting when settings are listed.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+    public sealed class DisplayOrderAttribute : Attribute
+    {
+        public DisplayOrderAttribute(int order)
+        {
+            Order = order;
+        }
+
+        public int Order { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CECommon.Enums
+{
+    public enum SortOrders
+    {
+        Ascending = 0,
+        Descending
+    }
+}

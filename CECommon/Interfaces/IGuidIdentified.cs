@@ -1,0 +1,9 @@
+using System;
+
+namespace CECommon.Interfaces
+{
+    public interface IGuidIdentified
+    {
+        Guid Id { get; }
+    }
+}

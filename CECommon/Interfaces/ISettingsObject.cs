@@ -1,0 +1,9 @@
+namespace CECommon.Interfaces
+{
+    /// <summary>
+    /// An object loaded from settings XML.
+    /// </summary>
+    public interface ISettingsObject
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace CECommon.Structures
+{
+    public enum RecogResultTypes
+    {
+        Ocr = 0,
+        Barcode,
+        Zone
+    }
+}
