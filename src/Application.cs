@@ -49,7 +49,7 @@ namespace CEActRecognition
                     {
                         CEActRecognition.Settings.OcrSettings ocrSettings = ObjectXmlSerializer.DeSerializeObjectFromFile<CEActRecognition.Settings.OcrSettings>(args[1]);
                         ocrSettings.OcrEngineSettings.MaxProcessors = 1;
-                        ocrResult = recognizer.PerformOcr(sourceFile, ocrSettings, pages, null, null, true).First();
+                        ocrResult = recognizer.PerformOcr(sourceFile, ocrSettings, pages, null, new WorkflowDocument(sourceFile, new Medium { FileName = sourceFile }), true).First();
                     }
                     break;
 
@@ -58,7 +58,7 @@ namespace CEActRecognition
                         CEActRecognition.Settings.BarcodeSettings barcodeSettings = ObjectXmlSerializer.DeSerializeObjectFromFile<CEActRecognition.Settings.BarcodeSettings>(args[1]);
                         barcodeSettings.BarcodeEngineSettings.Types.RemoveAt(0);
                         barcodeSettings.BarcodeEngineSettings.MaxProcessors = 1;
-                        ocrResult = recognizer.PerformBarcode(sourceFile, barcodeSettings, pages, null, null).First();
+                        ocrResult = recognizer.PerformBarcode(sourceFile, barcodeSettings, pages, null, new WorkflowDocument(sourceFile, new Medium { FileName = sourceFile })).First();
                     }
                     break;
             }

@@ -60,6 +60,15 @@ namespace CEActRecognition
             throw new NotImplementedException("Unknown OcrEngineType: " + ocrSettings.OcrEngineType);
         }
 
+        /// <summary>Create a searchable PDF (page image over the recognized text) beside the source file and return its path</summary>
+        public string CreateSearchablePdf(string srcFile, OcrSettings ocrSettings)
+        {
+            var pdfSettings = new PdfExportTypeAbbyySettings { ExportMode = AbbyyExportModes.ImageOnText, ColorMode = ImageColorModes.Color };
+            var wfd = new WorkflowDocument(srcFile, new Medium { FileName = srcFile });
+            new OcrEngineAbbyy(progress, processId, ct).ExportPdfDocument(srcFile, new AbbyyPdfExportSettings { ColorMode = pdfSettings.ColorModeAbbyy, ExportMode = pdfSettings.ExportModeAbbyy, Resolution = pdfSettings.Resolution, JpegQuality = pdfSettings.JpegQuality }, ocrSettings, wfd, null);
+            return wfd.Media[0].FileName;
+        }
+
         /// <summary>Perform barcode extraction on designated barcode area</summary>
         public List<OcrResult> PerformBarcode(string srcFile, BarcodeSettings settings, List<int> includedPages, IDocumentProcess docProcess, WorkflowDocument wfd)
         {

@@ -20,6 +20,7 @@ using CECommon;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using FREngine;
+using ABBYY.Caching.FREngine.ClientCache;
 using CEActRecognition.Engines;
 using CEActRecognition.Settings;
 using CEActImageCleanup.Settings;
@@ -1194,7 +1195,7 @@ internal class WorkerThread
                 }
                 // On success the counts from the engine are returned at once, which leaves the
                 // loop.
-                var ocrEngine = new OcrEngineAbbyy(Progress);
+                var ocrEngine = new OcrEngineAbbyy(Progress, 0, CancellationToken.None);
                 (licensedCount, unLicensedCount) = ocrEngine.ProcessDocument(imageFile.FilePath, writeDeskewedCoordinates, pdfExportSet, recognizedResult, null, imgMod, ocrSettings, barcodeSettings, cleanupAdvSettings, ocrEngineSettings, barcodeEngineSettings, null, ocrResult, barsResult, engine, true, offsetLines, removalColor, RecogSettings.MaxCpuUsage, RecogSettings.MaxMemUsage);
                 retryCount = retryLimit;
                 return (licensedCount, unLicensedCount);

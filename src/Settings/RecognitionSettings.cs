@@ -135,7 +135,7 @@ namespace CEActRecognition.Settings
             get
             {
                 if (this.zoneRemovalSettingsId == Guid.Empty)
-                    this.zoneRemovalSettingsId = GetPdfExportSettings(this.zoneRemovalSettingsId)?.Id ?? Guid.Empty;
+                    this.zoneRemovalSettingsId = GetZoneRemovalSettings(this.zoneRemovalSettingsId)?.Id ?? Guid.Empty;
 
                 return this.zoneRemovalSettingsId;
             }
@@ -169,7 +169,7 @@ namespace CEActRecognition.Settings
             get
             {
                 if (this.zoneLocatorId == Guid.Empty)
-                    this.zoneLocatorId = GetPdfExportSettings(this.zoneLocatorId)?.Id ?? Guid.Empty;
+                    this.zoneLocatorId = GetZoneLocator(this.zoneLocatorId)?.Id ?? Guid.Empty;
 
                 return this.zoneLocatorId;
             }

@@ -279,6 +279,38 @@ namespace FREngine
             ImageIo.Apply(image, modification as ImageModification);
             page.StoreImage(image);
         }
+
+        // Image filters, done with Magick.NET on the page image.
+        public void RemoveColorObjects() => Filter(image =>
+        {
+            // Strongly coloured pixels (stamps, marker) become white.
+            image.HasAlpha = false;
+            image.ColorType = ColorType.TrueColor;
+            using var pixels = image.GetPixels();
+            byte[] data = pixels.ToByteArray(PixelMapping.RGB);
+            for (int i = 0; i + 2 < data.Length; i += 3)
+            {
+                if (Math.Max(data[i], Math.Max(data[i + 1], data[i + 2])) - Math.Min(data[i], Math.Min(data[i + 1], data[i + 2])) > 64)
+                {
+                    data[i] = data[i + 1] = data[i + 2] = 255;
+                }
+            }
+            pixels.SetPixels(data);
+        });
+        public void EqualizeBrightness() => Filter(image => image.Equalize());
+        public void EnhanceLocalContrast() => Filter(image => image.Clahe(new Percentage(12.5), new Percentage(12.5), 128, 3));
+        public void SmoothTexture() => Filter(image => image.MedianFilter(3));
+        public void RemoveMotionBlur() => Filter(image => image.Sharpen());
+        public void RemoveNoise() => Filter(image => image.Despeckle());
+        public void ConvertToBlackWhite() => Filter(image => image.AutoThreshold(AutoThresholdMethod.OTSU));
+        public void RemoveGarbage(int maxSize) => Filter(image => image.Morphology(new MorphologySettings { Method = MorphologyMethod.Close, Kernel = Kernel.Square, KernelArguments = (maxSize / 2).ToString() }));
+
+        private void Filter(Action<MagickImage> filter)
+        {
+            using var image = page.LoadImage();
+            filter(image);
+            page.StoreImage(image);
+        }
     }
 
     internal sealed class PageImage : IImage

@@ -19,7 +19,7 @@ namespace FREngine
 
     public enum CorrectOrientationModeEnum { COM_On = 1 }
 
-    public enum CorrectSkewModeEnum { CSM_Basic = 1 }
+    public enum CorrectSkewModeEnum { CSM_None = 0, CSM_Basic = 1 }
 
     public enum DictionaryTypeEnum { DTUserDictionary = 0, DT_RegularExpression = 1 }
 
@@ -69,7 +69,7 @@ namespace FREngine
     // Flag values for IRecognizerParams.TextTypes.
     public enum TextTypeEnum { TT_Normal = 1, TT_Handprinted = 2 }
 
-    public enum ThreeStatePropertyValueEnum { TS_False = 1 }
+    public enum ThreeStatePropertyValueEnum { TS_False = 1, TS_True = 2 }
 
     public enum VolumeRefreshingPeriodEnum { VolumeRefreshingPeriod_None = 0 }
 

@@ -10,6 +10,10 @@ namespace FREngine
         internal PrepareImageMode() { }
         public bool CreatePreview { get; set; }
         public bool UseFastBinarization { get; set; }
+        public bool CorrectSkew { get; set; }
+        public bool KeepSkewAngle { get; set; }
+        public bool AutoOverwriteResolution { get; set; }
+        public int ResolutionToOverwrite { get; set; }
     }
 
     public class DocumentProcessingParams : IDocumentProcessingParams

@@ -1,0 +1,12 @@
+namespace CEActImageCleanup.Settings
+{
+    /// <summary>
+    /// Colour mode of exported page images.
+    /// </summary>
+    public enum ImageColorModes
+    {
+        BlackWhite,
+        GrayScale,
+        Color
+    }
+}
