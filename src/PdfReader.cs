@@ -107,7 +107,7 @@ namespace CEActRecognition
 
                     if (subDoc.Pages.Count > 0)
                     {
-                        this.GetTextFromPdfDoc(subDoc, newOcrResult, lastOffset - 1, adjustZones, pagesToExtract);
+                        this.GetTextFromPdfDoc(subDoc, newOcrResult, lastOffset - 1, adjustZones);
                         subDoc.Dispose();
                     }
 

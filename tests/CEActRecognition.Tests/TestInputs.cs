@@ -98,6 +98,30 @@ namespace CEActRecognition.Tests
 
             public byte[] GetFont(string faceName) => File.ReadAllBytes(Font);
         }
+
+        /// <summary>A one-page PDF with the lines as real text (one text run each, from the top-left) over an optional page image.</summary>
+        internal static string PdfPage(string dir, string name, MagickImage image, params string[] lines)
+        {
+            GlobalFontSettings.FontResolver ??= new FileFontResolver();
+            var path = Path.Combine(dir, name);
+            using var document = new PdfDocument();
+            var page = document.AddPage();
+            using (var gfx = XGraphics.FromPdfPage(page))
+            {
+                if (image != null)
+                {
+                    using var stream = new MemoryStream(image.ToByteArray(MagickFormat.Png));
+                    using var ximage = XImage.FromStream(stream);
+                    gfx.DrawImage(ximage, 0, 0, page.Width.Point, page.Height.Point);
+                }
+                for (int i = 0; i < lines.Length; i++)
+                {
+                    gfx.DrawString(lines[i], new XFont("DejaVu Sans", 14), XBrushes.Black, new XPoint(72, 100 + 30 * i));
+                }
+            }
+            document.Save(path);
+            return path;
+        }
     }
 
     /// <summary>The host's running process: it hands out the documents and keeps the licence tallies.</summary>
