@@ -248,7 +248,7 @@ namespace CEActRecognition.Engines
             OcrEngineAbbyySettings ocrEngineRecogSettings = ocrRecogSettings?.RecoixnoMexSettings as OcrEngineAbbyySettings;
             BarcodeEngineAbbyySettings barRecogSettings = barcodeRecogSettings?.RecoixnoMexSettings as BarcodeEngineAbbyySettings;
 
-            OcrResult ocrResult = ocrRecogSettings == null ? null : new OcrResult { ProfileId = ocrRecogSettings.Id, ResultType = RecogResultTypes.Zone };
+            OcrResult ocrResult = ocrRecogSettings == null ? null : new OcrResult { ProfileId = ocrRecogSettings.Id, ResultType = RecogResultTypes.Ocr };
             OcrResult barcodeResult = barcodeRecogSettings == null ? null : new OcrResult { ProfileId = barcodeRecogSettings.Id, ResultType = RecogResultTypes.Barcode };
 
             AbbyyEngine.InitializeEngine(null);

@@ -217,7 +217,7 @@ namespace FREngine
             {
                 double size = Math.Max(1, word.Box.Height * scale);
                 double width = Math.Max(1, word.Box.Width * scale);
-                double stretch = 100 * width / Math.Max(0.1, word.Text.Length * 0.5 * size);
+                double stretch = 100 * width / Math.Max(0.1, EmWidth(word.Text) * size);
                 double x = word.Box.Left * scale;
                 double y = pageHeight - word.Box.Bottom * scale + 0.2 * size;
                 var bytes = Encoding.Latin1.GetBytes(new string(word.Text.Select(c => c <= 0xFF ? c : '?').ToArray()));
@@ -233,6 +233,12 @@ namespace FREngine
             }
             fonts.Elements["/FOcr"] = font.Reference;
             pdfPage.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(content.ToString()));
+        }
+
+        // Rough advance of a word in Helvetica, in ems, so that the stretched word fills its box and does not run into the next one.
+        private static double EmWidth(string text)
+        {
+            return text.Sum(c => "iljI.,:;'!|".IndexOf(c) >= 0 ? 0.25 : "ftr()[]/-\" ".IndexOf(c) >= 0 ? 0.33 : "mwMW@%".IndexOf(c) >= 0 ? 0.85 : char.IsUpper(c) ? 0.7 : 0.56);
         }
 
         private static void WriteImages(List<FRPage> pages, string path)
