@@ -332,7 +332,7 @@ internal class WorkerThread
                         // Automatic layout blocks are deleted so that the engine recognizes only
                         // the zones defined here.
                         blocks.DeleteAll();
-                        foreach (var field in locator.RegistrationFields)
+                        foreach (var field in regFields)
                         {
                             field.Results.Clear();
                             IRegion region = engine.CreateRegion();
@@ -809,11 +809,11 @@ internal class WorkerThread
                             ocrWord.Lines.Add(ocrLineGroup);
                         }
                         Marshal.ReleaseComObject(Layout);
-                        licensedCount += searchablePages.Count;
-                        recogResults.Add(recogResult);
-                        recognizedResult.OcrResults.AddRange(recogResults);
                     }
                 }
+                licensedCount += searchablePages.Count;
+                recogResults.Add(recogResult);
+                recognizedResult.OcrResults.AddRange(recogResults);
                 // With PDF export on, the licensed count becomes the total page count of the
                 // document.
                 if (pdfExportFormatAbbyySettings != null)
@@ -1155,6 +1155,7 @@ internal class WorkerThread
                         PreventTextPdfRegeneration = pdfExportFormatAbbyySettings.PreventTextPdfRegeneration,
                         IsForcePdfRegenerationOnGenerated = pdfExportFormatAbbyySettings.IsForcePdfRegenerationOnGenerated,
                         IsAlternativeExport = pdfExportFormatAbbyySettings.IsAlternativeExport,
+                        IsAlternativeLargeImage = pdfExportFormatAbbyySettings.IsAlternativeLargeImage,
                         IsPdfUACompliance = pdfExportFormatAbbyySettings.IsPdfUACompliance
                     };
                 }

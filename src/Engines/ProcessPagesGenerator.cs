@@ -54,7 +54,8 @@ namespace CEActRecognition.Engines
                 {
                     int from = bounds[0].Trim().Length == 0 ? 1 : ParsePage(bounds[0], pageCount, part);
                     int to = bounds[1].Trim().Length == 0 ? pageCount : ParsePage(bounds[1], pageCount, part);
-                    if (from > to)
+                    bool openEnd = bounds[1].Trim().Length == 0 || bounds[1].Trim().Equals("N", StringComparison.OrdinalIgnoreCase);
+                    if (from > to && !openEnd)
                     {
                         (from, to) = (to, from);
                     }

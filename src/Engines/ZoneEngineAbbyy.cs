@@ -302,7 +302,7 @@ namespace CEActRecognition.Engines
                     {
                         if (searchablePages.Contains(page))
                         {
-                            if (page >= startIndexes[page2 + 1]) page2++;
+                            while (page >= startIndexes[page2 + 1]) page2++;
                             zone = page - startIndexes[page2];
                             var blocks = frDocument.Pages[page].Layout.Blocks;
                             for (int i = 0; i < blocks.Count; i++)
@@ -362,7 +362,7 @@ namespace CEActRecognition.Engines
                     regions.Add(new List<IRegion>());
                     if (searchablePages.Contains(page))
                     {
-                        if (page >= startIndexes[page2 + 1]) page2++;
+                        while (page >= startIndexes[page2 + 1]) page2++;
                         zone = page - startIndexes[page2];
                         var layout = frDocument.Pages[page].Layout;
                         var blocks = layout.Blocks;
@@ -476,7 +476,7 @@ namespace CEActRecognition.Engines
                     if (searchablePages.Contains(page))
                     {
                         prevPageIndexWithValue++;
-                        if (page >= startIndexes[page2 + 1]) page2++;
+                        while (page >= startIndexes[page2 + 1]) page2++;
                         zone = page - startIndexes[page2];
                         var layout = frDocument.Pages[page].Layout;
                         for (int i = 0; i < layout.Blocks.Count; i++)
@@ -718,7 +718,7 @@ namespace CEActRecognition.Engines
 
                         if (valExportQuality != ValidationExportQualities.None)
                         {
-                            var thumbDisplayPath = path + page.ToString().PadLeft(5, '0') + "_min.jpg";
+                            var thumbDisplayPath = path + zone.ToString().PadLeft(5, '0') + "_min.jpg";
                             frDocument.Pages[page].ImageDocument.PreviewImage.WriteToFile(thumbDisplayPath, ImageFileFormatEnum.IFF_RGB_PNG, null, null);
                             medium.ValidationPages.Add(new ValidationPage(thumbnailPath, zone)
                             {

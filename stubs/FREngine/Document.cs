@@ -286,6 +286,7 @@ namespace FREngine
             // Strongly coloured pixels (stamps, marker) become white.
             image.HasAlpha = false;
             image.ColorType = ColorType.TrueColor;
+            image.ColorSpace = ColorSpace.sRGB;
             using var pixels = image.GetPixels();
             byte[] data = pixels.ToByteArray(PixelMapping.RGB);
             for (int i = 0; i + 2 < data.Length; i += 3)

@@ -105,11 +105,13 @@ namespace CEActRecognition.Tests
     {
         public TestDocumentProcess(params WorkflowDocument[] documents)
         {
-            CurrentExportDocuments = new List<WorkflowDocument>(documents);
+            Documents = new List<WorkflowDocument>(documents);
         }
 
         public int ProcessId => 1;
-        public List<WorkflowDocument> CurrentExportDocuments { get; }
+        public List<WorkflowDocument> Documents { get; }
+        // Like the host's, these lists leave out the documents that went to Error.
+        public List<WorkflowDocument> CurrentExportDocuments => Documents.FindAll(d => d.DocumentState.State != DocumentState.DocumentStates.Error);
         public IEnumerable<WorkflowDocument> AllExportDocuments => CurrentExportDocuments;
         public IWorkflow ISelectedWorkflow => this;
         public bool IgnoreErrorDocuments { get; set; }
