@@ -215,7 +215,7 @@ namespace CEActRecognition.Settings
                 var tmp = ImageCleanupAdvancedSettings as CEActImageCleanup.Settings.CleanupAdvancedSettings;
                 if (tmp != null &&
                     (tmp.ConvertToBw.IsEnabled || tmp.CorrectResolution != -1 || tmp.CropImage ||
-                    tmp.EnhanceLocalContrast || tmp.EqualizeBrightness != CEActImageCleanup.Settings.AdvancedCleanupBrightness.Automatic ||
+                    tmp.EnhanceLocalContrast || tmp.EqualizeBrightness != CEActImageCleanup.Settings.AdvancedCleanupBrightness.Off ||
                     tmp.NoiseRemoval.IsEnabled || tmp.RemoveGarbage != -1 || tmp.RemoveMotionBlur ||
                     tmp.RemoveObjects.IsEnabled || tmp.SmoothTexture))
                 {
