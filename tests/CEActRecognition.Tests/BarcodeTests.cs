@@ -65,6 +65,21 @@ namespace CEActRecognition.Tests
             Assert.InRange(code.Top, 0.49, 0.51);
         }
 
+        [Fact]
+        public void ACleanedPdfPageIsSearchedOnlyInTheRegion()
+        {
+            var settings = Profile(BarcodeEngineTypes.Aspose);
+            settings.ImageCleanupSettingsStored = new CleanupSettings { ConvertToBlackWhite = true };
+            settings.Region.LocY = 40;
+            settings.Region.Height = 60;
+            var file = TestInputs.PdfPage(TestInputs.TempDir(), "codes.pdf", TestInputs.BarcodePage("ABC-123", "XYZ-789"));
+            var wfd = TestInputs.Document(file);
+
+            var result = Assert.Single(OcrTests.NewRecognizer().PerformBarcode(file, settings, null, new TestDocumentProcess(wfd), wfd));
+
+            Assert.Equal("XYZ-789", Assert.Single(result.Pages.Single().Words).Text);
+        }
+
         [Theory]
         [InlineData(BarcodeEngineTypes.Aspose)]
         [InlineData(BarcodeEngineTypes.Abbyy)]

@@ -110,7 +110,7 @@ namespace CEActRecognition.Tests
             {
                 if (image != null)
                 {
-                    using var stream = new MemoryStream(image.ToByteArray(MagickFormat.Png));
+                    using var stream = new MemoryStream(image.ToByteArray(MagickFormat.Jpeg));
                     using var ximage = XImage.FromStream(stream);
                     gfx.DrawImage(ximage, 0, 0, page.Width.Point, page.Height.Point);
                 }
