@@ -8,11 +8,5 @@ namespace CECommon.Attributes
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
     public sealed class DisplayOrderAttribute : Attribute
     {
-        public DisplayOrderAttribute(int order)
-        {
-            Order = order;
-        }
-
-        public int Order { get; }
     }
 }

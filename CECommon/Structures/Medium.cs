@@ -30,7 +30,5 @@ namespace CECommon.Structures
 
         /// <summary>Number of pages recognised.</summary>
         public int PageCount { get; set; }
-
-        public RecognitionExportTypes RecognitionExportType { get; set; }
     }
 }

@@ -12,10 +12,9 @@ namespace CEActRecognition.Engines
     {
         /// <summary>
         /// The 1-based page numbers of <paramref name="pages"/>, ascending, without duplicates and limited to
-        /// 1..<paramref name="pageCount"/>. Items are separated by commas (or semicolons); an item is a page or a
-        /// range "a-b" (an open end means the first or last page); N stands for the last page. Within a range
-        /// every <paramref name="step"/>-th page is taken, starting at its first page. An empty specification
-        /// means all pages; a page count of 0 or less gives an empty list.
+        /// 1..<paramref name="pageCount"/>. Items are separated by commas; an item is a page or a range "a-b";
+        /// N stands for the last page. Within a range every <paramref name="step"/>-th page is taken, starting at
+        /// its first page. An empty specification means all pages; a page count of 0 or less gives an empty list.
         /// </summary>
         public static List<int> GenerateProcessPages(string pages, int pageCount, int step = 1)
         {
@@ -33,7 +32,7 @@ namespace CEActRecognition.Engines
                 pages = "1-N";
             }
 
-            foreach (string item in pages.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string item in pages.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
                 string part = item.Trim();
                 if (part.Length == 0)
@@ -52,20 +51,14 @@ namespace CEActRecognition.Engines
                 }
                 else if (bounds.Length == 2)
                 {
-                    int from = bounds[0].Trim().Length == 0 ? 1 : ParsePage(bounds[0], pageCount, part);
-                    int to = bounds[1].Trim().Length == 0 ? pageCount : ParsePage(bounds[1], pageCount, part);
-                    bool openEnd = bounds[1].Trim().Length == 0 || bounds[1].Trim().Equals("N", StringComparison.OrdinalIgnoreCase);
-                    if (from > to && !openEnd)
-                    {
-                        (from, to) = (to, from);
-                    }
-                    if (from < 1)
-                    {
-                        from += (1 - from + step - 1) / step * step;
-                    }
+                    int from = ParsePage(bounds[0], pageCount, part);
+                    int to = ParsePage(bounds[1], pageCount, part);
                     for (int page = from; page <= Math.Min(to, pageCount); page += step)
                     {
-                        result.Add(page);
+                        if (page >= 1)
+                        {
+                            result.Add(page);
+                        }
                     }
                 }
                 else

@@ -718,7 +718,7 @@ namespace CEActRecognition.Engines
 
                         if (valExportQuality != ValidationExportQualities.None)
                         {
-                            var thumbDisplayPath = path + zone.ToString().PadLeft(5, '0') + "_min.jpg";
+                            var thumbDisplayPath = path + page.ToString().PadLeft(5, '0') + "_min.jpg";
                             frDocument.Pages[page].ImageDocument.PreviewImage.WriteToFile(thumbDisplayPath, ImageFileFormatEnum.IFF_RGB_PNG, null, null);
                             medium.ValidationPages.Add(new ValidationPage(thumbnailPath, zone)
                             {

@@ -10,7 +10,6 @@ using CEActZoneRemoval.Settings;
 using CEActZoneRemoval.Settings.ZoneDefinition;
 using CECommon;
 using CECommon.Interfaces;
-using CECommon.Rules;
 using CECommon.Settings;
 using CECommon.Structures;
 using Newtonsoft.Json;
@@ -209,7 +208,7 @@ namespace CEActRecognition.Tests
                 loaded.LoadFromXml(saved, false);
 
                 Assert.Equal(saved.OuterXml, loaded.SaveToXml(new XmlDocument()).OuterXml);
-                Assert.False(ValidationRules.HasErrors(loaded.Validate()), profile.GetType().Name);
+                Assert.DoesNotContain(loaded.Validate(), r => r.Weight == ValidateResult.Weights.Error);
             }
 
             // Unset ids are saved as the default profile of their own kind; a missing value is an error unless it is optional.

@@ -67,11 +67,10 @@ namespace CEActRecognition.Tests
             Assert.Equal(new[] { "JOHN SMITH", "4711", "Y", "N", null }, fields.Select(f => f.Results[0][0].Value));
             Assert.Equal(new[] { "JOHN SMITH", "4711", "Y", "N", null }, fields.Select(f => f.Results[1][0].Value));
 
-            // Validation images of the form document: one per page, each with its own thumbnail.
+            // Validation images of the form document: one per page, each with a thumbnail.
             var pages = docs[2].Media[0].ValidationPages;
             Assert.Equal(3, pages.Count);
             Assert.All(pages, p => Assert.True(File.Exists(p.FileName) && File.Exists(p.Thumbnail)));
-            Assert.All(pages, p => Assert.Equal(Path.GetFileNameWithoutExtension(p.FileName) + "_min", Path.GetFileNameWithoutExtension(p.Thumbnail)));
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
 using CECommon;
@@ -121,20 +120,6 @@ namespace CEActImageCleanup.Settings
             RemoveObjects = new CleanupFilter { IsEnabled = SettingsLoader.LoadBoolean(xn, "RemoveObjects", optional) };
 
             return this;
-        }
-
-        public override List<ValidateResult> Validate()
-        {
-            var results = new List<ValidateResult>();
-            if (CorrectResolution < ResolutionCorrection.DontCorrect)
-            {
-                results.Add(new ValidateResult("The resolution correction must be -1 (don't correct), 0 (automatic) or a resolution in dpi", ValidateResult.Weights.Error));
-            }
-            if (RemoveGarbage < global::CEActImageCleanup.Settings.RemoveGarbage.Auto)
-            {
-                results.Add(new ValidateResult("The garbage removal must be -1 (automatic), 0 (none) or the largest speck size in pixels", ValidateResult.Weights.Error));
-            }
-            return results;
         }
 
         private static void AppendValue(XmlDocument xml, XmlElement parent, string name, string value)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Xml;
 using CECommon;
 using CECommon.Interfaces;
@@ -60,16 +59,6 @@ namespace CEActImageCleanup.Settings
             BlackWhiteThreshold = SettingsLoader.LoadInteger(xn, "BlackWhiteThreshold", optional);
 
             return this;
-        }
-
-        public override List<ValidateResult> Validate()
-        {
-            var results = new List<ValidateResult>();
-            if (BlackWhiteThreshold < 0 || BlackWhiteThreshold > 100)
-            {
-                results.Add(new ValidateResult("The black-and-white threshold must lie between 0 (automatic) and 100 percent", ValidateResult.Weights.Error));
-            }
-            return results;
         }
     }
 }

@@ -4,22 +4,13 @@ using System.IO;
 namespace CEActRouting.Settings
 {
     /// <summary>
-    /// The projects of the installation. Each project keeps its files in a folder named by its id under BaseFolder.
+    /// The projects of the installation. Each project keeps its files in a folder named by its id under the current directory.
     /// </summary>
     public static class ProjectsCollection
     {
-        private static string baseFolder;
-
-        /// <summary>Folder that holds the project folders; the current directory unless set.</summary>
-        public static string BaseFolder
-        {
-            get { return string.IsNullOrEmpty(baseFolder) ? Directory.GetCurrentDirectory() : baseFolder; }
-            set { baseFolder = value; }
-        }
-
         /// <summary>
         /// Resolves a project-relative path to a full path: against the folder of project <paramref name="projectId"/>,
-        /// or against BaseFolder when the id is empty. Absolute paths are returned unchanged; an empty path gives null.
+        /// or against the current directory when the id is empty. Absolute paths are returned unchanged; an empty path gives null.
         /// </summary>
         public static string ParseRelativePath(string path, Guid projectId)
         {
@@ -31,7 +22,7 @@ namespace CEActRouting.Settings
             {
                 return path;
             }
-            string folder = projectId == Guid.Empty ? BaseFolder : Path.Combine(BaseFolder, projectId.ToString());
+            string folder = projectId == Guid.Empty ? Directory.GetCurrentDirectory() : Path.Combine(Directory.GetCurrentDirectory(), projectId.ToString());
             return Path.GetFullPath(Path.Combine(folder, path));
         }
     }

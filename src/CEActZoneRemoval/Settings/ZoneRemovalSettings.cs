@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml;
 using CECommon;
 using CECommon.Interfaces;
@@ -81,16 +80,6 @@ namespace CEActZoneRemoval.Settings
             }
 
             return this;
-        }
-
-        public override List<ValidateResult> Validate()
-        {
-            var results = new List<ValidateResult>();
-            if (DocumentFields.Any(p => string.IsNullOrWhiteSpace(p.Name)))
-            {
-                results.Add(new ValidateResult("Every document field of the zone removal needs a name", ValidateResult.Weights.Error));
-            }
-            return results;
         }
     }
 }
