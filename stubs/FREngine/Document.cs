@@ -9,7 +9,7 @@ using ImageMagick;
 
 namespace FREngine
 {
-    public class FRDocument : IFRDocument
+    public class FRDocument
     {
         private readonly List<FRPage> pages = new List<FRPage>();
         private string workFolder;
@@ -52,6 +52,7 @@ namespace FREngine
                     var file = Path.Combine(WorkFolder, Guid.NewGuid().ToString("N") + ".png");
                     ImageIo.SavePng(image, file);
                     added.Add(new FRPage(this, file, (int)image.Width, (int)image.Height, dpi, colorType));
+                    if (mode != null && mode.CorrectSkew) added[^1].Deskew();
                 }
             }
             catch (Exception)
@@ -106,13 +107,19 @@ namespace FREngine
             }
         }
 
-        // Preprocessing (deskew, orientation, ...) is not done by this stand-in.
+        // Preprocessing: deskew where CorrectSkewMode is CSM_Basic; orientation, geometry correction and cropping are not done by this stand-in.
         public void Preprocess(IPagePreprocessingParams preprocessingParams, IObjectsExtractionParams objectsExtractionParams, IRecognizerParams recognizerParams, object progress)
         {
+            PreprocessPages(AllPages(), preprocessingParams, objectsExtractionParams, recognizerParams, progress);
         }
 
         public void PreprocessPages(IIntsCollection pageIndices, IPagePreprocessingParams preprocessingParams, IObjectsExtractionParams objectsExtractionParams, IRecognizerParams recognizerParams, object progress)
         {
+            if (preprocessingParams == null || preprocessingParams.CorrectSkewMode != CorrectSkewModeEnum.CSM_Basic) return;
+            foreach (int index in pageIndices)
+            {
+                pages[index].Deskew();
+            }
         }
 
         public void Export(string path, FileExportFormatEnum format, object exportParams)
@@ -183,6 +190,8 @@ namespace FREngine
         // Changes whenever the page image changes; recognition results are cached per version.
         internal int Version { get; private set; }
         internal bool Recognized { get; set; }
+        // The angle in degrees the page image was deskewed by; 0 when it was not.
+        internal double SkewAngle { get; private set; }
         internal readonly Dictionary<string, List<TsvWord>> OcrCache = new Dictionary<string, List<TsvWord>>();
 
         public ILayout Layout => layout;
@@ -206,6 +215,17 @@ namespace FREngine
             Dpi = ImageIo.Dpi(image);
             Version++;
             OcrCache.Clear();
+        }
+
+        // Straightens the page image with Magick.NET (white fills the corners) and adds the angle it found to SkewAngle.
+        internal void Deskew()
+        {
+            using var image = LoadImage();
+            image.BackgroundColor = MagickColors.White;
+            double angle = image.Deskew(new Percentage(40));
+            if (angle == 0) return;
+            StoreImage(image);
+            SkewAngle += angle;
         }
 
         // Empty when the share of dark pixels (inside the margins, in mm) is at most MaxBlackPercentage and,
@@ -267,11 +287,10 @@ namespace FREngine
         public IImage ColorImage => new PageImage(page, ImageKind.Color);
         public IImage GrayImage => new PageImage(page, ImageKind.Gray);
         public IImage PreviewImage => new PageImage(page, ImageKind.Preview);
-        public IImage GetPreviewImage() => PreviewImage;
         public ImageColorTypeEnum ImageColorType => page.ColorType;
-        // This stand-in neither rotates nor deskews pages.
+        // This stand-in does not rotate pages.
         public RotationTypeEnum ImageRotation => RotationTypeEnum.RT_NoRotation;
-        public double SkewAngle => 0;
+        public double SkewAngle => page.SkewAngle;
 
         public void Modify(IImageModification modification)
         {

@@ -57,8 +57,6 @@ namespace FREngine
 
     public enum PDFMRCModeEnum { PMRC_None = 0, MRC_Disabled = 0, MRC_Auto = 1, MRC_Always = 2 }
 
-    public enum PDFPictureCompressionFormatsEnum { PCP_JPEG = 1, PCP_AccurateGSfax = 16 }
-
     public enum PictureColorityModeEnum { PCM_Color = 0, PCM_Grayscale = 1, PCM_BlackWhite = 2 }
 
     public enum RotationTypeEnum { RT_NoRotation = 0 }

@@ -1,5 +1,5 @@
-// Stand-in for the FREngine OCR SDK (commercial, not available here): export. XML in the format agreed with the module's
-// AbbyyParser (briefs/xml-format.md), PDF with PDFsharp (page image + invisible text, render mode 3), plain text, images.
+// Stand-in for the FREngine OCR SDK (commercial, not available here): export. XML in the layout that the module's
+// AbbyyParser reads, PDF with PDFsharp (page image + invisible text, render mode 3), plain text, images.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -174,8 +174,8 @@ namespace FREngine
             }
         }
 
-        // The page image at the export resolution and colority: JPEG (JpegQuality) for colour and grey, PNG for black-and-white
-        // or when the colour formats ask for lossless (LZW/ZIP).
+        // The page image at the export resolution and colority: JPEG (JpegQuality) for colour and grey, 1-bit BMP for
+        // black-and-white (PDFsharp refuses 1-bit PNG), PNG when the colour formats ask for lossless (LZW/ZIP).
         private static byte[] PageImageBytes(FRPage page, PDFExportParams parameters)
         {
             using var image = page.LoadImage();
@@ -197,7 +197,7 @@ namespace FREngine
             bool lossless = blackWhite || (formats != 0 && (formats & (int)ColorPictureFormatsEnum.CPF_JPEG) == 0 && (formats & (int)(ColorPictureFormatsEnum.CPF_LZW | ColorPictureFormatsEnum.CPF_ZIP)) != 0);
             if (lossless)
             {
-                return image.ToByteArray(MagickFormat.Png);
+                return image.ToByteArray(blackWhite ? MagickFormat.Bmp : MagickFormat.Png);
             }
             var quality = parameters.PictureCompressionParams.JpegQuality;
             image.Quality = (uint)Math.Clamp(quality > 0 ? quality : 75, 1, 100);

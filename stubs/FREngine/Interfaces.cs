@@ -119,11 +119,6 @@ namespace FREngine
         string Name { get; set; }
     }
 
-    public interface IFRDocument
-    {
-        void AddImageFile(string path, PrepareImageMode mode, IIntsCollection pageIndices);
-    }
-
     public interface IDocumentContentInfo
     {
         string CreationDate { get; set; }
@@ -301,7 +296,6 @@ namespace FREngine
     {
         IImage BlackWhiteImage { get; }
         IImage ColorImage { get; }
-        IImage GetPreviewImage();
         IImage GrayImage { get; }
         ImageColorTypeEnum ImageColorType { get; }
         RotationTypeEnum ImageRotation { get; }
@@ -337,7 +331,6 @@ namespace FREngine
         IPagePreprocessingParams PagePreprocessingParams { get; }
         bool PerformRecognition { get; set; }
         IRecognizerParams RecognizerParams { get; }
-        ISynthesisParamsForPage SynthesisParamsForPage { get; }
     }
 
     public interface IObjectsExtractionParams
@@ -348,7 +341,6 @@ namespace FREngine
     public interface IPagePreprocessingParams
     {
         ThreeStatePropertyValueEnum CorrectGeometry { get; set; }
-        ThreeStatePropertyValueEnum CorrectInvertedImage { get; set; }
         CorrectOrientationModeEnum CorrectOrientationMode { get; set; }
         CorrectSkewModeEnum CorrectSkewMode { get; set; }
         ThreeStatePropertyValueEnum CropImage { get; set; }
@@ -368,17 +360,11 @@ namespace FREngine
         int Type { get; set; }
     }
 
-    public interface ISynthesisParamsForPage
-    {
-        bool DetectHyperlinks { get; set; }
-    }
-
     public interface IPictureCompressionParams
     {
         int BwPictureFormats { get; set; }
         int ColorPictureFormats { get; set; }
         bool EnableSharpenFilter { get; set; }
-        int GrayPictureFormats { get; set; }
         int JpegQuality { get; set; }
     }
 

@@ -31,7 +31,6 @@ namespace FREngine
         public IPagePreprocessingParams PagePreprocessingParams { get; } = new PagePreprocessingParamsBag();
         public bool PerformRecognition { get; set; } = true;
         public IRecognizerParams RecognizerParams { get; } = new RecognizerParamsBag();
-        public ISynthesisParamsForPage SynthesisParamsForPage { get; } = new SynthesisParamsBag();
     }
 
     public class PDFExportParams
@@ -70,7 +69,6 @@ namespace FREngine
     internal sealed class PagePreprocessingParamsBag : IPagePreprocessingParams
     {
         public ThreeStatePropertyValueEnum CorrectGeometry { get; set; }
-        public ThreeStatePropertyValueEnum CorrectInvertedImage { get; set; }
         public CorrectOrientationModeEnum CorrectOrientationMode { get; set; }
         public CorrectSkewModeEnum CorrectSkewMode { get; set; }
         public ThreeStatePropertyValueEnum CropImage { get; set; }
@@ -87,11 +85,6 @@ namespace FREngine
         public bool EnableAdvancedExtractionMode { get; set; }
         public int Orientation { get; set; } = 15;
         public int Type { get; set; }
-    }
-
-    internal sealed class SynthesisParamsBag : ISynthesisParamsForPage
-    {
-        public bool DetectHyperlinks { get; set; }
     }
 
     internal sealed class RecognizerParamsBag : IRecognizerParams
@@ -111,7 +104,6 @@ namespace FREngine
         public int BwPictureFormats { get; set; }
         public int ColorPictureFormats { get; set; }
         public bool EnableSharpenFilter { get; set; }
-        public int GrayPictureFormats { get; set; }
         public int JpegQuality { get; set; } = 75;
     }
 

@@ -39,6 +39,14 @@ namespace CEActRecognition.Tests
             using var pixels = image.GetPixels();
             Assert.Equal((byte)255, pixels.GetPixel(1350, 375).GetChannel(0));   // the red stamp is gone
             Assert.True(image.Histogram().Keys.Any(c => c.R == 0));         // the text is black
+
+            // A page turned by 4 degrees comes out straight when the profile deskews.
+            var turned = TestInputs.TextPage("Invoice 4711", "Total 128.40", "Date 2024-03-15");
+            turned.BackgroundColor = MagickColors.White;
+            turned.Rotate(4);
+            var straight = new OcrEngineAbbyy(null, 1, CancellationToken.None).PerformCleanupTest(TestInputs.ImageFile(dir, "turned.png", turned), new CleanupAdvancedSettings { DeskewImage = true });
+            using var result = new MagickImage(straight);
+            Assert.InRange(result.Deskew(new Percentage(40)), -0.5, 0.5);
         }
 
         [Fact]

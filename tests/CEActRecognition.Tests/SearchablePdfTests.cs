@@ -4,6 +4,7 @@ using CEActRecognition.Engines;
 using CEActRecognition.Settings;
 using CECommon.Structures;
 using FREngine;
+using ImageMagick;
 using Xunit;
 
 namespace CEActRecognition.Tests
@@ -15,7 +16,12 @@ namespace CEActRecognition.Tests
         public void CreateSearchablePdfWritesTheWordsAsTheTextLayer()
         {
             var dir = TestInputs.TempDir();
-            var file = TestInputs.ImageFile(dir, "letter.tif", TestInputs.TextPage("Gamma delta"), TestInputs.TextPage("SECOND PAGE"));
+            // The second page is black and white (1 bit), as office scanners write them.
+            var blackWhite = TestInputs.TextPage("SECOND PAGE");
+            blackWhite.Threshold(new Percentage(50));
+            blackWhite.ColorType = ColorType.Bilevel;
+            blackWhite.Depth = 1;
+            var file = TestInputs.ImageFile(dir, "letter.tif", TestInputs.TextPage("Gamma delta"), blackWhite);
 
             var pdf = OcrTests.NewRecognizer().CreateSearchablePdf(file, OcrTests.OcrProfile());
 
@@ -25,6 +31,10 @@ namespace CEActRecognition.Tests
             // Each word fills its own box: wide letters must not run into the next word.
             Assert.Equal(new[] { "Gamma", "delta" }, text.Pages[0].Words.Select(w => w.Text));
             Assert.Equal(new[] { "SECOND", "PAGE" }, text.Pages[1].Words.Select(w => w.Text));
+            using (var written = UglyToad.PdfPig.PdfDocument.Open(pdf))
+            {
+                Assert.Equal(1, written.GetPage(2).GetImages().Single().BitsPerComponent);
+            }
             // The words lie where the image shows them: 100 px in on a 1700 px page, the line at 250 px of 500.
             var gamma = text.Pages[0].Words[0];
             Assert.InRange(gamma.Left, 0.04, 0.08);

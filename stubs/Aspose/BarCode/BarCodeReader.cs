@@ -11,11 +11,9 @@
 //   reader.AutoRotate  bool, default true: also looks for barcodes turned by 90/180/270 degrees.
 //   BarCodeResult[] reader.ReadBarCodes()
 //   result.CodeText      decoded text
-//   result.CodeType      DecodeType that matched; result.CodeTypeName = its name, e.g. "Code128"
 //   result.Region.Rectangle  System.Drawing.Rectangle, pixels of the whole image (not of Area), top-left origin;
 //                        for linear codes the height is measured on the bars around ZXing's scan line;
 //                        for 2-D codes the box around ZXing's points is grown up to the quiet zone.
-//   result.Region.Points     System.Drawing.Point[] as found by ZXing, same frame.
 //   reader.Dispose()
 // DecodeType has one member for each name of CEActRecognition.Settings.BarCodeReadType (Enum.Parse by name works).
 // Never found (no served reader): Code11, Standard2of5, Industrial25, Matrix2of5, IATA2of5, ItalianPost25, PostNet, Patch.
@@ -56,28 +54,23 @@ namespace Aspose.BarCode
 
     public class BarCodeRegion
     {
-        internal BarCodeRegion(System.Drawing.Rectangle rectangle, System.Drawing.Point[] points)
+        internal BarCodeRegion(System.Drawing.Rectangle rectangle)
         {
             Rectangle = rectangle;
-            Points = points;
         }
 
         public System.Drawing.Rectangle Rectangle { get; }
-        public System.Drawing.Point[] Points { get; }
     }
 
     public class BarCodeResult
     {
-        internal BarCodeResult(string text, DecodeType type, BarCodeRegion region)
+        internal BarCodeResult(string text, BarCodeRegion region)
         {
             CodeText = text;
-            CodeType = type;
             Region = region;
         }
 
         public string CodeText { get; }
-        public DecodeType CodeType { get; }
-        public string CodeTypeName => CodeType.ToString();
         public BarCodeRegion Region { get; }
     }
 
@@ -125,23 +118,22 @@ namespace Aspose.BarCode
                 {
                     gray[i] = (byte)((rgb[3 * i] * 299 + rgb[3 * i + 1] * 587 + rgb[3 * i + 2] * 114) / 1000);
                 }
-                foreach (var pass in types.Select(t => (Type: t, Spec: Spec.Of(t))).Where(p => p.Spec != null).GroupBy(p => p.Spec.Key))
+                foreach (var pass in types.Select(Spec.Of).Where(s => s != null).GroupBy(s => s.Key))
                 {
-                    var found = Decode(pass.First().Spec, pass.Select(p => p.Spec.Format).Distinct().ToList(), rgb, w, h, 1);
+                    var found = Decode(pass.First(), pass.Select(s => s.Format).Distinct().ToList(), rgb, w, h, 1);
                     if (found.Length == 0 && Quality == BarCodeQuality.Poor)
                     {
                         using (var big = (MagickImage)part.Clone())
                         {
                             big.Resize(new Percentage(200));
                             big.Normalize();
-                            found = Decode(pass.First().Spec, pass.Select(p => p.Spec.Format).Distinct().ToList(),
+                            found = Decode(pass.First(), pass.Select(s => s.Format).Distinct().ToList(),
                                 big.GetPixels().ToByteArray(PixelMapping.RGB), (int)big.Width, (int)big.Height, 0.5);
                         }
                     }
                     foreach (var (result, points) in found)
                     {
-                        var type = pass.Where(p => p.Spec.Format == result.BarcodeFormat && p.Spec.Accepts(result.Text)).Select(p => (DecodeType?)p.Type).FirstOrDefault();
-                        if (type == null)
+                        if (!pass.Any(s => s.Format == result.BarcodeFormat && s.Accepts(result.Text)))
                         {
                             continue;
                         }
@@ -151,8 +143,7 @@ namespace Aspose.BarCode
                         {
                             continue;
                         }
-                        var shifted = points.Select(p => new System.Drawing.Point(p.X + area.X, p.Y + area.Y)).ToArray();
-                        results.Add(new BarCodeResult(result.Text, type.Value, new BarCodeRegion(box, shifted)));
+                        results.Add(new BarCodeResult(result.Text, new BarCodeRegion(box)));
                     }
                 }
             }
