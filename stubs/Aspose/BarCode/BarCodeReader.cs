@@ -4,7 +4,7 @@
 // Members (namespace Aspose.BarCode):
 //   new License().SetLicense(string)                  always throws InvalidOperationException (no licence here).
 //   new BarCodeReader(Stream image, params DecodeType[] types)   image: JPEG, PNG, TIFF (first frame), anything Magick.NET reads;
-//   new BarCodeReader(string imageFile, params DecodeType[] types)  the stream is read from its current position.
+//                                                                 the stream is read from its current position.
 //   reader.Area        System.Drawing.Rectangle in pixels; Rectangle.Empty (default) = whole image.
 //   reader.Quality     BarCodeQuality.Good / Normal / Poor (same order as Settings.BarcodeQualities);
 //                      Poor also tries inverted images and, when nothing is found, a 2x enlarged, normalised copy.
@@ -82,12 +82,6 @@ namespace Aspose.BarCode
         public BarCodeReader(Stream image, params DecodeType[] types)
         {
             this.image = new MagickImage(image);
-            this.types = types ?? new DecodeType[0];
-        }
-
-        public BarCodeReader(string imageFile, params DecodeType[] types)
-        {
-            image = new MagickImage(imageFile, new MagickReadSettings { FrameIndex = 0, FrameCount = 1 });
             this.types = types ?? new DecodeType[0];
         }
 

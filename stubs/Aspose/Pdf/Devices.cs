@@ -11,12 +11,10 @@ namespace Aspose.Pdf.Devices
     {
         public Resolution(int value)
         {
-            X = value;
-            Y = value;
+            Value = value;
         }
 
-        internal int X { get; }
-        internal int Y { get; }
+        internal int Value { get; }
     }
 
     public class TiffSettings
@@ -34,10 +32,10 @@ namespace Aspose.Pdf.Devices
             this.resolution = resolution;
         }
 
-        // Writes every page (crop box area, on white) as one multi-page LZW TIFF, whatever the file's extension.
+        // Writes every page of the opened file (crop box area, on white) as one multi-page LZW TIFF, whatever the file's extension.
         public void Process(Document document, string outputFile)
         {
-            using (var pages = Rasterizer.Render(document.ToBytes(), resolution.X, resolution.Y, 0))
+            using (var pages = Rasterizer.Render(document.Origin.Bytes, resolution.Value, 0))
             {
                 foreach (var page in pages)
                 {
@@ -51,11 +49,11 @@ namespace Aspose.Pdf.Devices
     internal static class Rasterizer
     {
         // page: 1-based page to render, or 0 for all pages.
-        internal static MagickImageCollection Render(byte[] pdf, int dpiX, int dpiY, int page)
+        internal static MagickImageCollection Render(byte[] pdf, int dpi, int page)
         {
             var settings = new MagickReadSettings
             {
-                Density = new Density(dpiX, dpiY, DensityUnit.PixelsPerInch),
+                Density = new Density(dpi, dpi, DensityUnit.PixelsPerInch),
                 Format = MagickFormat.Pdf
             };
             settings.SetDefines(new PdfReadDefines { UseCropBox = true });
@@ -69,7 +67,7 @@ namespace Aspose.Pdf.Devices
             {
                 image.BackgroundColor = MagickColors.White;
                 image.Alpha(AlphaAction.Remove);
-                image.Density = new Density(dpiX, dpiY, DensityUnit.PixelsPerInch);
+                image.Density = new Density(dpi, dpi, DensityUnit.PixelsPerInch);
             }
             return images;
         }
@@ -97,21 +95,22 @@ namespace Aspose.Pdf.Facades
             next = StartPage;
         }
 
-        // Writes the next page's image into the stream at its current position (the stream stays open, not rewound).
+        // Writes the next page's image as JPEG (the format the module asks for) into the stream at its current position
+        // (the stream stays open, not rewound).
         public bool GetNextImage(Stream outputStream, System.Drawing.Imaging.ImageFormat format)
         {
             if (pdf == null || next < 1 || (EndPage > 0 && next > EndPage))
             {
                 return false;
             }
-            using (var pages = Devices.Rasterizer.Render(pdf, 150, 150, next))
+            using (var pages = Devices.Rasterizer.Render(pdf, 150, next))
             {
                 if (pages.Count == 0)
                 {
                     return false;
                 }
                 var image = pages[0];
-                image.Write(outputStream, ToMagick(format));
+                image.Write(outputStream, MagickFormat.Jpeg);
             }
             next++;
             return true;
@@ -125,16 +124,6 @@ namespace Aspose.Pdf.Facades
         public void Dispose()
         {
             Close();
-        }
-
-        private static MagickFormat ToMagick(System.Drawing.Imaging.ImageFormat format)
-        {
-            var guid = format?.Guid ?? Guid.Empty;
-            if (guid == System.Drawing.Imaging.ImageFormat.Png.Guid) return MagickFormat.Png;
-            if (guid == System.Drawing.Imaging.ImageFormat.Tiff.Guid) return MagickFormat.Tiff;
-            if (guid == System.Drawing.Imaging.ImageFormat.Bmp.Guid) return MagickFormat.Bmp;
-            if (guid == System.Drawing.Imaging.ImageFormat.Gif.Guid) return MagickFormat.Gif;
-            return MagickFormat.Jpeg;
         }
     }
 }

@@ -31,15 +31,12 @@ namespace Aspose.Pdf
 
         internal UglyToad.PdfPig.Content.Page GetPage(int number)
         {
-            lock (pages)
+            if (!pages.TryGetValue(number, out var page))
             {
-                if (!pages.TryGetValue(number, out var page))
-                {
-                    page = Reader.GetPage(number);
-                    pages[number] = page;
-                }
-                return page;
+                page = Reader.GetPage(number);
+                pages[number] = page;
             }
+            return page;
         }
     }
 
@@ -50,8 +47,8 @@ namespace Aspose.Pdf
 
         public Document()
         {
-            Pages = new PageCollection(this);
-            PageInfo = new PageInfo { Width = PageSize.A4.Width, Height = PageSize.A4.Height };
+            Pages = new PageCollection();
+            PageInfo = new PageInfo();
         }
 
         public Document(string fileName) : this(File.ReadAllBytes(fileName))
@@ -94,25 +91,6 @@ namespace Aspose.Pdf
             PdfWriter.Write(this, outputStream);
         }
 
-        // The PDF bytes of this document: the source itself while the document is unchanged, else a new save.
-        internal byte[] ToBytes()
-        {
-            bool unchanged = Origin != null && Pages.Count == Origin.Reader.NumberOfPages;
-            for (int i = 0; unchanged && i < Pages.Count; i++)
-            {
-                unchanged = Pages.Items[i].IsUnchangedPageOf(Origin, i + 1);
-            }
-            if (unchanged)
-            {
-                return Origin.Bytes;
-            }
-            using (var ms = new MemoryStream())
-            {
-                Save(ms);
-                return ms.ToArray();
-            }
-        }
-
         public void Dispose()
         {
             // Everything is held in memory; pages copied into other documents keep their source.
@@ -139,13 +117,7 @@ namespace Aspose.Pdf
     // 1-based, as the callers index it.
     public class PageCollection : IEnumerable<Page>
     {
-        private readonly Document owner;
         internal readonly List<Page> Items = new List<Page>();
-
-        internal PageCollection(Document owner)
-        {
-            this.owner = owner;
-        }
 
         public int Count => Items.Count;
 
@@ -159,18 +131,16 @@ namespace Aspose.Pdf
 
         public void Add(IEnumerable<Page> pages)
         {
-            foreach (var page in new List<Page>(pages))
+            foreach (var page in pages)
             {
                 Add(page);
             }
         }
 
-        // Appends a new blank page of the document's PageInfo size.
+        // Appends a new blank page; the caller sets its PageInfo size.
         public Page Add()
         {
             var page = new Page(null, 0);
-            page.PageInfo.Width = owner.PageInfo.Width;
-            page.PageInfo.Height = owner.PageInfo.Height;
             Items.Add(page);
             return page;
         }

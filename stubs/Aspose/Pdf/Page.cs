@@ -106,12 +106,6 @@ namespace Aspose.Pdf
             return copy;
         }
 
-        internal bool IsUnchangedPageOf(SourcePdf source, int number)
-        {
-            return Source == source && SourceNumber == number && CropBoxSet == null
-                && DeletedOperators.Count == 0 && AddedText.Count == 0 && Paragraphs.Count == 0;
-        }
-
         public void Dispose()
         {
         }

@@ -114,14 +114,11 @@ namespace Aspose.Pdf
         private static void DrawImages(Page page, XGraphics gfx, int quality)
         {
             var info = page.PageInfo;
-            var margin = info.Margin ?? new MarginInfo();
+            var margin = info.Margin;
             double y = margin.Top;
-            foreach (var image in page.Paragraphs.Where(i => i.ImageStream != null))
+            foreach (var image in page.Paragraphs)
             {
-                if (image.ImageStream.CanSeek)
-                {
-                    image.ImageStream.Position = 0;
-                }
+                image.ImageStream.Position = 0;
                 byte[] data;
                 double width, height;
                 using (var mi = new MagickImage(image.ImageStream))

@@ -165,7 +165,6 @@ namespace Aspose.Pdf.Text
             Segments.Items.Add(new TextSegment(run));
             Text = string.Concat(letters.Select(l => l.Value));
             Rectangle = Rectangle.Union(Segments.Select(s => s.Rectangle));
-            Position = Segments.Items[0].Position;
         }
 
         public string Text { get; }
@@ -220,18 +219,15 @@ namespace Aspose.Pdf.Text
 
     public class Font
     {
-        internal Font(string fontName)
+        internal Font()
         {
-            FontName = fontName;
         }
-
-        internal string FontName { get; }
     }
 
     public static class FontRepository
     {
         // Any name is served by one sans-serif system font (see PdfWriter).
-        public static Font FindFont(string fontName) => new Font(fontName);
+        public static Font FindFont(string fontName) => new Font();
     }
 
     public enum TextRenderingMode
