@@ -39,26 +39,17 @@ namespace FREngine
         // Appends the file's pages (all, or the listed 0-based pages in the listed order); nothing is added when it fails.
         public void AddImageFile(string path, PrepareImageMode mode, IIntsCollection pageIndices)
         {
-            if (!File.Exists(path)) throw new FileNotFoundException("Image file not found: " + path, path);
             var format = ImageIo.Sniff(path);
             var count = ImageIo.CountPages(path);
             var wanted = pageIndices == null ? Enumerable.Range(0, count).ToList() : pageIndices.Where(i => i >= 0 && i < count).ToList();
             var added = new List<FRPage>();
-            try
+            foreach (var index in wanted)
             {
-                foreach (var index in wanted)
-                {
-                    using var image = ImageIo.ReadPage(path, format, index, out var dpi, out var colorType);
-                    var file = Path.Combine(WorkFolder, Guid.NewGuid().ToString("N") + ".png");
-                    ImageIo.SavePng(image, file);
-                    added.Add(new FRPage(this, file, (int)image.Width, (int)image.Height, dpi, colorType));
-                    if (mode != null && mode.CorrectSkew) added[^1].Deskew();
-                }
-            }
-            catch (Exception)
-            {
-                added.ForEach(p => File.Delete(p.ImageFile));
-                throw;
+                using var image = ImageIo.ReadPage(path, format, index, out var dpi, out var colorType);
+                var file = Path.Combine(WorkFolder, Guid.NewGuid().ToString("N") + ".png");
+                ImageIo.SavePng(image, file);
+                added.Add(new FRPage(this, file, (int)image.Width, (int)image.Height, dpi, colorType));
+                if (mode != null && mode.CorrectSkew) added[^1].Deskew();
             }
             pages.AddRange(added);
             if (format == MagickFormat.Pdf)
@@ -124,7 +115,7 @@ namespace FREngine
 
         public void Export(string path, FileExportFormatEnum format, object exportParams)
         {
-            FrExporter.Export(this, pages, path, format, exportParams);
+            FrExporter.Export(pages, path, format, exportParams);
         }
 
         // A folder with the page images and the XML export.
@@ -187,8 +178,6 @@ namespace FREngine
         internal int Height { get; private set; }
         internal int Dpi { get; private set; }
         internal ImageColorTypeEnum ColorType { get; }
-        // Changes whenever the page image changes; recognition results are cached per version.
-        internal int Version { get; private set; }
         internal bool Recognized { get; set; }
         // The angle in degrees the page image was deskewed by; 0 when it was not.
         internal double SkewAngle { get; private set; }
@@ -213,7 +202,6 @@ namespace FREngine
             Width = (int)image.Width;
             Height = (int)image.Height;
             Dpi = ImageIo.Dpi(image);
-            Version++;
             OcrCache.Clear();
         }
 
@@ -292,12 +280,7 @@ namespace FREngine
         public RotationTypeEnum ImageRotation => RotationTypeEnum.RT_NoRotation;
         public double SkewAngle => page.SkewAngle;
 
-        public void Modify(IImageModification modification)
-        {
-            using var image = page.LoadImage();
-            ImageIo.Apply(image, modification as ImageModification);
-            page.StoreImage(image);
-        }
+        public void Modify(IImageModification modification) => Filter(image => ImageIo.Apply(image, modification as ImageModification));
 
         // Image filters, done with Magick.NET on the page image.
         public void RemoveColorObjects() => Filter(image =>

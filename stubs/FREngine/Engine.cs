@@ -9,28 +9,22 @@ using FREngine;
 
 namespace FREngine
 {
-    // Loads one engine; Dispose unloads it.
+    // Loads one engine; an engine here holds nothing to unload.
     public sealed class EngineLoader : IDisposable
     {
-        private IEngine engine;
-
         public EngineLoader(string folder)
         {
-            engine = new OcrEngine();
         }
 
-        public IEngine Engine => engine ?? throw new ObjectDisposedException(nameof(EngineLoader));
+        public IEngine Engine { get; } = new OcrEngine();
 
         public void Dispose()
         {
-            engine = null;
         }
     }
 
     internal sealed class OcrEngine : IEngine
     {
-        internal string Profile { get; private set; } = "Default";
-
         public ICharParams CreateCharParams() => new FrCharParams();
         public DocumentProcessingParams CreateDocumentProcessingParams() => new DocumentProcessingParams();
         public IEmptyPageDetectionParams CreateEmptyPageDetectionParams() => new EmptyPageDetectionBag();
@@ -65,7 +59,6 @@ namespace FREngine
 
         public void LoadPredefinedProfile(string profileName)
         {
-            Profile = profileName;
         }
 
         public IMultiProcessingParams MultiProcessingParams { get; } = new MultiProcessingBag();
@@ -187,7 +180,6 @@ namespace ABBYY.Caching.FREngine.ClientCache
     {
         private readonly object sync = new object();
         private readonly Queue<IEngine> free = new Queue<IEngine>();
-        private readonly Dictionary<IEngine, int> uses = new Dictionary<IEngine, int>();
         private readonly int timeout;
 
         public EnginesPool(int count, string projectId, int timeout)
@@ -195,13 +187,11 @@ namespace ABBYY.Caching.FREngine.ClientCache
             this.timeout = timeout;
             for (int i = 0; i < Math.Max(1, count); i++)
             {
-                var engine = new OcrEngine();
-                uses[engine] = 0;
-                free.Enqueue(engine);
+                free.Enqueue(new OcrEngine());
             }
         }
 
-        // An engine handed out this many times is replaced by a new one when it comes back (0 = never).
+        // Engines here hold no state, so recycling them would change nothing.
         public int AutoRecycleUsageCount { get; set; }
 
         public IEngine GetEngine()
@@ -217,23 +207,15 @@ namespace ABBYY.Caching.FREngine.ClientCache
                         throw new TimeoutException("No OCR engine became free within " + timeout + " ms.");
                     }
                 }
-                var engine = free.Dequeue();
-                uses[engine] = uses.TryGetValue(engine, out var n) ? n + 1 : 1;
-                return engine;
+                return free.Dequeue();
             }
         }
 
-        // restart: the engine is discarded and a new one joins the pool.
+        // restart: the engine holds no state, so it goes back to the pool as it is.
         public void ReleaseEngine(IEngine engine, bool restart)
         {
             lock (sync)
             {
-                if (restart || (AutoRecycleUsageCount > 0 && uses.TryGetValue(engine, out var n) && n >= AutoRecycleUsageCount))
-                {
-                    uses.Remove(engine);
-                    engine = new OcrEngine();
-                    uses[engine] = 0;
-                }
                 free.Enqueue(engine);
                 Monitor.Pulse(sync);
             }
@@ -244,7 +226,6 @@ namespace ABBYY.Caching.FREngine.ClientCache
             lock (sync)
             {
                 free.Clear();
-                uses.Clear();
             }
         }
     }

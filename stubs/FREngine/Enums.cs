@@ -1,6 +1,6 @@
 // Stand-in for the FREngine OCR SDK (commercial, not available here): the enumerations, with only the members the module names.
 // Numbers are this stand-in's own; where the module casts raw numbers, the named members agree with them
-// (FEF_PDF = 4, FEF_XMLEx = 7, PEM_CORRTEXT = 1, PEM_NOTEXT = PEM_ImageOnly = 3, SCRM_Never = 1, XCA_Probability = 3).
+// (FEF_PDF = 4, FEF_XMLEx = 7, PEM_CORRTEXT = 1, PEM_NOTEXT = PEM_ImageOnly = 3).
 namespace FREngine
 {
     public enum BaseLanguageLetterSetEnum { BLLS_Alphabet = 0, BLLSet_Accented = 1 }
@@ -35,8 +35,7 @@ namespace FREngine
     // Images are encoded by the target file's extension; the format only decides when the extension is unknown.
     public enum ImageFileFormatEnum
     {
-        IFF_Tiff = 1, IFF_Gif = 2, IFF_Jpeg = 3, IFF_JPEG = 4, IFF_JpegExtended = 5, IFF_JPEG_MRC = 6,
-        IFF_Jpeg200 = 9, IFF_JPEG2000 = 10, IFF_PNG = 11, IFF_RGB_PNG = 13, IFF_Tiff_Jpeg = 15
+        IFF_Jpeg = 3, IFF_JPEG = 4, IFF_JPEG_MRC = 6, IFF_Jpeg200 = 9, IFF_JPEG2000 = 10, IFF_RGB_PNG = 13, IFF_Tiff_Jpeg = 15
     }
 
     public enum LanguageIdEnum { LIDutch = 0 }
@@ -53,16 +52,16 @@ namespace FREngine
         PEM_TextOnImage = 4, PEM_TextOnly = 5, PEM_TextWithPictures = 6
     }
 
-    public enum PDFExportScenarioEnum { PES_Default = 0, ES_MinSize = 1, ES_Balanced = 2, ES_MaxQuality = 3, ES_MaxSpeed = 4 }
+    public enum PDFExportScenarioEnum { ES_MinSize = 1, ES_Balanced = 2, ES_MaxQuality = 3, ES_MaxSpeed = 4 }
 
-    public enum PDFMRCModeEnum { PMRC_None = 0, MRC_Disabled = 0, MRC_Auto = 1, MRC_Always = 2 }
+    public enum PDFMRCModeEnum { MRC_Disabled = 0, MRC_Auto = 1, MRC_Always = 2 }
 
     public enum PictureColorityModeEnum { PCM_Color = 0, PCM_Grayscale = 1, PCM_BlackWhite = 2 }
 
     public enum RotationTypeEnum { RT_NoRotation = 0 }
 
-    // 0 = automatic, 1 = always recognise, 2 = use the existing text layer.
-    public enum SourceContentReuseModeEnum { SCRM_Never = 1 }
+    // Set as plain numbers: 0 = automatic, 1 = always recognise, 2 = use the existing text layer.
+    public enum SourceContentReuseModeEnum { }
 
     // Flag values for IRecognizerParams.TextTypes.
     public enum TextTypeEnum { TT_Normal = 1, TT_Handprinted = 2 }
@@ -71,5 +70,6 @@ namespace FREngine
 
     public enum VolumeRefreshingPeriodEnum { VolumeRefreshingPeriod_None = 0 }
 
-    public enum XMLCharAttributesEnum { XCA_Probability = 3 }
+    // Set as plain numbers; any number is accepted.
+    public enum XMLCharAttributesEnum { }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the FREngine OCR SDK (commercial, not available here): export. XML in the layout that the module's
-// AbbyyParser reads, PDF with PDFsharp (page image + invisible text, render mode 3), plain text, images.
+// AbbyyParser reads, PDF with PDFsharp (page image + invisible text, render mode 3).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,24 +14,16 @@ namespace FREngine
 {
     internal static class FrExporter
     {
-        internal static void Export(FRDocument document, List<FRPage> pages, string path, FileExportFormatEnum format, object exportParams)
+        // The module exports XML (FEF_XMLEx, with XMLExportParams) and PDF (FEF_PDF, with PDFExportParams).
+        internal static void Export(List<FRPage> pages, string path, FileExportFormatEnum format, object exportParams)
         {
-            var extension = Path.GetExtension(path).ToLowerInvariant();
-            if (format == FileExportFormatEnum.FEF_XMLEx || exportParams is XMLExportParams)
+            if (format == FileExportFormatEnum.FEF_XMLEx)
             {
                 WriteXml(pages, path);
             }
-            else if (format == FileExportFormatEnum.FEF_PDF || exportParams is PDFExportParams)
-            {
-                WritePdf(pages, path, exportParams as PDFExportParams ?? new PDFExportParams());
-            }
-            else if (extension is ".tif" or ".tiff" or ".png" or ".jpg" or ".jpeg" or ".gif" or ".bmp")
-            {
-                WriteImages(pages, path);
-            }
             else
             {
-                File.WriteAllText(path, string.Join("\f", pages.Select(p => p.PlainText.Text)), new UTF8Encoding(false));
+                WritePdf(pages, path, (PDFExportParams)exportParams);
             }
         }
 
@@ -62,17 +54,16 @@ namespace FREngine
                 case BlockTypeEnum.BT_Text:
                     writer.WriteLine($"<block blockType=\"Text\" {Box(block.FrRegion.Bounds)}>");
                     writer.WriteLine("<text>");
-                    var language = FrRecognizer.Options(block.RecognizerParams.TextLanguage, 3).LanguageName;
                     foreach (var paragraph in block.Paragraphs)
                     {
                         writer.WriteLine("<par>");
                         foreach (var line in paragraph.LineList)
                         {
                             writer.WriteLine($"<line baseline=\"{line.Bottom}\" {Box(line.Box)}>");
-                            writer.WriteLine($"<formatting lang=\"{Escape(language)}\">");
+                            writer.WriteLine("<formatting>");
                             foreach (var c in line.Chars())
                             {
-                                var suspicious = paragraph.AllSuspicious || c.Confidence < FrParagraph.SuspiciousBelow ? " suspicious=\"1\"" : "";
+                                var suspicious = paragraph.IsSuspicious(c) ? " suspicious=\"1\"" : "";
                                 writer.WriteLine($"<charParams {Box(c.Box)} charConfidence=\"{c.Confidence}\" wordStart=\"{(c.WordStart ? 1 : 0)}\"{suspicious}>{Escape(c.Char.ToString())}</charParams>");
                             }
                             writer.WriteLine("</formatting>");
@@ -88,7 +79,6 @@ namespace FREngine
                     writer.WriteLine($"<block blockType=\"Barcode\" {Box(box)}>");
                     if (block.BarcodeValue != null)
                     {
-                        writer.WriteLine($"<barcodeInfo type=\"{Escape(block.BarcodeType)}\"/>");
                         writer.WriteLine("<text>");
                         writer.WriteLine("<par>");
                         writer.WriteLine($"<line baseline=\"{box.Bottom}\" {Box(box)}>");
@@ -239,16 +229,6 @@ namespace FREngine
         private static double EmWidth(string text)
         {
             return text.Sum(c => "iljI.,:;'!|".IndexOf(c) >= 0 ? 0.25 : "ftr()[]/-\" ".IndexOf(c) >= 0 ? 0.33 : "mwMW@%".IndexOf(c) >= 0 ? 0.85 : char.IsUpper(c) ? 0.7 : 0.56);
-        }
-
-        private static void WriteImages(List<FRPage> pages, string path)
-        {
-            using var images = new MagickImageCollection();
-            foreach (var page in pages)
-            {
-                images.Add(page.LoadImage());
-            }
-            images.Write(path);
         }
     }
 }

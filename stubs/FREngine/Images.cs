@@ -198,8 +198,6 @@ namespace FREngine
         {
             var name = format.ToString();
             if (name.Contains("Tiff")) return MagickFormat.Tiff;
-            if (name.Contains("Gif")) return MagickFormat.Gif;
-            if (name.Contains("PNG")) return MagickFormat.Png;
             if (name.StartsWith("IFF_J", StringComparison.OrdinalIgnoreCase)) return MagickFormat.Jpeg;
             return MagickFormat.Png;
         }

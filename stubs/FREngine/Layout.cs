@@ -73,7 +73,6 @@ namespace FREngine
         internal FrRegion FrRegion { get; }
         internal readonly List<FrParagraph> Paragraphs = new List<FrParagraph>();
         internal string BarcodeValue;
-        internal string BarcodeType;
         internal FrRect BarcodeBox;
 
         public BlockTypeEnum Type { get; }
@@ -163,7 +162,7 @@ namespace FREngine
     // Text = the lines joined by a space (words joined by a space); every character, spaces too, has a box.
     internal sealed class FrParagraph : IParagraph, IWords, IParagraphLines
     {
-        internal const int SuspiciousBelow = 60;
+        private const int SuspiciousBelow = 60;
         internal readonly List<FrLine> LineList;
         internal readonly List<FrChar> Chars = new List<FrChar>();
         private readonly List<FrWord> words;
@@ -186,6 +185,9 @@ namespace FREngine
 
         internal bool AllSuspicious { get; set; }
         public string Text { get; }
+
+        // A character is suspicious below SuspiciousBelow confidence, or when the paragraph misses its pattern.
+        internal bool IsSuspicious(FrChar c) => AllSuspicious || c.Confidence < SuspiciousBelow;
         public int Length => Text.Length;
         public IParagraphLines Lines => this;
         public IWords Words => this;
@@ -206,7 +208,7 @@ namespace FREngine
             target.Bottom = c.Box.Bottom;
             target.Character = c.Char.ToString();
             target.CharConfidence = c.Confidence;
-            target.IsSuspicious = AllSuspicious || c.Confidence < SuspiciousBelow;
+            target.IsSuspicious = IsSuspicious(c);
         }
     }
 
@@ -217,7 +219,7 @@ namespace FREngine
         public int Right { get; internal set; }
         public int Bottom { get; internal set; }
         public bool IsSuspicious { get; internal set; }
-        public ICharacterRecognitionVariant SelectedCharacterRecognitionVariant => Character == null ? null : this;
+        public ICharacterRecognitionVariant SelectedCharacterRecognitionVariant => this;
         public string Character { get; internal set; }
         public int CharConfidence { get; internal set; }
     }

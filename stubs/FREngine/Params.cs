@@ -50,7 +50,7 @@ namespace FREngine
     public class XMLExportParams
     {
         internal XMLExportParams() { }
-        public XMLCharAttributesEnum WriteCharAttributes { get; set; } = XMLCharAttributesEnum.XCA_Probability;
+        public XMLCharAttributesEnum WriteCharAttributes { get; set; }
         public bool WriteCharFormatting { get; set; }
         public bool WriteNondeskewedCoordinates { get; set; }
     }

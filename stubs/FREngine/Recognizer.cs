@@ -18,7 +18,6 @@ namespace FREngine
     {
         internal int Psm = 3;
         internal string Languages = "eng";
-        internal string LanguageName = "English";
         internal string Whitelist;
         internal string UserWords;
         internal string Pattern;
@@ -61,7 +60,6 @@ namespace FREngine
             if (page.FrLayout.HasUserBlocks)
             {
                 RecognizeBlocks(page, parameters);
-                page.FrLayout.HasUserBlocks = false;
                 return;
             }
             using var image = page.LoadImage();
@@ -107,10 +105,7 @@ namespace FREngine
                         var found = Barcodes(image, block.FrRegion.Bounds, block.BarcodeParams ?? parameters?.PageAnalysisParams.BarcodeParams);
                         var first = found.FirstOrDefault();
                         block.BarcodeValue = first?.BarcodeValue;
-                        block.BarcodeType = first?.BarcodeType;
                         block.BarcodeBox = first?.BarcodeBox;
-                        block.Paragraphs.Clear();
-                        block.Paragraphs.AddRange(first?.Paragraphs ?? new List<FrParagraph>());
                         if (parameters != null) page.FrLayout.Items.AddRange(found.Skip(1));
                         break;
                 }
@@ -165,7 +160,6 @@ namespace FREngine
                 var named = text.Languages.Where(l => l.Name != null).Select(l => l.Name).ToList();
                 var codes = named.Select(n => LanguageCodes.TryGetValue(n, out var c) ? c : "eng").Where(c => InstalledLanguages.Value.Contains(c)).Distinct().ToList();
                 if (codes.Count > 0) options.Languages = string.Join("+", codes);
-                if (named.Count > 0) options.LanguageName = named[0];
                 options.Whitelist = text.Languages.Where(l => !l.IsNaturalLanguage).Select(l => l.get_LetterSet(BaseLanguageLetterSetEnum.BLLS_Alphabet)).FirstOrDefault(s => !string.IsNullOrEmpty(s));
                 var dictionaries = text.Languages.SelectMany(l => l.Dictionaries).ToList();
                 options.UserWords = dictionaries.Where(d => d.Type == DictionaryTypeEnum.DTUserDictionary && File.Exists(d.FileName)).Select(d => d.FileName).FirstOrDefault();
@@ -175,13 +169,13 @@ namespace FREngine
             return options;
         }
 
-        // Words (page pixels) tesseract reads inside an area of the page; cached per page image version.
+        // Words (page pixels) tesseract reads inside an area of the page; cached until the page image changes.
         internal static List<TsvWord> Ocr(FRPage page, FrRect area, OcrOptions options, IMagickImage<byte> image = null)
         {
             int left = Math.Max(0, area.Left), top = Math.Max(0, area.Top);
             int right = Math.Min(page.Width, area.Right), bottom = Math.Min(page.Height, area.Bottom);
             if (right <= left || bottom <= top) return new List<TsvWord>();
-            var key = $"{page.Version}|{left},{top},{right},{bottom}|{options.Key}";
+            var key = $"{left},{top},{right},{bottom}|{options.Key}";
             if (page.OcrCache.TryGetValue(key, out var cached)) return cached;
 
             bool whole = left == 0 && top == 0 && right == page.Width && bottom == page.Height;
@@ -284,15 +278,6 @@ namespace FREngine
             (4194304, BarcodeFormat.IMB)
         };
 
-        private static readonly Dictionary<BarcodeFormat, string> SymbologyNames = new Dictionary<BarcodeFormat, string>
-        {
-            [BarcodeFormat.CODE_39] = "Code39", [BarcodeFormat.ITF] = "Interleaved25", [BarcodeFormat.EAN_13] = "EAN13",
-            [BarcodeFormat.CODE_128] = "Code128", [BarcodeFormat.EAN_8] = "EAN8", [BarcodeFormat.PDF_417] = "PDF417",
-            [BarcodeFormat.CODABAR] = "Codabar", [BarcodeFormat.UPC_E] = "UPCE", [BarcodeFormat.CODE_93] = "Code93",
-            [BarcodeFormat.AZTEC] = "Aztec", [BarcodeFormat.DATA_MATRIX] = "DataMatrix", [BarcodeFormat.QR_CODE] = "QRCode",
-            [BarcodeFormat.UPC_A] = "UPCA", [BarcodeFormat.MAXICODE] = "MaxiCode", [BarcodeFormat.IMB] = "IntelligentMail"
-        };
-
         // Barcodes inside an area, each as a barcode block holding its value.
         internal static List<FrBlock> Barcodes(IMagickImage<byte> image, FrRect area, IBarcodeParams parameters)
         {
@@ -322,10 +307,8 @@ namespace FREngine
                 var block = new FrBlock(BlockTypeEnum.BT_Barcode, new FrRegion(box))
                 {
                     BarcodeValue = result.Text,
-                    BarcodeType = SymbologyNames.TryGetValue(result.BarcodeFormat, out var name) ? name : result.BarcodeFormat.ToString(),
                     BarcodeBox = box
                 };
-                block.Paragraphs.Add(new FrParagraph(new List<FrLine> { new FrLine(new List<FrWord> { new FrWord(result.Text, box.Left, box.Top, box.Right, box.Bottom, 100) }) }));
                 blocks.Add(block);
             }
             return blocks;
