@@ -12,14 +12,14 @@ namespace CEActRecognition.Tests
     public class BarcodeTests
     {
         /// <summary>A Code 128 profile as the host makes it, on the given engine, with default cleanup profiles stored.</summary>
-        static BarcodeSettings Profile(BarcodeEngineTypes type, params BarCodeReadType[] types)
+        internal static BarcodeSettings Profile(BarcodeEngineTypes type, params BarCodeReadType[] types)
         {
             BarcodeEngineSettings engine = type == BarcodeEngineTypes.Aspose ? new BarcodeEngineAsposeSettings() : new BarcodeEngineAbbyySettings();
             engine.Types = new List<BarCodeReadType>(types.Length > 0 ? types : new[] { BarCodeReadType.Code128 });
             return new BarcodeSettings { Name = "bc", BarcodeEngineSettings = engine, ImageCleanupSettingsStored = new CleanupSettings { IsDefault = true }, ImageCleanupAdvancedSettingsStored = new CleanupAdvancedSettings { IsDefault = true } };
         }
 
-        static OcrResult Read(BarcodeSettings settings, string name)
+        private static OcrResult Read(BarcodeSettings settings, string name)
         {
             var dir = TestInputs.TempDir();
             var file = TestInputs.ImageFile(dir, name, TestInputs.BarcodePage("ABC-123", "XYZ-789"));

@@ -54,7 +54,7 @@ namespace CEActRecognition.Tests
             var broken = Path.Combine(dir, "broken.pdf");
             File.WriteAllText(broken, "%PDF-1.4 damaged");
             var damaged = TestInputs.Document(broken);
-            var barcodes = new BarcodeSettings { BarcodeEngineSettings = new BarcodeEngineAbbyySettings { Types = { BarCodeReadType.Code128 } }, ImageCleanupAdvancedSettingsStored = Default<CleanupAdvancedSettings>() };
+            var barcodes = BarcodeTests.Profile(BarcodeEngineTypes.Abbyy);
             var cleanup = new CleanupAdvancedSettings { RemoveObjects = new CleanupFilter { IsEnabled = true } };
             var pdf = new PdfExportSettings { PdfExportTypeSettings = new PdfExportTypeAbbyySettings { ExportMode = AbbyyExportModes.ImageOnText, ColorMode = ImageColorModes.Color, IsAlternativeLargeImage = true, ResolutionLargeImage = 100, JpegQualityLargeImage = 75 } };
             var process = new TestDocumentProcess(scans, large, damaged);
@@ -83,7 +83,7 @@ namespace CEActRecognition.Tests
         public void PooledBatchWithALocatorReadsTheZonesOfEveryPage()
         {
             var dir = TestInputs.TempDir();
-            var forms = TestInputs.Document(TestInputs.ImageFile(dir, "forms.tif", TestForm.Page(0, 0), TestForm.Page(60, 40)));
+            var forms = TestInputs.Document(TestInputs.ImageFile(dir, "forms.tif", TestForm.Page(0, 0), TestForm.Page(TestForm.ShiftX, TestForm.ShiftY)));
             var anchor = TestForm.Anchor();
             anchor.PositionX = 110 * 100.0 / TestForm.Width;
             anchor.PositionY = 140 * 100.0 / TestForm.Height;
@@ -110,8 +110,8 @@ namespace CEActRecognition.Tests
             Assert.Equal(new[] { "JOHN SMITH", "JOHN SMITH" }, name.Select(w => w.Text));
             Assert.Equal(new[] { "4711", "4711" }, result.Pages.Select(p => p.Words.Single(w => w.Type == "amount").Text));
             Assert.Equal(new[] { "Y", "N" }, result.Pages[1].Words.Where(w => w.Type == "consent" || w.Type == "newsletter").Select(w => w.Text));
-            Assert.InRange((name[1].Left - name[0].Left) * TestForm.Width, 57, 63);
-            Assert.InRange((name[1].Top - name[0].Top) * TestForm.Height, 37, 43);
+            Assert.InRange((name[1].Left - name[0].Left) * TestForm.Width, TestForm.ShiftX - 3, TestForm.ShiftX + 3);
+            Assert.InRange((name[1].Top - name[0].Top) * TestForm.Height, TestForm.ShiftY - 3, TestForm.ShiftY + 3);
             // The shared locator is left as it was: the run works on copies of its fields.
             Assert.Single(anchor.Results);
             Assert.All(locator.Fields, f => Assert.Empty(f.Results));
@@ -148,7 +148,7 @@ namespace CEActRecognition.Tests
 
         private static OcrSettings Ocr(BarcodeSettings included = null)
         {
-            var ocr = new OcrSettings { Name = "ocr", OcrEngineSettings = new OcrEngineAbbyySettings(), ImageCleanupAdvancedSettingsStored = Default<CleanupAdvancedSettings>() };
+            var ocr = OcrTests.OcrProfile();
             ocr.StoredProfiles.Add(included ?? Default<BarcodeSettings>());
             return ocr;
         }

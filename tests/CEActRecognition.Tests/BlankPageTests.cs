@@ -9,13 +9,16 @@ namespace CEActRecognition.Tests
     [Collection("Engine")]
     public class BlankPageTests
     {
-        static int[] Blank(BlankPageRemoval settings, params MagickImage[] pages)
+        private static int[] Blank(BlankPageRemoval settings, params MagickImage[] pages)
         {
             var file = TestInputs.ImageFile(TestInputs.TempDir(), "pages.tif", pages);
             return new OcrEngineAbbyy(new System.Progress<CECommon.Structures.ProgressMessage>(), 1, default).GetBlankPagesIndices(file, settings).Select(a => a.PageIndex).ToArray();
         }
 
-        static MagickImage Empty() => new MagickImage(MagickColors.White, 1700, 500);
+        private static MagickImage Empty()
+        {
+            return new MagickImage(MagickColors.White, 1700, 500);
+        }
 
         [Fact]
         public void GetBlankPagesIndicesFindsTheEmptyPages()

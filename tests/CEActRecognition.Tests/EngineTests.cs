@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using CEActImageCleanup.Settings;
+using CECommon.Structures;
 using CEActRecognition.Engines;
 using CECommon;
 using CECommon.Exceptions;
@@ -38,7 +39,7 @@ namespace CEActRecognition.Tests
             Assert.Equal(2u, image.TotalColors);
             using var pixels = image.GetPixels();
             Assert.Equal((byte)255, pixels.GetPixel(1350, 375).GetChannel(0));   // the red stamp is gone
-            Assert.True(image.Histogram().Keys.Any(c => c.R == 0));         // the text is black
+            Assert.Contains(image.Histogram().Keys, c => c.R == 0);         // the text is black
 
             // A page turned by 4 degrees comes out straight when the profile deskews.
             var turned = TestInputs.TextPage("Invoice 4711", "Total 128.40", "Date 2024-03-15");
@@ -68,10 +69,7 @@ namespace CEActRecognition.Tests
             new OcrEngineAbbyy(null, 1, CancellationToken.None).AbbyyTestExport(src);
 
             Assert.Contains("Invoice4711Total99", Text(XDocument.Load(src + ".xml")));
-            using (var pdf = UglyToad.PdfPig.PdfDocument.Open(src + ".pdf"))
-            {
-                Assert.Equal(new[] { "Invoice", "4711", "Total", "99" }, pdf.GetPage(1).GetWords().Select(w => w.Text));
-            }
+            Assert.Equal(new[] { "Invoice", "4711", "Total", "99" }, new PdfReader().ExtractWords(src + ".pdf", new OcrResult(), false).Pages[0].Words.Select(w => w.Text));
             using var png = new MagickImage(src + ".png");
             Assert.Equal((1700u, 700u), (png.Width, png.Height));
         }

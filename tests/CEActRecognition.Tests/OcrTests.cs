@@ -78,7 +78,7 @@ namespace CEActRecognition.Tests
             var dir = TestInputs.TempDir();
             var file = TestInputs.ImageFile(dir, "mixed.tif", TestInputs.TextPage("INVOICE"), TestInputs.BarcodePage("CODE-1", "CODE-2"));
             var wfd = TestInputs.Document(file);
-            var barcodes = new BarcodeSettings { Name = "bc", BarcodeEngineSettings = new BarcodeEngineAbbyySettings { Types = new List<BarCodeReadType> { BarCodeReadType.Code128 } }, ImageCleanupAdvancedSettingsStored = new CleanupAdvancedSettings { IsDefault = true } };
+            var barcodes = BarcodeTests.Profile(BarcodeEngineTypes.Abbyy);
             var settings = OcrProfile();
             // Without a host the included profile is the one stored in the OCR profile.
             settings.StoredProfiles.Add(barcodes);

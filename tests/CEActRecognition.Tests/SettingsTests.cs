@@ -44,23 +44,23 @@ namespace CEActRecognition.Tests
             Type rs = typeof(RecognitionSettings), bs = typeof(BaseRecognitionSettings);
             hooks ??= new (Type, string, Delegate)[]
             {
-                (bs, "GetImageCleanupSettings", (Func<Guid, CleanupSettings>)Find<CleanupSettings>),
-                (bs, "GetImageCleanupAdvancedSettings", (Func<Guid, CleanupAdvancedSettings>)Find<CleanupAdvancedSettings>),
-                (rs, "GetImageCleanupAdvancedSettings", (Func<Guid, CleanupAdvancedSettings>)Find<CleanupAdvancedSettings>),
-                (typeof(OcrSettings), "GetIncludedBarcodeSettings", (Func<Guid, BaseRecognitionSettings>)Find<BarcodeSettings>),
-                (rs, "GetBarcodeSettings", (Func<Guid, BaseRecognitionSettings>)Find<BarcodeSettings>),
-                (typeof(BarcodeSettings), "GetIncludedOcrSettings", (Func<Guid, BaseRecognitionSettings>)Find<OcrSettings>),
-                (typeof(PdfExportTypeSettings), "GetOcrSettings", (Func<Guid, BaseRecognitionSettings>)Find<OcrSettings>),
-                (rs, "GetOcrSettings", (Func<Guid, BaseRecognitionSettings>)Find<OcrSettings>),
-                (rs, "GetPdfExportSettings", (Func<Guid, PdfExportSettings>)Find<PdfExportSettings>),
-                (rs, "GetZoneRemovalSettings", (Func<Guid, ZoneRemovalSettings>)Find<ZoneRemovalSettings>),
-                (rs, "GetZoneLocator", (Func<Guid, ILocator>)(id => locators.FirstOrDefault(l => l.Id == id))),
-                (typeof(BarcodeEngineAbbyySettings), "GetBarcodeLocator", (Func<Guid, ILocator>)(id => null)),
-                (typeof(OcrEngineAbbyySettings), "GetDictionarySettings", (Func<Guid, BaseDataset>)(id => datasets.FirstOrDefault(d => d.Id == id))),
-                (rs, "AddLocatorGlobal", (Action<ILocator, bool>)((l, isNew) => pasted.Add("locator " + isNew))),
-                (rs, "ReplaceLocatorGlobal", (Action<ILocator>)(l => pasted.Add("locator replaced"))),
-                (typeof(OcrSettings), "AddDatabaseGlobal", (Action<BaseDataset, bool>)((d, isNew) => pasted.Add("dataset " + isNew))),
-                (typeof(PdfExportTypeSettings), "AddProfileGlobal", (Action<SettingsProfile, bool>)((p, isNew) => pasted.Add("profile " + isNew)))
+                (bs, nameof(BaseRecognitionSettings.GetImageCleanupSettings), (Func<Guid, CleanupSettings>)Find<CleanupSettings>),
+                (bs, nameof(BaseRecognitionSettings.GetImageCleanupAdvancedSettings), (Func<Guid, CleanupAdvancedSettings>)Find<CleanupAdvancedSettings>),
+                (rs, nameof(RecognitionSettings.GetImageCleanupAdvancedSettings), (Func<Guid, CleanupAdvancedSettings>)Find<CleanupAdvancedSettings>),
+                (typeof(OcrSettings), nameof(OcrSettings.GetIncludedBarcodeSettings), (Func<Guid, BaseRecognitionSettings>)Find<BarcodeSettings>),
+                (rs, nameof(RecognitionSettings.GetBarcodeSettings), (Func<Guid, BaseRecognitionSettings>)Find<BarcodeSettings>),
+                (typeof(BarcodeSettings), nameof(BarcodeSettings.GetIncludedOcrSettings), (Func<Guid, BaseRecognitionSettings>)Find<OcrSettings>),
+                (typeof(PdfExportTypeSettings), nameof(PdfExportTypeSettings.GetOcrSettings), (Func<Guid, BaseRecognitionSettings>)Find<OcrSettings>),
+                (rs, nameof(RecognitionSettings.GetOcrSettings), (Func<Guid, BaseRecognitionSettings>)Find<OcrSettings>),
+                (rs, nameof(RecognitionSettings.GetPdfExportSettings), (Func<Guid, PdfExportSettings>)Find<PdfExportSettings>),
+                (rs, nameof(RecognitionSettings.GetZoneRemovalSettings), (Func<Guid, ZoneRemovalSettings>)Find<ZoneRemovalSettings>),
+                (rs, nameof(RecognitionSettings.GetZoneLocator), (Func<Guid, ILocator>)(id => locators.FirstOrDefault(l => l.Id == id))),
+                (typeof(BarcodeEngineAbbyySettings), nameof(BarcodeEngineAbbyySettings.GetBarcodeLocator), (Func<Guid, ILocator>)(id => null)),
+                (typeof(OcrEngineAbbyySettings), nameof(OcrEngineAbbyySettings.GetDictionarySettings), (Func<Guid, BaseDataset>)(id => datasets.FirstOrDefault(d => d.Id == id))),
+                (rs, nameof(RecognitionSettings.AddLocatorGlobal), (Action<ILocator, bool>)((l, isNew) => pasted.Add("locator " + isNew))),
+                (rs, nameof(RecognitionSettings.ReplaceLocatorGlobal), (Action<ILocator>)(l => pasted.Add("locator replaced"))),
+                (typeof(OcrSettings), nameof(OcrSettings.AddDatabaseGlobal), (Action<BaseDataset, bool>)((d, isNew) => pasted.Add("dataset " + isNew))),
+                (typeof(PdfExportTypeSettings), nameof(PdfExportTypeSettings.AddProfileGlobal), (Action<SettingsProfile, bool>)((p, isNew) => pasted.Add("profile " + isNew)))
             };
             foreach (var (type, name, handler) in hooks)
             {
@@ -92,8 +92,7 @@ namespace CEActRecognition.Tests
 
         private static BarcodeSettings Barcode(BarcodeEngineTypes engine, params BarCodeReadType[] types)
         {
-            var barcode = new BarcodeSettings { BarcodeEngineType = BarcodeEngineTypes.Abbyy };
-            barcode.BarcodeEngineType = engine;
+            var barcode = new BarcodeSettings { BarcodeEngineSettings = engine == BarcodeEngineTypes.Aspose ? new BarcodeEngineAsposeSettings() : new BarcodeEngineAbbyySettings() };
             barcode.BarcodeEngineSettings.Types = types.ToList();
             return barcode;
         }

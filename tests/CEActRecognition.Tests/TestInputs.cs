@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using CECommon.Interfaces;
 using CECommon.Structures;
 using ImageMagick;
@@ -68,17 +69,13 @@ namespace CEActRecognition.Tests
         /// <summary>A PDF with real text (no image), one page per text.</summary>
         internal static string TextPdf(string dir, string name, params string[] pageTexts)
         {
-            GlobalFontSettings.FontResolver ??= new FileFontResolver();
-            var path = Path.Combine(dir, name);
-            using var document = new PdfDocument();
-            foreach (var text in pageTexts)
-            {
-                var page = document.AddPage();
-                using var gfx = XGraphics.FromPdfPage(page);
-                gfx.DrawString(text, new XFont("DejaVu Sans", 20), XBrushes.Black, new XPoint(72, 100));
-            }
-            document.Save(path);
-            return path;
+            return Pdf(dir, name, null, pageTexts.Select(text => new[] { text }).ToArray());
+        }
+
+        /// <summary>A one-page PDF with the lines as real text (one text run each, from the top-left) over an optional page image.</summary>
+        internal static string PdfPage(string dir, string name, MagickImage image, params string[] lines)
+        {
+            return Pdf(dir, name, image, lines);
         }
 
         /// <summary>A workflow document holding the given files, one medium each, as the host builds it.</summary>
@@ -92,22 +89,16 @@ namespace CEActRecognition.Tests
             return wfd;
         }
 
-        private sealed class FileFontResolver : IFontResolver
-        {
-            public FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic) => new FontResolverInfo("DejaVuSans");
-
-            public byte[] GetFont(string faceName) => File.ReadAllBytes(Font);
-        }
-
-        /// <summary>A one-page PDF with the lines as real text (one text run each, from the top-left) over an optional page image.</summary>
-        internal static string PdfPage(string dir, string name, MagickImage image, params string[] lines)
+        // Each page holds its lines as real text over the image, when there is one.
+        private static string Pdf(string dir, string name, MagickImage image, params string[][] pages)
         {
             GlobalFontSettings.FontResolver ??= new FileFontResolver();
             var path = Path.Combine(dir, name);
             using var document = new PdfDocument();
-            var page = document.AddPage();
-            using (var gfx = XGraphics.FromPdfPage(page))
+            foreach (var lines in pages)
             {
+                var page = document.AddPage();
+                using var gfx = XGraphics.FromPdfPage(page);
                 if (image != null)
                 {
                     using var stream = new MemoryStream(image.ToByteArray(MagickFormat.Jpeg));
@@ -121,6 +112,19 @@ namespace CEActRecognition.Tests
             }
             document.Save(path);
             return path;
+        }
+
+        private sealed class FileFontResolver : IFontResolver
+        {
+            public FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
+            {
+                return new FontResolverInfo("DejaVuSans");
+            }
+
+            public byte[] GetFont(string faceName)
+            {
+                return File.ReadAllBytes(Font);
+            }
         }
     }
 

@@ -19,7 +19,6 @@ namespace CEActRecognition.Tests
     public class ZoneTests
     {
         // The second copy of the form is drawn this many pixels right and down.
-        private const int ShiftX = 60, ShiftY = 40;
 
         [Fact]
         public void ZoneRecognitionReadsTheFieldsWhereTheRegistrationWordMovedThem()
@@ -40,11 +39,11 @@ namespace CEActRecognition.Tests
             {
                 TestInputs.Document(TestInputs.ImageFile(dir, "note1.tif", TestForm.Blank())),
                 TestInputs.Document(TestInputs.ImageFile(dir, "note2.tif", TestForm.Blank())),
-                TestInputs.Document(TestInputs.ImageFile(dir, "forms.tif", TestForm.Blank(), TestForm.Page(0, 0), TestForm.Page(ShiftX, ShiftY)))
+                TestInputs.Document(TestInputs.ImageFile(dir, "forms.tif", TestForm.Blank(), TestForm.Page(0, 0), TestForm.Page(TestForm.ShiftX, TestForm.ShiftY)))
             };
             var fields = TestForm.Fields();
             var process = new TestDocumentProcess(docs.ToArray());
-            new Recognizer(new Progress<ProgressMessage>(), 1, CancellationToken.None)
+            OcrTests.NewRecognizer()
                 .PerformZoneRecog(docs, fields, new List<IZoneLocatorRegField> { reg }, process, null, new Region { SearchablePages = "2-N" }, ValidationExportQualities.Medium);
 
             Assert.Equal(2, process.Pages);
@@ -58,11 +57,11 @@ namespace CEActRecognition.Tests
                 if (field.Type != ZoneLocatorFieldTypes.Image)
                 {
                     Assert.InRange(Math.Abs(first.OffsetX) + Math.Abs(first.OffsetY), 0, 3);
-                    Assert.InRange(second.OffsetX - first.OffsetX, ShiftX - 2, ShiftX + 2);
-                    Assert.InRange(second.OffsetY - first.OffsetY, ShiftY - 2, ShiftY + 2);
+                    Assert.InRange(second.OffsetX - first.OffsetX, TestForm.ShiftX - 2, TestForm.ShiftX + 2);
+                    Assert.InRange(second.OffsetY - first.OffsetY, TestForm.ShiftY - 2, TestForm.ShiftY + 2);
                 }
-                Assert.InRange((second.Line.Words[0].Left - first.Line.Words[0].Left) * TestForm.Width, ShiftX - 3, ShiftX + 3);
-                Assert.InRange((second.Line.Words[0].Top - first.Line.Words[0].Top) * TestForm.Height, ShiftY - 3, ShiftY + 3);
+                Assert.InRange((second.Line.Words[0].Left - first.Line.Words[0].Left) * TestForm.Width, TestForm.ShiftX - 3, TestForm.ShiftX + 3);
+                Assert.InRange((second.Line.Words[0].Top - first.Line.Words[0].Top) * TestForm.Height, TestForm.ShiftY - 3, TestForm.ShiftY + 3);
             }
             Assert.Equal(new[] { "JOHN SMITH", "4711", "Y", "N", null }, fields.Select(f => f.Results[0][0].Value));
             Assert.Equal(new[] { "JOHN SMITH", "4711", "Y", "N", null }, fields.Select(f => f.Results[1][0].Value));
@@ -79,7 +78,7 @@ namespace CEActRecognition.Tests
             var dir = TestInputs.TempDir();
             var reg = TestForm.Anchor();
             reg.Pattern = "ORDER";
-            var (position, text) = new ZoneEngineAbbyy(null, 1, CancellationToken.None).GetRegistrationPointPosition(TestInputs.ImageFile(dir, "form.tif", TestForm.Page(ShiftX, ShiftY)), reg);
+            var (position, text) = new ZoneEngineAbbyy(null, 1, CancellationToken.None).GetRegistrationPointPosition(TestInputs.ImageFile(dir, "form.tif", TestForm.Page(TestForm.ShiftX, TestForm.ShiftY)), reg);
             Assert.Null(position);
             Assert.Contains("INVOICE", text);
         }
@@ -89,6 +88,8 @@ namespace CEActRecognition.Tests
     internal static class TestForm
     {
         internal const int Width = 1300, Height = 1000;
+        // How far Page(ShiftX, ShiftY) moves the form against Page(0, 0), in pixels.
+        internal const int ShiftX = 60, ShiftY = 40;
 
         internal static MagickImage Blank()
         {
