@@ -8,8 +8,6 @@ namespace CECommon
     {
         ActRecognition = 0,
         CEActSys = ActRecognition,
-        CommandRunner = ActRecognition,
-        WorkflowRunner = ActRecognition,
         Server = ActRecognition,
 
         Designer = 1,

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Xml;
-using CECommon.Extensions.XmlExtensions;
 
 namespace CECommon
 {
@@ -14,7 +13,7 @@ namespace CECommon
     {
         public static string LoadString(XmlNode xn, string name, bool optional)
         {
-            XmlElement element = xn.ChildElement(name);
+            XmlElement element = xn?[name];
             if (element == null)
             {
                 if (!optional)

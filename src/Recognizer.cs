@@ -65,7 +65,19 @@ namespace CEActRecognition
         {
             var pdfSettings = new PdfExportTypeAbbyySettings { ExportMode = AbbyyExportModes.ImageOnText, ColorMode = ImageColorModes.Color };
             var wfd = new WorkflowDocument(srcFile, new Medium { FileName = srcFile });
-            new OcrEngineAbbyy(progress, processId, ct).ExportPdfDocument(srcFile, new AbbyyPdfExportSettings { ColorMode = pdfSettings.ColorModeAbbyy, ExportMode = pdfSettings.ExportModeAbbyy, Resolution = pdfSettings.Resolution, JpegQuality = pdfSettings.JpegQuality }, ocrSettings, wfd, null);
+            var pdfExportSet = new AbbyyPdfExportSettings
+            {
+                ColorMode = pdfSettings.ColorModeAbbyy,
+                MRCMode = pdfSettings.MrcModeAbbyy,
+                ExportMode = pdfSettings.ExportModeAbbyy,
+                Scenario = pdfSettings.ScenarioAbbyy,
+                PdfCompliance = pdfSettings.PdfComplianceFormatAbbyy,
+                JpegQuality = pdfSettings.JpegQuality,
+                Resolution = pdfSettings.Resolution,
+                ColorPictureFormat = pdfSettings.ColorPictureFormatAbbyy,
+                BwPictureFormat = pdfSettings.BwPictureFormatAbbyy
+            };
+            new OcrEngineAbbyy(progress, processId, ct).ExportPdfDocument(srcFile, pdfExportSet, ocrSettings, wfd, null);
             return wfd.Media[0].FileName;
         }
 

@@ -2,10 +2,7 @@ using System;
 
 namespace CECommon.Attributes
 {
-    /// <summary>
-    /// Position of a setting when settings are listed.
-    /// </summary>
-    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+    // Holds the namespace that the barcode, barcode zone and ICR engine settings import.
     public sealed class DisplayOrderAttribute : Attribute
     {
     }

@@ -1,8 +1,7 @@
 namespace CECommon.Enums
 {
+    // Holds the namespace that BarcodeSettings.cs imports.
     public enum SortOrders
     {
-        Ascending = 0,
-        Descending
     }
 }

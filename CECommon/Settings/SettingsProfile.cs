@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using CECommon.Extensions.XmlExtensions;
 using CECommon.Interfaces;
 
 namespace CECommon.Settings
@@ -31,18 +30,10 @@ namespace CECommon.Settings
         public List<SettingsProfile> StoredProfiles { get; set; }
 
         /// <summary>Writes the profile to an element named by the profile's full type name.</summary>
-        public virtual XmlElement SaveToXml(XmlDocument xml)
-        {
-            XmlElement xnMain = xml.CreateElement(GetType().FullName);
-            return SaveBaseToXml(xml, xnMain);
-        }
+        public abstract XmlElement SaveToXml(XmlDocument xml);
 
         /// <summary>Reads the profile from the element <see cref="SaveToXml"/> wrote.</summary>
-        public virtual ISettingsObject LoadFromXml(XmlNode xn, bool optional)
-        {
-            LoadBaseToXml(xn);
-            return this;
-        }
+        public abstract ISettingsObject LoadFromXml(XmlNode xn, bool optional);
 
         public virtual List<ValidateResult> Validate()
         {
@@ -67,7 +58,7 @@ namespace CECommon.Settings
         /// <summary>Reads the common fields written by <see cref="SaveBaseToXml"/>; missing ones keep their value.</summary>
         protected void LoadBaseToXml(XmlNode xn)
         {
-            if (xn.ChildElement("Id") != null)
+            if (xn["Id"] != null)
             {
                 Guid id = SettingsLoader.LoadGuid(xn, "Id", true);
                 if (id != Guid.Empty)
@@ -75,11 +66,11 @@ namespace CECommon.Settings
                     Id = id;
                 }
             }
-            if (xn.ChildElement("Name") != null)
+            if (xn["Name"] != null)
             {
                 Name = SettingsLoader.LoadString(xn, "Name", true);
             }
-            if (xn.ChildElement("IsDefault") != null)
+            if (xn["IsDefault"] != null)
             {
                 IsDefault = SettingsLoader.LoadBoolean(xn, "IsDefault", true);
             }

@@ -13,8 +13,7 @@ namespace CECommon.Structures
             WordsAbsorber,
             Structured,
             StandardPdf,
-            StandardPdfAttached,
-            Primary
+            StandardPdfAttached
         }
 
         public OcrPage()

@@ -26,8 +26,6 @@ namespace CECommon.Structures
         public ProgressMessage(string text, Exception exception, bool isBlocking, int processId)
             : this(text, processId, isBlocking ? ProgressTypes.BlockingError : ProgressTypes.Error)
         {
-            Exception = exception;
-            IsBlocking = isBlocking;
         }
 
         public string Text { get; }
@@ -35,9 +33,5 @@ namespace CECommon.Structures
         public int ProcessId { get; }
 
         public ProgressTypes Type { get; }
-
-        public Exception Exception { get; }
-
-        public bool IsBlocking { get; }
     }
 }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml;
 using CECommon.Checks;
-using CECommon.Extensions.XmlExtensions;
 using CECommon.Interfaces;
 
 namespace CECommon.Structures
@@ -60,7 +59,7 @@ namespace CECommon.Structures
         /// </summary>
         public Region LoadFromXml(XmlNode xn, bool optional)
         {
-            XmlElement xnRegion = xn.ChildElement("Region");
+            XmlElement xnRegion = xn["Region"];
             if (xnRegion == null)
             {
                 if (!optional)
@@ -74,11 +73,11 @@ namespace CECommon.Structures
             LocY = LoadDouble(xnRegion, "LocY", optional, LocY);
             Width = LoadDouble(xnRegion, "Width", optional, Width);
             Height = LoadDouble(xnRegion, "Height", optional, Height);
-            if (xnRegion.ChildElement("SearchablePages") != null || !optional)
+            if (xnRegion["SearchablePages"] != null || !optional)
             {
                 SearchablePages = SettingsLoader.LoadString(xnRegion, "SearchablePages", optional);
             }
-            if (xnRegion.ChildElement("Step") != null || !optional)
+            if (xnRegion["Step"] != null || !optional)
             {
                 Step = SettingsLoader.LoadInteger(xnRegion, "Step", optional);
             }
@@ -116,7 +115,7 @@ namespace CECommon.Structures
 
         private static double LoadDouble(XmlNode xn, string name, bool optional, double current)
         {
-            if (xn.ChildElement(name) == null && optional)
+            if (xn[name] == null && optional)
             {
                 return current;
             }

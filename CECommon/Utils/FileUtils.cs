@@ -1,5 +1,6 @@
 namespace CECommon.Utils
 {
+    // Holds the namespace that EnginePoolProcessor.cs imports.
     public static class FileUtils
     {
     }

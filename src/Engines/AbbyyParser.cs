@@ -80,7 +80,6 @@ namespace CEActRecognition.Engines
 
                 if (ocrPage != null)
                 {
-                    ocrPage.Ocr = string.Join("\n", ocrPage.Lines.Select(l => string.Join(" ", l.Words.Select(w => w.Text))));
                     ocrResult.Pages.Add(ocrPage);
                 }
                 if (barcodePage != null)

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Aspose.BarCode;
-using CEActRecognition.Interfaces;
 using CEActRecognition.Settings;
 using CECommon.Structures;
 using Region = CECommon.Structures.Region;
@@ -15,7 +14,7 @@ namespace CEActRecognition.Engines
     /// Reads barcodes with Aspose.BarCode. Files are handled by the base class (pages rendered to JPEG, large jobs
     /// split over child processes); this class reads one page image.
     /// </summary>
-    public class BarcodeEngineAspose : RecognitionEngine, IPageRecognizer
+    public class BarcodeEngineAspose : RecognitionEngine
     {
         public BarcodeEngineAspose(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : base(progress, processId, ct)
         {
@@ -72,7 +71,7 @@ namespace CEActRecognition.Engines
                 }
             }
 
-            progress?.Report(new ProgressMessage("Barcodes found: " + page.Words.Count, processId, ProgressTypes.DETAILED));
+            progress.Report(new ProgressMessage("Barcodes found: " + page.Words.Count, processId, ProgressTypes.DETAILED));
             return result;
         }
     }

@@ -32,14 +32,8 @@ namespace CEActRecognition.Engines
                 pages = "1-N";
             }
 
-            foreach (string item in pages.Split(',', StringSplitOptions.RemoveEmptyEntries))
+            foreach (string part in pages.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
-                string part = item.Trim();
-                if (part.Length == 0)
-                {
-                    continue;
-                }
-
                 string[] bounds = part.Split('-');
                 if (bounds.Length == 1)
                 {

@@ -195,7 +195,7 @@ namespace CEActRecognition.Tests
                 new RecognitionSettings { ThreadCount = 4, MaxCpuUsage = 80, OcrSettingsId = ocr.Id, PdfExportSettingsId = Add(pdf).Id, ZoneRemovalSettingsId = Add(new ZoneRemovalSettings()).Id },
                 ocr, barcode, Barcode(BarcodeEngineTypes.Aspose, BarCodeReadType.Code39Extended), pdf, standardPdf, icr,
                 new OmrSettings { MinFillPerc = 30 }, new OcrZoneSettings { CharSet = "AB", Pattern = "", Languages = { OcrLanguages.nld } },
-                new BarcodeZoneSettings { Types = { BarCodeReadType.QRCode } }, new CleanupSettings { Despeckle = true, BlackWhiteThreshold = 40 },
+                new BarcodeZoneSettings { Types = { BarCodeReadType.QRCode } }, new CleanupSettings { ConvertToBlackWhite = true },
                 new CleanupAdvancedSettings { CorrectResolution = 300, SmoothTexture = true, NoiseRemoval = new CleanupFilter { IsEnabled = true } },
                 new ZoneRemovalSettings { AbbyyRemovalColor = 0xFF, DocumentFields = { new DocumentField { Name = "wl_iban", IsRemoveZones = true } } }
             };

@@ -1,27 +1,7 @@
-using System.Xml;
-
 namespace CECommon.Extensions.XmlExtensions
 {
+    // Holds the namespace that RecognitionSettings.cs imports.
     public static class XmlNodeExtensions
     {
-        /// <summary>
-        /// The first child element of <paramref name="node"/> named <paramref name="name"/>, or null
-        /// (also when the node itself is null).
-        /// </summary>
-        public static XmlElement ChildElement(this XmlNode node, string name)
-        {
-            if (node == null)
-            {
-                return null;
-            }
-            foreach (XmlNode child in node.ChildNodes)
-            {
-                if (child is XmlElement element && element.Name == name)
-                {
-                    return element;
-                }
-            }
-            return null;
-        }
     }
 }

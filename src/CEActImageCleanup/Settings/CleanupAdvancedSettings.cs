@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Xml.Serialization;
 using CECommon;
-using CECommon.Extensions.XmlExtensions;
 using CECommon.Interfaces;
 using CECommon.Settings;
 
@@ -102,11 +101,11 @@ namespace CEActImageCleanup.Settings
             CorrectGeometricalDistortions = SettingsLoader.LoadBoolean(xn, "CorrectGeometricalDistortions", optional);
             CorrectOrientation = (AdvancedCleanupOrientation)SettingsLoader.LoadInteger(xn, "CorrectOrientation", optional);
             // Missing numbers keep the neutral defaults (-1), which the loader's default 0 is not.
-            if (xn.ChildElement("CorrectResolution") != null || !optional)
+            if (xn["CorrectResolution"] != null || !optional)
             {
                 CorrectResolution = SettingsLoader.LoadInteger(xn, "CorrectResolution", optional);
             }
-            if (xn.ChildElement("RemoveGarbage") != null || !optional)
+            if (xn["RemoveGarbage"] != null || !optional)
             {
                 RemoveGarbage = SettingsLoader.LoadInteger(xn, "RemoveGarbage", optional);
             }

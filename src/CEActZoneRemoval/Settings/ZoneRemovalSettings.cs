@@ -17,7 +17,7 @@ namespace CEActZoneRemoval.Settings
     {
         public ZoneRemovalSettings() : base()
         {
-            AbbyyRemovalColor = ZoneRemovalColors.White;
+            AbbyyRemovalColor = 0x00FFFFFF;     // white, as the engine takes colours (0x00BBGGRR)
             DocumentFields = new List<DocumentField>();
         }
 

@@ -8,7 +8,7 @@ namespace CEActImageCleanup.Settings.Filters
     /// may hold and still count as blank; margins are in millimetres and exclude the page edges when above 0.
     /// </summary>
     [Serializable]
-    public class BlankPageRemoval : CleanupFilter
+    public class BlankPageRemoval
     {
         public BlankPageRemoval()
         {
