@@ -88,7 +88,7 @@ namespace CEActRecognition.Settings
             {
                 if (barcodeLocatorId == default)
                 {
-                    IGuidIdentified profile = GetBarcodeLocator(barcodeLocatorId);
+                    IGuidIdentified profile = GetBarcodeLocator?.Invoke(barcodeLocatorId);
                     barcodeLocatorId = profile?.Id ?? Guid.Empty;
                 }
                 return barcodeLocatorId;

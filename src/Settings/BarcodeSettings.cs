@@ -70,7 +70,7 @@ namespace CEActRecognition.Settings
             {
                 if (this.includedOcrSettingsId == Guid.Empty)
                 {
-                    this.includedOcrSettingsId = GetIncludedOcrSettings.Invoke(this.includedOcrSettingsId)?.Id ?? Guid.Empty;
+                    this.includedOcrSettingsId = GetIncludedOcrSettings?.Invoke(this.includedOcrSettingsId)?.Id ?? Guid.Empty;
                 }
                 return this.includedOcrSettingsId;
             }
@@ -140,8 +140,8 @@ namespace CEActRecognition.Settings
         public override void LoadProfilesToObject()
         {
             base.LoadProfilesToObject();
-            SettingsProfile ocrBarcodeSettings = GetIncludedOcrSettings.Invoke(this.IncludedOcrSettingsId);
-            if (!ocrBarcodeSettings.IsDefault && !this.StoredProfiles.Contains(ocrBarcodeSettings))
+            SettingsProfile ocrBarcodeSettings = GetIncludedOcrSettings?.Invoke(this.IncludedOcrSettingsId);
+            if (ocrBarcodeSettings?.IsDefault == false && !this.StoredProfiles.Contains(ocrBarcodeSettings))
             {
                 this.StoredProfiles.Add(ocrBarcodeSettings);
             }
@@ -158,7 +158,7 @@ namespace CEActRecognition.Settings
         public override void StoreItems()
         {
             base.StoreItems();
-            if (!IncludedOcrSettings.IsDefault && !StoredProfiles.Contains(IncludedOcrSettings))
+            if (IncludedOcrSettings?.IsDefault == false && !StoredProfiles.Contains(IncludedOcrSettings))
             {
                 StoredProfiles.Add(IncludedOcrSettings);
             }

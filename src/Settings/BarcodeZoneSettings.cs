@@ -141,7 +141,7 @@ namespace CEActRecognition.Settings
             {
                 if (imageCleanupSettingsId == Guid.Empty)
                 {
-                    SettingsProfile profile = GetImageCleanupSettings(imageCleanupSettingsId);
+                    SettingsProfile profile = GetImageCleanupSettings?.Invoke(imageCleanupSettingsId);
                     imageCleanupSettingsId = profile?.Id ?? Guid.Empty;
                 }
                 return imageCleanupSettingsId;
@@ -172,7 +172,7 @@ namespace CEActRecognition.Settings
             {
                 if (imageCleanupAdvancedSettingsId == Guid.Empty)
                 {
-                    SettingsProfile profile = GetImageCleanupAdvancedSettings(imageCleanupAdvancedSettingsId);
+                    SettingsProfile profile = GetImageCleanupAdvancedSettings?.Invoke(imageCleanupAdvancedSettingsId);
                     imageCleanupAdvancedSettingsId = profile?.Id ?? Guid.Empty;
                 }
                 return imageCleanupAdvancedSettingsId;
@@ -284,8 +284,8 @@ namespace CEActRecognition.Settings
         /// </summary>
         public virtual void LoadProfilesToObject()
         {
-            ImageCleanupSettingsStored = GetImageCleanupSettings(ImageCleanupSettingsId);
-            ImageCleanupAdvancedSettingsStored = GetImageCleanupAdvancedSettings(ImageCleanupAdvancedSettingsId);
+            ImageCleanupSettingsStored = GetImageCleanupSettings?.Invoke(ImageCleanupSettingsId);
+            ImageCleanupAdvancedSettingsStored = GetImageCleanupAdvancedSettings?.Invoke(ImageCleanupAdvancedSettingsId);
         }
 
         /// <summary>
@@ -315,12 +315,12 @@ namespace CEActRecognition.Settings
         /// </summary>
         public override void StoreItems()
         {
-            if (!ImageCleanupSettings.IsDefault)
+            if (ImageCleanupSettings?.IsDefault == false)
             {
                 if (!StoredProfiles.Contains(ImageCleanupSettings))
                     StoredProfiles.Add(ImageCleanupSettings);
             }
-            if (!ImageCleanupAdvancedSettings.IsDefault)
+            if (ImageCleanupAdvancedSettings?.IsDefault == false)
             {
                 if (!StoredProfiles.Contains(ImageCleanupAdvancedSettings))
                     StoredProfiles.Add(ImageCleanupAdvancedSettings);

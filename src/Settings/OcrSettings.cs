@@ -52,7 +52,7 @@ namespace CEActRecognition.Settings
             {
                 if (includedBarcodeSettingsId == Guid.Empty)
                 {
-                    includedBarcodeSettingsId = GetIncludedBarcodeSettings(includedBarcodeSettingsId)?.Id ?? Guid.Empty;
+                    includedBarcodeSettingsId = GetIncludedBarcodeSettings?.Invoke(includedBarcodeSettingsId)?.Id ?? Guid.Empty;
                 }
                 return includedBarcodeSettingsId;
             }
@@ -100,8 +100,8 @@ namespace CEActRecognition.Settings
         {
             base.LoadProfilesToObject();
 
-            var profile = GetIncludedBarcodeSettings(IncludedBarcodeSettingsId);
-            if (!profile.IsDefault)
+            var profile = GetIncludedBarcodeSettings?.Invoke(IncludedBarcodeSettingsId);
+            if (profile?.IsDefault == false)
             {
                 if (!StoredProfiles.Contains(profile))
                 {
@@ -120,7 +120,7 @@ namespace CEActRecognition.Settings
         public override void StoreItems()
         {
             base.StoreItems();
-            if (!IncludedBarcodeSettings.IsDefault)
+            if (IncludedBarcodeSettings?.IsDefault == false)
             {
                 if (!StoredProfiles.Contains(IncludedBarcodeSettings))
                 {

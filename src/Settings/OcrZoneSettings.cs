@@ -103,10 +103,10 @@ namespace CEActRecognition.Settings
             xnTmp.InnerText = ((int)FieldMarkingType).ToString();
             xn.AppendChild(xnTmp);
             xnTmp = xml.CreateElement("CharSet");
-            xnTmp.InnerText = CharSet.ToString();
+            xnTmp.InnerText = CharSet?.ToString();
             xn.AppendChild(xnTmp);
             xnTmp = xml.CreateElement("Pattern");
-            xnTmp.InnerText = Pattern.ToString();
+            xnTmp.InnerText = Pattern?.ToString();
             xn.AppendChild(xnTmp);
             xnTmp = xml.CreateElement("AllowWordsFromDictionaryOnly");
             xnTmp.InnerText = AllowWordsFromDictionaryOnly.ToString();

@@ -49,7 +49,7 @@ namespace CEActRecognition.Settings
             get
             {
                 if (this.ocrSettingsId == Guid.Empty)
-                    this.ocrSettingsId = GetOcrSettings(this.ocrSettingsId)?.Id ?? Guid.Empty;
+                    this.ocrSettingsId = GetOcrSettings?.Invoke(this.ocrSettingsId)?.Id ?? Guid.Empty;
 
                 return this.ocrSettingsId;
             }
@@ -71,7 +71,7 @@ namespace CEActRecognition.Settings
             get
             {
                 if (this.barcodeSettingsId == Guid.Empty)
-                    this.barcodeSettingsId = GetBarcodeSettings(this.barcodeSettingsId)?.Id ?? Guid.Empty;
+                    this.barcodeSettingsId = GetBarcodeSettings?.Invoke(this.barcodeSettingsId)?.Id ?? Guid.Empty;
 
                 return this.barcodeSettingsId;
             }
@@ -93,7 +93,7 @@ namespace CEActRecognition.Settings
             get
             {
                 if (this.imageCleanupAdvancedSettingsId == Guid.Empty)
-                    this.imageCleanupAdvancedSettingsId = GetImageCleanupAdvancedSettings(this.imageCleanupAdvancedSettingsId)?.Id ?? Guid.Empty;
+                    this.imageCleanupAdvancedSettingsId = GetImageCleanupAdvancedSettings?.Invoke(this.imageCleanupAdvancedSettingsId)?.Id ?? Guid.Empty;
 
                 return this.imageCleanupAdvancedSettingsId;
             }
@@ -114,7 +114,7 @@ namespace CEActRecognition.Settings
             get
             {
                 if (this.pdfExportSettingsId == Guid.Empty)
-                    this.pdfExportSettingsId = GetPdfExportSettings(this.pdfExportSettingsId)?.Id ?? Guid.Empty;
+                    this.pdfExportSettingsId = GetPdfExportSettings?.Invoke(this.pdfExportSettingsId)?.Id ?? Guid.Empty;
 
                 return this.pdfExportSettingsId;
             }
@@ -135,7 +135,7 @@ namespace CEActRecognition.Settings
             get
             {
                 if (this.zoneRemovalSettingsId == Guid.Empty)
-                    this.zoneRemovalSettingsId = GetZoneRemovalSettings(this.zoneRemovalSettingsId)?.Id ?? Guid.Empty;
+                    this.zoneRemovalSettingsId = GetZoneRemovalSettings?.Invoke(this.zoneRemovalSettingsId)?.Id ?? Guid.Empty;
 
                 return this.zoneRemovalSettingsId;
             }
@@ -169,7 +169,7 @@ namespace CEActRecognition.Settings
             get
             {
                 if (this.zoneLocatorId == Guid.Empty)
-                    this.zoneLocatorId = GetZoneLocator(this.zoneLocatorId)?.Id ?? Guid.Empty;
+                    this.zoneLocatorId = GetZoneLocator?.Invoke(this.zoneLocatorId)?.Id ?? Guid.Empty;
 
                 return this.zoneLocatorId;
             }
@@ -350,19 +350,19 @@ namespace CEActRecognition.Settings
 
         public override void StoreItems()
         {
-            if (!this.OcrSettings.IsDefault && !this.StoredProfiles.Contains(this.OcrSettings))
+            if (this.OcrSettings?.IsDefault == false && !this.StoredProfiles.Contains(this.OcrSettings))
                 this.StoredProfiles.Add(this.OcrSettings);
 
-            if (!this.BarcodeSettings.IsDefault && !this.StoredProfiles.Contains(this.BarcodeSettings))
+            if (this.BarcodeSettings?.IsDefault == false && !this.StoredProfiles.Contains(this.BarcodeSettings))
                 this.StoredProfiles.Add(this.BarcodeSettings);
 
-            if (!this.ImageCleanupAdvancedSettings.IsDefault && !this.StoredProfiles.Contains(this.ImageCleanupAdvancedSettings))
+            if (this.ImageCleanupAdvancedSettings?.IsDefault == false && !this.StoredProfiles.Contains(this.ImageCleanupAdvancedSettings))
                 this.StoredProfiles.Add(this.ImageCleanupAdvancedSettings);
 
-            if (!this.PdfExportSettings.IsDefault && !this.StoredProfiles.Contains(this.PdfExportSettings))
+            if (this.PdfExportSettings?.IsDefault == false && !this.StoredProfiles.Contains(this.PdfExportSettings))
                 this.StoredProfiles.Add(this.PdfExportSettings);
 
-            if (!this.ZoneRemovalSettings.IsDefault && !this.StoredProfiles.Contains(this.ZoneRemovalSettings))
+            if (this.ZoneRemovalSettings?.IsDefault == false && !this.StoredProfiles.Contains(this.ZoneRemovalSettings))
                 this.StoredProfiles.Add(this.ZoneRemovalSettings);
 
             this.StoredLocator = this.Locator;

@@ -277,6 +277,36 @@ namespace CEActRecognition.Tests
         }
 
         [Fact]
+        public void ProfilesAreLoadedStoredAndSavedWhereNoHostProfileAnswers()
+        {
+            // Included ids the host does not know: nothing is taken along.
+            var ocr = Ocr(OcrLanguages.eng);
+            ocr.IncludedBarcodeSettingsId = Guid.NewGuid();
+            var barcode = Barcode(BarcodeEngineTypes.Abbyy, BarCodeReadType.Code128);
+            barcode.IncludedOcrSettingsId = Guid.NewGuid();
+            foreach (var profile in new BaseRecognitionSettings[] { ocr, barcode })
+            {
+                profile.LoadProfilesToObject();
+                profile.StoreItems();
+                Assert.Empty(profile.StoredProfiles);
+            }
+
+            // No host at all: unset ids are saved empty, unset texts as empty text.
+            Hook(false);
+            barcode.LoadProfilesToObject();
+            foreach (var profile in new SettingsProfile[] { new RecognitionSettings(), Ocr(OcrLanguages.eng), Barcode(BarcodeEngineTypes.Abbyy, BarCodeReadType.Code128) })
+            {
+                profile.StoreItems();
+                Assert.Empty(profile.StoredProfiles);
+                var ids = profile.SaveToXml(new XmlDocument()).SelectNodes("//*[contains(local-name(), 'SettingsId') or contains(local-name(), 'LocatorId')]").Cast<XmlNode>().ToList();
+                Assert.NotEmpty(ids);
+                Assert.All(ids, id => Assert.Equal(Guid.Empty.ToString(), id.InnerText));
+            }
+            var zone = new OcrZoneSettings().SaveToXml(new XmlDocument());
+            Assert.Equal(("", ""), (zone["CharSet"].InnerText, zone["Pattern"].InnerText));
+        }
+
+        [Fact]
         public void TextPdfNeedsAnOcrProfile()
         {
             var ocr = Add(Ocr(OcrLanguages.eng));
