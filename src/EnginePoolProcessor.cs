@@ -207,52 +207,57 @@ namespace CEActRecognition
                             }
                         }
 
-                        // Called after splitting so the pool is sized by pages, not by original
-                        // files; e.g. one 6-page PDF counts as 6.
-                        Initialize(docProcess.CurrentExportDocuments.Sum(p => p.Media.Count()));
-                        // Recognises every current export document, split or not, in one pooled
-                        // run.
-                        PerformRecog(docProcess.CurrentExportDocuments, settings, docProcess);
-
-                        foreach (var doc in docsCpy)
+                        try
                         {
-                            try
+                            // Called after splitting so the pool is sized by pages, not by original
+                            // files; e.g. one 6-page PDF counts as 6.
+                            Initialize(docProcess.CurrentExportDocuments.Sum(p => p.Media.Count()));
+                            // Recognises every current export document, split or not, in one pooled
+                            // run.
+                            PerformRecog(docProcess.CurrentExportDocuments, settings, docProcess);
+
+                            foreach (var doc in docsCpy)
                             {
-                                // A document that went to Error during recognition is not merged.
-                                if (doc.DocumentState.State != CECommon.Structures.DocumentState.DocumentStates.Error)
+                                try
                                 {
-                                    ActionMerge.Invoke(doc);
+                                    // A document that went to Error during recognition is not merged.
+                                    if (doc.DocumentState.State != CECommon.Structures.DocumentState.DocumentStates.Error)
+                                    {
+                                        ActionMerge.Invoke(doc);
+                                    }
                                 }
-                            }
-                            catch(Exception ex)
-                            {
-                                // With IgnoreErrorDocuments on, a merge failure marks only that
-                                // document; otherwise it aborts the batch through the outer catch.
-                                if (docProcess.ISelectedWorkflow.IgnoreErrorDocuments)
+                                catch(Exception ex)
                                 {
-                                    doc.DocumentState.State = CECommon.Structures.DocumentState.DocumentStates.Error;
-                                    doc.DocumentState.Note = ex.Message;
-                                    progress.Report(new ProgressMessage("Error processing file: " + doc.Media[0].FileName +
-                                                ". File will be ignored from further processing. Message: " + ex.Message, docProcess.ProcessId, ProgressTypes.Error));
-                                }
-                                else
-                                {
-                                    throw;
+                                    // With IgnoreErrorDocuments on, a merge failure marks only that
+                                    // document; otherwise it aborts the batch through the outer catch.
+                                    if (docProcess.ISelectedWorkflow.IgnoreErrorDocuments)
+                                    {
+                                        doc.DocumentState.State = CECommon.Structures.DocumentState.DocumentStates.Error;
+                                        doc.DocumentState.Note = ex.Message;
+                                        progress.Report(new ProgressMessage("Error processing file: " + doc.Media[0].FileName +
+                                                    ". File will be ignored from further processing. Message: " + ex.Message, docProcess.ProcessId, ProgressTypes.Error));
+                                    }
+                                    else
+                                    {
+                                        throw;
+                                    }
                                 }
                             }
                         }
-
-                        // Deletes every recorded page file that still exists, whether or not its
-                        // document merged.
-                        foreach (var path in paths)
+                        finally
                         {
-                            if (File.Exists(path))
+                            // Deletes every recorded page file that still exists, whether or not its
+                            // document merged, and also when the run failed.
+                            foreach (var path in paths)
                             {
-                                File.Delete(path);
+                                if (File.Exists(path))
+                                {
+                                    File.Delete(path);
+                                }
                             }
-                        }
 
-                        Deinitialize();
+                            Deinitialize();
+                        }
                     }
                     catch (Exception ex)
                     {

@@ -49,13 +49,13 @@ namespace CEActRecognition
                     if (subDoc.Pages.Count > 0)
                     {
                         this.GetTextFromPdfDoc(subDoc, ocrResult, lastOffset - 1, adjustZones);
-                        subDoc.Dispose();
                     }
                 }
                 else
                 {
                     this.GetTextFromPdfDoc(doc, ocrResult, -1, adjustZones);
                 }
+                subDoc.Dispose();
 
             }
 
@@ -108,13 +108,12 @@ namespace CEActRecognition
                     if (subDoc.Pages.Count > 0)
                     {
                         this.GetTextFromPdfDoc(subDoc, newOcrResult, lastOffset - 1, adjustZones);
-                        subDoc.Dispose();
                     }
 
                     // fix pageIndexes, setting it to the original index in case some pages were not extracted
-                    for (int i = 0; i < pagesToExtract.Count; i++)
+                    for (int i = 0; i < newOcrResult.Pages.Count; i++)
                     {
-                        newOcrResult.Pages[i].PageIndex = pagesToExtract[i];
+                        newOcrResult.Pages[i].PageIndex = pagesToExtract?[i] ?? newOcrResult.Pages[i].PageIndex;
                         ocrResult.Pages.Add(newOcrResult.Pages[i]);
                     }
                 }
@@ -122,6 +121,7 @@ namespace CEActRecognition
                 {
                     this.GetTextFromPdfDoc(doc, ocrResult, -1, adjustZones, pagesToExtract);
                 }
+                subDoc.Dispose();
 
             }
 

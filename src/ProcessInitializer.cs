@@ -160,6 +160,8 @@ namespace CEActRecognition
                 }
                 if (runOnce)
                 {
+                    processList.ForEach(p => p.Dispose());
+                    processList.Clear();
                     break;
                 }
                 Thread.Sleep(1000);

@@ -212,7 +212,7 @@ internal class WorkerThread
             // Logs message and stack, then sets the cancel flag so IsCancelled reports true to the
             // owner. Only the first error is stored, so a later one cannot hide the original
             // cause.
-            traceHandler("Thread " + threadId + " ERROR: \"" + e.Message + "\r\n" + e.StackTrace + "\r\n\" during processing image file: " + imageFile.FilePath);
+            traceHandler("Thread " + threadId + " ERROR: \"" + e.Message + "\r\n" + e.StackTrace + "\r\n\" during processing image file: " + imageFile?.FilePath);
             Cancel();
             if(Exception == null)
             {
@@ -271,6 +271,8 @@ internal class WorkerThread
             // file. The false flag differs from the true passed by the full-page path.
             var prepareImageMode = engine.CreatePrepareImageMode();
             imgMod.GeneratePrepareImageModeParams(prepareImageMode, cleanupAdvSettings, false);
+            // The validation thumbnails below are written from the preview image.
+            prepareImageMode.CreatePreview = locator.ValidationExportQuality != ValidationExportQualities.Off;
             List<OcrResult> recogResults = new List<OcrResult>();
             // Results and offsets of this run are recorded on the items of these two lists, and
             // those are the lists the later passes read.
@@ -294,10 +296,10 @@ internal class WorkerThread
                 {
                     throw new EmptyDocumentException($"No pages in file '{imageFile.FilePath}'");
                 }
-                // Picks the medium whose file name, without extension, starts with the image's
-                // name, ignoring case. For example, image scan_01.tif matches a medium named
-                // scan_01.pdf. First throws if no medium matches.
-                var recognizedResult = imageFile.Document.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(imageFile.FilePath), StringComparison.InvariantCultureIgnoreCase));
+                // Picks the image's own medium, or else the first whose file name, without
+                // extension, starts with the image's name, ignoring case. For example, image
+                // scan_01.tif matches a medium named scan_01.pdf. First throws if no medium matches.
+                var recognizedResult = imageFile.Document.Media.FirstOrDefault(p => p.FileName == imageFile.FilePath) ?? imageFile.Document.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(imageFile.FilePath), StringComparison.InvariantCultureIgnoreCase));
                 int pageCount = frDocument.Pages.Count;
                 // Page sizes in engine pixels. Only searchable pages get filled in, so entries for
                 // other pages stay 0.
@@ -783,8 +785,8 @@ internal class WorkerThread
                             foreach (var f in group.FieldIds)
                             {
                                 var subField = (IZoneLocatorItem)clonedFields.First(p => p.Id.Equals(f));
-                                var subOcrLine = ocrWord.Lines.FirstOrDefault(p => p.Words[0].Type.Equals(subField.Name));
-                                groupValue = $"{groupValue}{((!string.IsNullOrWhiteSpace(groupValue) && !string.IsNullOrWhiteSpace(subOcrLine.Text)) ? (group as IZoneLocatorGroupField).ConcatSeparator : "")}{subOcrLine.Text}";
+                                var subOcrLine = ocrWord.Lines.FirstOrDefault(p => p.Words[0].Type == subField.Name);
+                                groupValue = $"{groupValue}{((!string.IsNullOrWhiteSpace(groupValue) && !string.IsNullOrWhiteSpace(subOcrLine?.Text)) ? (group as IZoneLocatorGroupField).ConcatSeparator : "")}{subOcrLine?.Text}";
                             }
                             var groupField = group as IZoneLocatorGroupField;
                             // The group's box comes from its region percentages plus its first
@@ -1162,7 +1164,7 @@ internal class WorkerThread
 
                 // Same medium lookup as the zone path. Its index picks out the extraction
                 // alternatives that belong to this image.
-                recognizedResult = imageFile.Document.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(imageFile.FilePath), StringComparison.InvariantCultureIgnoreCase));
+                recognizedResult = imageFile.Document.Media.FirstOrDefault(p => p.FileName == imageFile.FilePath) ?? imageFile.Document.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(imageFile.FilePath), StringComparison.InvariantCultureIgnoreCase));
                 int recognizedImageIndex = imageFile.Document.Media.IndexOf(recognizedResult);
                 List<OcrLine> offsetLines = null;
                 int removalColor = 0;

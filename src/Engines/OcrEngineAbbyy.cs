@@ -255,7 +255,7 @@ namespace CEActRecognition.Engines
 
             AbbyyEngine.EngineLoader.Engine.MultiProcessingParams.UseOnlyPhysicalCPUCores = true;
 
-            var medium = wfd.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(srcFile), StringComparison.InvariantCultureIgnoreCase));
+            var medium = wfd.Media.FirstOrDefault(p => p.FileName == srcFile) ?? wfd.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(srcFile), StringComparison.InvariantCultureIgnoreCase));
 
             (bTotal, bTotalCalc) = ProcessDocument(srcFile, recogSettings.WriteDeskewedCoordinates, pdfExportSettings, medium, docProcess, cleaner, ocrRecogSettings, barcodeRecogSettings, cleanupSettings, ocrEngineRecogSettings, barRecogSettings, null, ocrResult, barcodeResult, AbbyyEngine.EngineLoader.Engine, false, removalZones, removalColor);
 

@@ -7,6 +7,7 @@ using CEActImageCleanup.Settings;
 using CEActRecognition.Settings;
 using CEActZoneRemoval.Settings;
 using CEActZoneRemoval.Settings.ZoneDefinition;
+using CECommon;
 using CECommon.Interfaces;
 using CECommon.Settings;
 using CECommon.Structures;
@@ -89,7 +90,10 @@ namespace CEActRecognition.Tests
             anchor.PositionY = 140 * 100.0 / TestForm.Height;
             // The designer's last zone test on a one-page sample is still on the registration field.
             anchor.Results.Add(new List<IAlternative>());
-            var locator = new TestZoneLocator { RegistrationFields = { anchor }, Fields = TestForm.Fields() };
+            // A group of the name, the signature (an image field, no text) and the amount; validation images wanted.
+            var fields = TestForm.Fields();
+            fields.Add(new TestGroupField("summary", TestForm.Zone(380, 280, 1000, 560), "-", fields[0].Id, fields[4].Id, fields[1].Id));
+            var locator = new TestZoneLocator { RegistrationFields = { anchor }, Fields = fields, ValidationExportQuality = ValidationExportQualities.Color60 };
             var process = new TestDocumentProcess(forms);
             var settings = Settings();
             settings.ZoneLocatorId = locator.Id;
@@ -109,6 +113,9 @@ namespace CEActRecognition.Tests
             var name = result.Pages.Select(p => p.Words.Single(w => w.Type == "name")).ToList();
             Assert.Equal(new[] { "JOHN SMITH", "JOHN SMITH" }, name.Select(w => w.Text));
             Assert.Equal(new[] { "4711", "4711" }, result.Pages.Select(p => p.Words.Single(w => w.Type == "amount").Text));
+            Assert.Equal(new[] { "JOHN SMITH-4711", "JOHN SMITH-4711" }, result.Pages.Select(p => p.Words.Single(w => w.Type == "summary").Text));
+            Assert.Equal(2, forms.Media[0].ValidationPages.Count);
+            Assert.All(forms.Media[0].ValidationPages, p => Assert.True(File.Exists(p.FileName) && File.Exists(p.Thumbnail)));
             Assert.Equal(new[] { "Y", "N" }, result.Pages[1].Words.Where(w => w.Type == "consent" || w.Type == "newsletter").Select(w => w.Text));
             Assert.InRange((name[1].Left - name[0].Left) * TestForm.Width, TestForm.ShiftX - 3, TestForm.ShiftX + 3);
             Assert.InRange((name[1].Top - name[0].Top) * TestForm.Height, TestForm.ShiftY - 3, TestForm.ShiftY + 3);
@@ -124,19 +131,26 @@ namespace CEActRecognition.Tests
             var dir = TestInputs.TempDir();
             var empty = Path.Combine(dir, "empty.tif");
             File.WriteAllBytes(empty, new byte[0]);
-            var process = new TestDocumentProcess(TestInputs.Document(empty)) { IgnoreErrorDocuments = true };
+            // A one-PDF document that the host splits into a page file.
+            var page = TestInputs.ImageFile(dir, "split_1.tif", TestInputs.TextPage("PAGE"));
+            var process = new TestDocumentProcess(TestInputs.Document(empty), TestInputs.Document(Path.Combine(dir, "split.pdf"))) { IgnoreErrorDocuments = true };
             var settings = Settings(Ocr(), new PdfExportSettings { PdfExportTypeSettings = new PdfExportTypeAbbyySettings() });
+            var messages = new List<string>();
+            var processor = Processor(doc => doc.Media = new List<Medium> { new Medium { FileName = page } }, new ConsoleProgress<ProgressMessage>(m => { lock (messages) messages.Add(m.Text); }));
 
-            var error = Assert.Throws<Exception>(() => Processor().Execute(process, settings, null));
+            var error = Assert.Throws<Exception>(() => processor.Execute(process, settings, null));
 
             // Even with IgnoreErrorDocuments: before a second attempt the worker asks the engine for a licence, and this engine has none.
             Assert.StartsWith("Error processing enginespool: ", error.Message);
             Assert.Contains("license", error.Message);
             Assert.Equal(0, process.Pages);
+            // The failed run still gives up its engines and the split page file.
+            Assert.Contains("Deinitializing engines pool...", messages);
+            Assert.False(File.Exists(page));
         }
 
         // The activity as the host starts it, with the host's split of one-PDF documents; its merge does nothing.
-        private static EnginePoolProcessor Processor(Action<WorkflowDocument> split = null) => new EnginePoolProcessor(new Progress<ProgressMessage>(), 1, CancellationToken.None, split ?? (doc => { }), doc => { });
+        private static EnginePoolProcessor Processor(Action<WorkflowDocument> split = null, IProgress<ProgressMessage> progress = null) => new EnginePoolProcessor(progress ?? new Progress<ProgressMessage>(), 1, CancellationToken.None, split ?? (doc => { }), doc => { });
 
         // The settings as the host links them: the given profiles, the host's default profiles for the rest.
         private static RecognitionSettings Settings(params SettingsProfile[] profiles)

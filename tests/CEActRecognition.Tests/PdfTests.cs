@@ -76,6 +76,8 @@ namespace CEActRecognition.Tests
             var all = new PdfReader().ExtractWords(pdf, new OcrResult(), false);
             Assert.Equal(Enumerable.Range(0, 7), all.Pages.Select(p => p.PageIndex));
             Assert.Equal(texts.Select(t => t.Split(' ')[0]), all.Pages.Select(p => p.Words[0].Text));
+            // No list means every page, as in the overload without one.
+            Assert.Equal(Enumerable.Range(0, 7), new PdfReader().ExtractWords(pdf, new OcrResult(), false, null).Pages.Select(p => p.PageIndex));
 
             // Five listed pages fill one chunk; the rest (here page 6, page 5 left out) is read on its own.
             var listed = new List<int> { 0, 1, 2, 3, 4, 6 };

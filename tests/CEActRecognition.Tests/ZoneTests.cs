@@ -165,6 +165,17 @@ namespace CEActRecognition.Tests
         public List<List<IAlternative>> Results { get; set; } = new List<List<IAlternative>>();
     }
 
+    internal class TestGroupField : TestField, IZoneLocatorGroupField
+    {
+        public TestGroupField(string name, Region region, string separator, params Guid[] fieldIds) : base(name, ZoneLocatorFieldTypes.Group, region)
+        {
+            (ConcatSeparator, FieldIds) = (separator, fieldIds);
+        }
+
+        public IEnumerable<Guid> FieldIds { get; }
+        public string ConcatSeparator { get; }
+    }
+
     internal class TestField : IZoneLocatorTextField, IZoneLocatorOmrField
     {
         public TestField(string name, ZoneLocatorFieldTypes type, Region region)
