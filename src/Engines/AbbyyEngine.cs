@@ -215,6 +215,7 @@ namespace CEActRecognition.Engines
                 foreach (FileInfo file in di.GetFiles("*.amd", SearchOption.TopDirectoryOnly))
                 {
                     if (!file.FullName.Equals(amdPath, StringComparison.InvariantCultureIgnoreCase) &&
+                        file.Name.Length == Path.GetFileName(amdPath).Length &&
                         file.Name.StartsWith(Path.GetFileNameWithoutExtension(dictionaryPath) + "_"))
                     {
                         file.Delete();

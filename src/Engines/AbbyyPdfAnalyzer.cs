@@ -159,7 +159,7 @@ internal class AbbyyPdfAnalyzer
             foreach (var fragment in textAbsorber.TextFragments)
             {
                 var isPartOfVisibleImage =
-                    !hasRasterImage
+                    hasRasterImage
                     && imageRects.Any(r => fragment.Rectangle.IsIntersect(r));
 
                 if (!isPartOfVisibleImage)

@@ -138,7 +138,7 @@ namespace CEActRecognition.Engines
                                 ImageFileFormatEnum.IFF_Tiff, mod, null);
                             break;
                         case ValidationExportQualities.WhiteAndBlack:
-                            frDocument.Pages[pageIndex].ImageDocument.ColorImage.WriteToFile(imageFileName,
+                            frDocument.Pages[pageIndex].ImageDocument.BlackWhiteImage.WriteToFile(imageFileName,
                                 ImageFileFormatEnum.IFF_Jpeg, mod, jpgParams);
                             break;
                         case ValidationExportQualities.Grayscale:

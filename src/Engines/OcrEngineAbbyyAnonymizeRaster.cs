@@ -139,7 +139,7 @@ namespace CEActRecognition.Engines
                     img = null;
                 }
 
-                currMedia.PageCount = ocrResult.Pages.Count;
+                currMedia.PageCount = ocrResult?.Pages.Count ?? pages;
             }
             catch (Exception)
             {

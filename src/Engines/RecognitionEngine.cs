@@ -408,7 +408,7 @@ namespace CEActRecognition.Engines
                     catch (Exception)
                     {
                         magick.Write(srcFile + ".jpeg");
-                        using var magi = new ImageMagick.MagickImage(srcFile + ".jpeg", mrs);
+                        using var magi = new ImageMagick.MagickImage(srcFile + ".jpeg");
                         magi.Write(stream, MagickFormat.Jpg);
                         System.IO.File.Delete(srcFile + ".jpeg");
                     }

@@ -197,7 +197,9 @@ namespace CEActRecognition.Engines
                 }
                 else
                 {
-                    frDocument = CreateFRDocumentFromImages(imageFiles, null, startIndexes);
+                    var pim = engine.CreatePrepareImageMode();
+                    pim.CreatePreview = valExportQuality != ValidationExportQualities.None ? true : false;
+                    frDocument = CreateFRDocumentFromImages(imageFiles, pim, startIndexes);
                 }
                 if(Global.ExecutingAssembly == ExecutingAssembly.Designer)
                 {
@@ -205,7 +207,7 @@ namespace CEActRecognition.Engines
                     var path = Path.Combine(Path.GetDirectoryName(imageFiles[0]), Path.GetFileNameWithoutExtension(imageFiles[0]) + "_cleaned" + Path.GetExtension(imageFiles[0]));
                     if (type.Equals("PNG") || type.Equals("JPEG") || type.Equals("JPG") || type.Equals("TIF") || type.Equals("TIFF"))
                     {
-                        frDocument.Pages[0].ImageDocument.ColorImage.WriteToFile(path, ImageFileFormatEnum.IFF_JPEG, null, null);
+                        frDocument.Pages[0].ImageDocument.ColorImage.WriteToFile(path, type.Equals("PNG") ? ImageFileFormatEnum.IFF_RGB_PNG : type.StartsWith("TIF") ? ImageFileFormatEnum.IFF_Tiff_Jpeg : ImageFileFormatEnum.IFF_JPEG, null, null);
                     }
                     if (type.Equals("PDF"))
                     {
@@ -485,12 +487,12 @@ namespace CEActRecognition.Engines
                             if (block.Type == BlockTypeEnum.BT_Text)
                             {
                                 IText textIfNeeded = block.GetAsTextBlock().Text;
+                                var field = fields.First(p => p.Name.Equals(block.Name))!;
+                                field.Results.Add(new List<IAlternative>());
                                 for (int j = 0; j < textIfNeeded.Paragraphs.Count; j++)
                                 {
                                     var paragraph = textIfNeeded.Paragraphs.Item(j);
                                     var text = paragraph.Text;
-                                    var field = fields.First(p => p.Name.Equals(block.Name))!;
-                                    field.Results.Add(new List<IAlternative>());
                                     var ocrWord = new OcrWord
                                     {
                                         Text = text,
@@ -629,7 +631,7 @@ namespace CEActRecognition.Engines
                             foreach (var fieldId in ((IZoneLocatorGroupField)field).FieldIds)
                             {
                                 var curField = fields!.First(p => p.Id.Equals(fieldId));
-                                conValue += (!String.IsNullOrWhiteSpace(conValue) && !String.IsNullOrWhiteSpace(curField.Results[prevPageIndexWithValue][0].Value) ? ((IZoneLocatorGroupField)field).ConcatSeparator : "") + curField.Results[prevPageIndexWithValue][0].Value;
+                                conValue += (!String.IsNullOrWhiteSpace(conValue) && !String.IsNullOrWhiteSpace(curField.Results[prevPageIndexWithValue].FirstOrDefault()?.Value) ? ((IZoneLocatorGroupField)field).ConcatSeparator : "") + curField.Results[prevPageIndexWithValue].FirstOrDefault()?.Value;
                             }
                             var xOffset = field.OffsetsX[prevPageIndexWithValue] / width[page];
                             var yOffset = field.OffsetsY[prevPageIndexWithValue] / height[page];
@@ -737,7 +739,7 @@ namespace CEActRecognition.Engines
             finally
             {
                 frDocument?.Close();
-                Marshal.FinalReleaseComObject(frDocument);
+                if (frDocument != null) Marshal.FinalReleaseComObject(frDocument);
                 frDocument = null;
                 GC.WaitForPendingFinalizers();
             }

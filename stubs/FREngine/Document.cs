@@ -50,6 +50,7 @@ namespace FREngine
                 ImageIo.SavePng(image, file);
                 added.Add(new FRPage(this, file, (int)image.Width, (int)image.Height, dpi, colorType));
                 if (mode != null && mode.CorrectSkew) added[^1].Deskew();
+                added[^1].HasPreview = mode != null && mode.CreatePreview;
             }
             pages.AddRange(added);
             if (format == MagickFormat.Pdf)
@@ -179,6 +180,8 @@ namespace FREngine
         internal int Dpi { get; private set; }
         internal ImageColorTypeEnum ColorType { get; }
         internal bool Recognized { get; set; }
+        // Set when the page was loaded with PrepareImageMode.CreatePreview; there is no preview image otherwise.
+        internal bool HasPreview { get; set; }
         // The angle in degrees the page image was deskewed by; 0 when it was not.
         internal double SkewAngle { get; private set; }
         internal readonly Dictionary<string, List<TsvWord>> OcrCache = new Dictionary<string, List<TsvWord>>();
@@ -274,7 +277,7 @@ namespace FREngine
         public IImage BlackWhiteImage => new PageImage(page, ImageKind.BlackWhite);
         public IImage ColorImage => new PageImage(page, ImageKind.Color);
         public IImage GrayImage => new PageImage(page, ImageKind.Gray);
-        public IImage PreviewImage => new PageImage(page, ImageKind.Preview);
+        public IImage PreviewImage => page.HasPreview ? new PageImage(page, ImageKind.Preview) : throw new InvalidOperationException("The page has no preview image: it was loaded without PrepareImageMode.CreatePreview.");
         public ImageColorTypeEnum ImageColorType => page.ColorType;
         // This stand-in does not rotate pages.
         public RotationTypeEnum ImageRotation => RotationTypeEnum.RT_NoRotation;

@@ -38,7 +38,6 @@ namespace CEActRecognition.Engines.Helpers
             try
             {
                 using (var fsIn = new FileStream(srcFile, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var fsOut = new FileStream(pdfOut, FileMode.Create, FileAccess.Write, FileShare.None))
                 using (var doc = new Aspose.Pdf.Document(fsIn))
                 {
                     foreach (var pg in ocrResult.Pages)
@@ -117,7 +116,11 @@ namespace CEActRecognition.Engines.Helpers
                     }
                     catch {/* optimisation optional */
                     }
-                    doc.Save(fsOut);
+                    // The output is opened only now, so a failure above leaves an existing file as it was.
+                    using (var fsOut = new FileStream(pdfOut, FileMode.Create, FileAccess.Write, FileShare.None))
+                    {
+                        doc.Save(fsOut);
+                    }
 
                     currMedia.FileName = pdfOut;       // now contains OCR layer
                     currMedia.IsPdfRegenerated = true;             // keep status
