@@ -174,12 +174,12 @@ namespace CEActRecognition.Engines
             try
             {
 
-                // Create new document for the source file
+                // Create new document for the source file; the validation thumbnails need the preview images.
+                var pim = engine.CreatePrepareImageMode();
+                pim.CreatePreview = valExportQuality != ValidationExportQualities.None ? true : false;
                 //Issue #10025, added prepareImageMode with cleanup params for zone extraction.
                 if (cleanupSettings != null && !cleanupSettings.IsDefault)
                 {
-                    var pim = engine.CreatePrepareImageMode();
-                    pim.CreatePreview = valExportQuality != ValidationExportQualities.None ? true : false;
                     imageModifier.GeneratePrepareImageModeParams(pim, cleanupSettings, addDeskewScoreMetadata: false);
                     var documentProcessing = engine.CreateDocumentProcessingParams();
                     frDocument = CreateFRDocumentFromImages(imageFiles, pim, startIndexes);
@@ -197,8 +197,6 @@ namespace CEActRecognition.Engines
                 }
                 else
                 {
-                    var pim = engine.CreatePrepareImageMode();
-                    pim.CreatePreview = valExportQuality != ValidationExportQualities.None ? true : false;
                     frDocument = CreateFRDocumentFromImages(imageFiles, pim, startIndexes);
                 }
                 if(Global.ExecutingAssembly == ExecutingAssembly.Designer)

@@ -48,9 +48,8 @@ namespace FREngine
                 using var image = ImageIo.ReadPage(path, format, index, out var dpi, out var colorType);
                 var file = Path.Combine(WorkFolder, Guid.NewGuid().ToString("N") + ".png");
                 ImageIo.SavePng(image, file);
-                added.Add(new FRPage(this, file, (int)image.Width, (int)image.Height, dpi, colorType));
+                added.Add(new FRPage(this, file, (int)image.Width, (int)image.Height, dpi, colorType) { HasPreview = mode?.CreatePreview == true });
                 if (mode != null && mode.CorrectSkew) added[^1].Deskew();
-                added[^1].HasPreview = mode != null && mode.CreatePreview;
             }
             pages.AddRange(added);
             if (format == MagickFormat.Pdf)
@@ -181,7 +180,7 @@ namespace FREngine
         internal ImageColorTypeEnum ColorType { get; }
         internal bool Recognized { get; set; }
         // Set when the page was loaded with PrepareImageMode.CreatePreview; there is no preview image otherwise.
-        internal bool HasPreview { get; set; }
+        internal bool HasPreview { get; init; }
         // The angle in degrees the page image was deskewed by; 0 when it was not.
         internal double SkewAngle { get; private set; }
         internal readonly Dictionary<string, List<TsvWord>> OcrCache = new Dictionary<string, List<TsvWord>>();
