@@ -983,8 +983,8 @@ namespace CEActRecognition.Engines
                 pdfPage.PageInfo.Margin.Left = 0;
                 pdfPage.PageInfo.Margin.Right = 0;
 
-                Aspose.Pdf.Image aWImage = new Aspose.Pdf.Image();
-                aWImage.IsBlackWhite = bw;
+                Aspose.Pdf.Image pdfImage = new Aspose.Pdf.Image();
+                pdfImage.IsBlackWhite = bw;
 
                 double width = bmp.Width / bmp.HorizontalResolution * 25.4; // 1 inch = 25.4 mm
                 double height = bmp.Height / bmp.VerticalResolution * 25.4;
@@ -1029,9 +1029,9 @@ namespace CEActRecognition.Engines
                     pdfPage.PageInfo.Height = height;
                 }
 
-                pdfPage.Paragraphs.Add(aWImage);
+                pdfPage.Paragraphs.Add(pdfImage);
 
-                aWImage.ImageStream = ms;
+                pdfImage.ImageStream = ms;
 
                 Document.OptimizationOptions opt = new Document.OptimizationOptions() { AllowReusePageContent = true, CompressImages = true, LinkDuplcateStreams = true, RemoveUnusedObjects = true, RemoveUnusedStreams = true, ImageQuality = 75 }; //RemoveUnusedOperators is not compatible with RemoveUnusedObjects 
                 pdfDocument.OptimizeResources(opt);
@@ -1149,7 +1149,7 @@ namespace CEActRecognition.Engines
         private void ParseXmlFile(string xmlFile, OcrEngineAbbyySettings abbyyOcrSettings, OcrResult ocrResult, OcrResult barcodeResult)
         {
             //we need to mitigate against memory issues
-            var pageCount = 0;
+            var lineCount = 0;
 
             var sb = new StringBuilder();
             using (FileStream fs = System.IO.File.Open(xmlFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -1159,8 +1159,8 @@ namespace CEActRecognition.Engines
                 string str;
                 while ((str = sr.ReadLine()) != null)
                 {
-                    pageCount++;
-                    if (pageCount > 50000 && str.StartsWith("<page width="))
+                    lineCount++;
+                    if (lineCount > 50000 && str.StartsWith("<page width="))
                     {
                         sb.AppendLine("</document>");
                         var pageIndex = ocrResult != null ? ocrResult.Pages.Count : barcodeResult.Pages.Count;
@@ -1169,15 +1169,15 @@ namespace CEActRecognition.Engines
                         parser.ParseHOcr(sb.ToString(), ocrResult, barcodeResult, pageIndex, abbyyOcrSettings?.WordSepExcludedChars, abbyyOcrSettings);
 
                         sb.Clear();
-                        pageCount = 0;
+                        lineCount = 0;
                     }
                     sb.AppendLine(str);
                 }
 
                 var pIndex = ocrResult != null ? ocrResult.Pages.Count : barcodeResult.Pages.Count;
 
-                var bparser = new AbbyyParser();
-                bparser.ParseHOcr(sb.ToString(), ocrResult, barcodeResult, pIndex, abbyyOcrSettings?.WordSepExcludedChars, abbyyOcrSettings);
+                var finalParser = new AbbyyParser();
+                finalParser.ParseHOcr(sb.ToString(), ocrResult, barcodeResult, pIndex, abbyyOcrSettings?.WordSepExcludedChars, abbyyOcrSettings);
             }
 
             File.Delete(xmlFile);
@@ -1215,14 +1215,14 @@ namespace CEActRecognition.Engines
                         var page = frDocument.Pages.get_Element(pageIndex);
                         page.Layout.Blocks.DeleteAll();
 
-                        var nRgn = engine.CreateRegion();
+                        var blockRegion = engine.CreateRegion();
 
-                        nRgn.AddRect((int)(r.LocX * page.Layout.Width / 100),
+                        blockRegion.AddRect((int)(r.LocX * page.Layout.Width / 100),
                                             (int)(r.LocY * page.Layout.Height / 100),
                                             (int)((r.LocX + r.Width) * page.Layout.Width / 100),
                                             (int)((r.LocY + r.Height) * page.Layout.Height / 100));
 
-                        var barcodeBlock = page.Layout.Blocks.AddNew(BlockTypeEnum.BT_Barcode, nRgn, -1).GetAsBarcodeBlock();
+                        var barcodeBlock = page.Layout.Blocks.AddNew(BlockTypeEnum.BT_Barcode, blockRegion, -1).GetAsBarcodeBlock();
                         barcodeBlock.Name = "testblock";
                         barcodeBlock.BarcodeParams = docParams.PageProcessingParams.PageAnalysisParams.BarcodeParams;
                     }
@@ -1740,9 +1740,9 @@ namespace CEActRecognition.Engines
 
                                 progress.Report(new ProgressMessage("Finished standard text extraction", processId, ProgressTypes.Trace));
                             }
-                            catch (Exception e3x)
+                            catch (Exception extractionEx)
                             {
-                                progress.Report(new ProgressMessage("Standard text Extraction Failed: " + e3x.Message + " - Generating empty results", processId, ProgressTypes.Error));
+                                progress.Report(new ProgressMessage("Standard text Extraction Failed: " + extractionEx.Message + " - Generating empty results", processId, ProgressTypes.Error));
 
                                 for (int i = 0; i < frDocument.Pages.Count; i++)
                                 {
