@@ -1185,10 +1185,7 @@ namespace CEActRecognition.Engines
 
         private void ProcessBarcodes(FRDocument frDocument, BarcodeSettings settingsBarcode, BarcodeEngineAbbyySettings abbyyBarcodeSettings, AbbyyImageModifier cleaner, XMLExportParams xmlParams, IIntsCollection intsColl, string srcFile, OcrResult barcodeResult, bool performSynthesis, IEngine engine)
         {
-            var engine2 = engine;
-
-            var abbyyBarProfile = abbyyBarcodeSettings.AbbyyProfile;
-            engine2.LoadPredefinedProfile(abbyyBarProfile.ToString());
+            engine.LoadPredefinedProfile(abbyyBarcodeSettings.AbbyyProfile.ToString());
 
             var r = settingsBarcode.Region;
 
