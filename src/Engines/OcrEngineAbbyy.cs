@@ -434,7 +434,7 @@ namespace CEActRecognition.Engines
                     xmlParams.WriteCharAttributes = (XMLCharAttributesEnum)3;
                     xmlParams.WriteCharFormatting = false;
 
-                    var isStandardPdfExport = pdfExportSettings != null && pdfExportSettings.ExportMode != (PDFExportModeEnum)3;
+                    var isStandardPdfExport = pdfExportSettings != null && pdfExportSettings.ExportMode != PDFExportModeEnum.PEM_ImageOnly;
 
                     //process barcodes first
                     var bcPages = new List<int>();
@@ -728,7 +728,7 @@ namespace CEActRecognition.Engines
                             {
                                 if (pdfExportSettings.ResolutionLargeImage < 300)
                                 {
-                                    if (pdfExportParams.TextExportMode == (PDFExportModeEnum)3 || pdfExportParams.TextExportMode == (PDFExportModeEnum)1)
+                                    if (pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_ImageOnly || pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT)
                                     {
                                         pdfExportParams.PictureCompressionParams.EnableSharpenFilter = true;
                                     }
@@ -743,7 +743,7 @@ namespace CEActRecognition.Engines
                             {
                                 if (pdfExportSettings.Resolution < 300)
                                 {
-                                    if (pdfExportParams.TextExportMode == (PDFExportModeEnum)3 || pdfExportParams.TextExportMode == (PDFExportModeEnum)1)
+                                    if (pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_ImageOnly || pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT)
                                     {
                                         pdfExportParams.PictureCompressionParams.EnableSharpenFilter = true;
                                     }
@@ -758,9 +758,9 @@ namespace CEActRecognition.Engines
                             var destFile = Path.Combine(Path.GetDirectoryName(srcFile), Path.GetFileNameWithoutExtension(srcFile) + "_cap" + ".pdf");
                             currMedia.FileName = destFile;
 
-                            progress?.Report(new ProgressMessage("Generating " + (pdfExportParams.TextExportMode != (PDFExportModeEnum)3 ? "searchable" : "") + " pdf for file: " + Path.GetFileName(srcFile), processId, ProgressTypes.Trace));
+                            progress?.Report(new ProgressMessage("Generating " + (pdfExportParams.TextExportMode != PDFExportModeEnum.PEM_ImageOnly ? "searchable" : "") + " pdf for file: " + Path.GetFileName(srcFile), processId, ProgressTypes.Trace));
 
-                            doc.Export(destFile, (FileExportFormatEnum)4, pdfExportParams);
+                            doc.Export(destFile, FileExportFormatEnum.FEF_PDF, pdfExportParams);
 
                             progress.Report(new ProgressMessage("Finished PDF generation", processId, ProgressTypes.Trace));
                         }
@@ -1064,12 +1064,12 @@ namespace CEActRecognition.Engines
                 var procParams = engine.CreateDocumentProcessingParams();
                 doc.Process(procParams);
 
-                doc.Export(srcFile + ".xml", (FileExportFormatEnum)7, xmlParams);
+                doc.Export(srcFile + ".xml", FileExportFormatEnum.FEF_XMLEx, xmlParams);
 
                 engine.LoadPredefinedProfile(AbbyyProfiles.TextExtraction_Accuracy.ToString());
                 var pdfExportParams = engine.CreatePDFExportParams();
 
-                doc.Export(srcFile + ".pdf", (FileExportFormatEnum)4, pdfExportParams);
+                doc.Export(srcFile + ".pdf", FileExportFormatEnum.FEF_PDF, pdfExportParams);
 
                 doc.Pages.get_Element(0).ImageDocument.ColorImage.WriteToFile(srcFile + ".png", (ImageFileFormatEnum)14, null, null);
             }
@@ -1131,7 +1131,7 @@ namespace CEActRecognition.Engines
                 xmlParams.WriteCharAttributes = (XMLCharAttributesEnum)3;
                 xmlParams.WriteCharFormatting = false;
 
-                doc.Export(srcFile + ".xml", (FileExportFormatEnum)7, xmlParams);
+                doc.Export(srcFile + ".xml", FileExportFormatEnum.FEF_XMLEx, xmlParams);
             }
             finally
             {
@@ -1227,7 +1227,7 @@ namespace CEActRecognition.Engines
 
                 frDocument.ProcessPages(intsColl, docParams);
 
-                frDocument.Export(srcFile + ".xml", (FileExportFormatEnum)7, xmlParams);
+                frDocument.Export(srcFile + ".xml", FileExportFormatEnum.FEF_XMLEx, xmlParams);
 
                 ParseXmlFile(srcFile + ".xml", new OcrEngineAbbyySettings(), null, barcodeResult);
             }
@@ -1592,7 +1592,7 @@ namespace CEActRecognition.Engines
                     if (textPages.Any() || ocrPages.Any())
                     {
                         var xmlResult = new OcrResult();
-                        frDocument.Export(srcFile + ".xml", (FileExportFormatEnum)7, xmlParams);
+                        frDocument.Export(srcFile + ".xml", FileExportFormatEnum.FEF_XMLEx, xmlParams);
                         ParseXmlFile(srcFile + ".xml", abbyyOcrSettings, xmlResult, null);
 
                         for (int i = 0; i < frDocument.Pages.Count; i++)
