@@ -423,7 +423,7 @@ namespace CEActRecognition.Engines
                 }
 
                 bool? hasFooter = false;
-                bool hasAttachment = false;
+                bool hasRotatedPage = false;
                 ValidationExportQualities validationQuality = ValidationExportQualities.Disabled;
 
                 if (ocrResult != null || barcodeResult != null)
@@ -559,7 +559,7 @@ namespace CEActRecognition.Engines
                             engine.MultiProcessingParams.MultiProcessingMode = (MultiProcessingModeEnum)1;
                         }
 
-                        (hasFooter, hasAttachment) = ProcessOcr(doc, settingsOcr, abbyyOcrSettings, cleaner, xmlParams, intsColl, srcFile, ocrResult, isStandardPdfExport, engine, currMedia, backupPdfPath);
+                        (hasFooter, hasRotatedPage) = ProcessOcr(doc, settingsOcr, abbyyOcrSettings, cleaner, xmlParams, intsColl, srcFile, ocrResult, isStandardPdfExport, engine, currMedia, backupPdfPath);
                     }
 
                     if (ocrResult != null)
@@ -601,7 +601,7 @@ namespace CEActRecognition.Engines
                 #region ExportPdfForServices
                 if (pdfExportSettings != null)
                 {
-                    if (pdfExportSettings.IsForcePdfRegenerationOnGenerated == true || (currMedia.IsGenerated == false && ((hasFooter != true || pdfExportSettings.PreventTextPdfRegeneration == false || hasAttachment) && currMedia.IsPreventPdfGeneration == false)))
+                    if (pdfExportSettings.IsForcePdfRegenerationOnGenerated == true || (currMedia.IsGenerated == false && ((hasFooter != true || pdfExportSettings.PreventTextPdfRegeneration == false || hasRotatedPage) && currMedia.IsPreventPdfGeneration == false)))
                     {
                         bool skewDetected = false;
 
@@ -1298,7 +1298,7 @@ namespace CEActRecognition.Engines
             return false;
         }
 
-        private (bool? hasFooter, bool hasAttachment) ProcessOcr(FRDocument frDocument, OcrSettings settingsOcr, OcrEngineAbbyySettings abbyyOcrSettings, AbbyyImageModifier cleaner, XMLExportParams xmlParams, IIntsCollection intsColl, string srcFile, OcrResult ocrResult, bool performSynthesis, IEngine engine, Medium medium, string backupFile)
+        private (bool? hasFooter, bool hasRotatedPage) ProcessOcr(FRDocument frDocument, OcrSettings settingsOcr, OcrEngineAbbyySettings abbyyOcrSettings, AbbyyImageModifier cleaner, XMLExportParams xmlParams, IIntsCollection intsColl, string srcFile, OcrResult ocrResult, bool performSynthesis, IEngine engine, Medium medium, string backupFile)
         {
             if (abbyyOcrSettings.AbbyyProfile == AbbyyProfiles.Default)
             {
@@ -1310,7 +1310,7 @@ namespace CEActRecognition.Engines
             }
 
             bool hasFooter = true;
-            bool hasAttachment = false;
+            bool hasRotatedPage = false;
 
             var ocrPages = new List<int>();
             var textPages = new List<int>();
@@ -1599,7 +1599,7 @@ namespace CEActRecognition.Engines
                         {
                             if (frDocument.Pages.get_Element(i).ImageDocument.ImageRotation != RotationTypeEnum.RT_NoRotation)
                             {
-                                hasAttachment = true;
+                                hasRotatedPage = true;
                                 break;
                             }
                         }
@@ -1872,7 +1872,7 @@ namespace CEActRecognition.Engines
             }
 
             progress.Report(new ProgressMessage("Finished ProcessOcr execution", processId, ProgressTypes.Trace));
-            return (hasFooter, hasAttachment);
+            return (hasFooter, hasRotatedPage);
         }
 
         public void ExportPdfDocument(string srcFile, AbbyyPdfExportSettings pdfExportSettings, OcrSettings ocrSettings, WorkflowDocument wfd, IDocumentProcess docProcess)
