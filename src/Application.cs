@@ -11,14 +11,14 @@ namespace CEActRecognition
 {
     public class Application
     {
-        private static string processPrefex;
+        private static string processPrefix;
 
         static void Main(string[] args)
         {
-            processPrefex = "P" + args[5] + ": ";
+            processPrefix = "P" + args[5] + ": ";
 
             CancellationTokenSource tokenSource = new();
-            CancellationToken means = tokenSource.Token;
+            CancellationToken cancellationToken = tokenSource.Token;
 
             Aspose.BarCode.License lic = new Aspose.BarCode.License();
             Aspose.Pdf.License lic2 = new Aspose.Pdf.License();
@@ -32,7 +32,7 @@ namespace CEActRecognition
             Recognizer recognizer = new Recognizer(new ConsoleProgress<ProgressMessage>(data =>
             {
                 SendMessage(data);
-            }), int.Parse(args[2]), means);//init the recognizer class
+            }), int.Parse(args[2]), cancellationToken);//init the recognizer class
 
             CECommon.Structures.OcrResult ocrResult = null;
 
@@ -105,19 +105,19 @@ namespace CEActRecognition
             switch (message.Type)
             {
                 case ProgressTypes.Information:
-                    Console.WriteLine("MSG:" + processPrefex + message.Text);
+                    Console.WriteLine("MSG:" + processPrefix + message.Text);
                     break;
 
                 case ProgressTypes.InformationBlocking:
-                    Console.WriteLine("BLOCK:" + processPrefex + message.Text);
+                    Console.WriteLine("BLOCK:" + processPrefix + message.Text);
                     break;
 
                 case ProgressTypes.Error:
-                    Console.WriteLine("ERR:" + processPrefex + message.Text);
+                    Console.WriteLine("ERR:" + processPrefix + message.Text);
                     break;
 
                 case ProgressTypes.Debug:
-                    Console.WriteLine("INF:" + processPrefex + message.Text);
+                    Console.WriteLine("INF:" + processPrefix + message.Text);
                     break;
 
                 default:
