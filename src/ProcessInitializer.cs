@@ -150,15 +150,15 @@ namespace CEActRecognition
                     this.CancelAllProcesses();
                 }
 
-                bool runOnce = true;
+                bool allExited = true;
                 foreach (var p in processList)
                 {
                     if (!p.HasExited)
                     {
-                        runOnce = false;
+                        allExited = false;
                     }
                 }
-                if (runOnce)
+                if (allExited)
                 {
                     processList.ForEach(p => p.Dispose());
                     processList.Clear();
