@@ -299,7 +299,7 @@ internal class WorkerThread
                 // Picks the image's own medium, or else the first whose file name, without
                 // extension, starts with the image's name, ignoring case. For example, image
                 // scan_01.tif matches a medium named scan_01.pdf. First throws if no medium matches.
-                var recognizedResult = imageFile.Document.Media.FirstOrDefault(p => p.FileName == imageFile.FilePath) ?? imageFile.Document.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(imageFile.FilePath), StringComparison.InvariantCultureIgnoreCase));
+                var medium = imageFile.Document.Media.FirstOrDefault(p => p.FileName == imageFile.FilePath) ?? imageFile.Document.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(imageFile.FilePath), StringComparison.InvariantCultureIgnoreCase));
                 int pageCount = frDocument.Pages.Count;
                 // Page sizes in engine pixels. Only searchable pages get filled in, so entries for
                 // other pages stay 0.
@@ -815,7 +815,7 @@ internal class WorkerThread
                 }
                 licensedCount += searchablePages.Count;
                 recogResults.Add(recogResult);
-                recognizedResult.OcrResults.AddRange(recogResults);
+                medium.OcrResults.AddRange(recogResults);
                 // With PDF export on, the licensed count becomes the total page count of the
                 // document.
                 if (pdfExportFormatAbbyySettings != null)
@@ -880,21 +880,21 @@ internal class WorkerThread
                     // The PDF is written next to the image as the image's base name plus _cap.pdf.
                     // For example, scan_01.tif produces scan_01_cap.pdf. The medium's FileName is
                     // repointed to that PDF.
-                    recognizedResult.FileName = Path.Combine(Path.GetDirectoryName(imageFile.FilePath), Path.GetFileNameWithoutExtension(imageFile.FilePath) + "_cap.pdf");
-                    frDocument.Export(recognizedResult.FileName, FileExportFormatEnum.FEF_PDF, pDFExportParams);
+                    medium.FileName = Path.Combine(Path.GetDirectoryName(imageFile.FilePath), Path.GetFileNameWithoutExtension(imageFile.FilePath) + "_cap.pdf");
+                    frDocument.Export(medium.FileName, FileExportFormatEnum.FEF_PDF, pDFExportParams);
                 }
                 // Validation images are made only when the locator asks for them and this runs
                 // under the ActRecognition assembly. Earlier validation pages on the medium are
                 // cleared first.
                 if (locator.ValidationExportQuality != ValidationExportQualities.Off && Global.ExecutingAssembly == ExecutingAssembly.ActRecognition)
                 {
-                    recognizedResult.ValidationPages.Clear();
+                    medium.ValidationPages.Clear();
                     JpegExtendedParams JpegParams = engine.CreateJpegExtendedParams();
                     JpegParams.Quality = 50;
                     // The prefix is built from the medium's current name, which may already be the
                     // PDF, plus a new GUID, so repeated runs never overwrite earlier images. Page
                     // numbers are padded to five digits, as in _00000.jpg.
-                    string validationImagePathStart = Path.Combine(Path.GetDirectoryName(recognizedResult.FileName), Path.GetFileNameWithoutExtension(recognizedResult.FileName) + "_vc_" + Guid.NewGuid() + "_");
+                    string validationImagePathStart = Path.Combine(Path.GetDirectoryName(medium.FileName), Path.GetFileNameWithoutExtension(medium.FileName) + "_vc_" + Guid.NewGuid() + "_");
                     for (int i = 0; i < frDocument.Pages.Count; i++)
                     {
                         var page = frDocument.Pages[i];
@@ -920,7 +920,7 @@ internal class WorkerThread
                         }
                         // Forcing high quality always writes the full color image as Jpeg200
                         // without scaling, whatever quality is configured.
-                        if (recognizedResult.IsForceHighQualityValidationImages)
+                        if (medium.IsForceHighQualityValidationImages)
                         {
                             page.ImageDocument.ColorImage.WriteToFile(outName, ImageFileFormatEnum.IFF_Jpeg200, null, null);
                         }
@@ -953,7 +953,7 @@ internal class WorkerThread
                             // preview image, named like the page file with _min added.
                             string outNameMin = validationImagePathStart + i.ToString().PadLeft(5, '0') + "_min.jpg";
                             frDocument.Pages[i].ImageDocument.PreviewImage.WriteToFile(outNameMin, ImageFileFormatEnum.IFF_Jpeg200, null, null);
-                            recognizedResult.ValidationPages.Add(new ValidationPage(outName, i)
+                            medium.ValidationPages.Add(new ValidationPage(outName, i)
                             {
                                 Thumbnail = outNameMin
                             });
@@ -1016,7 +1016,7 @@ internal class WorkerThread
         int retryLimit = 3;
         int retryCount = 0;
         IEngine engine = null;
-        Medium recognizedResult = null;
+        Medium medium = null;
 
         while (retryCount < retryLimit)
         {
@@ -1164,8 +1164,8 @@ internal class WorkerThread
 
                 // Same medium lookup as the zone path. Its index picks out the extraction
                 // alternatives that belong to this image.
-                recognizedResult = imageFile.Document.Media.FirstOrDefault(p => p.FileName == imageFile.FilePath) ?? imageFile.Document.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(imageFile.FilePath), StringComparison.InvariantCultureIgnoreCase));
-                int recognizedImageIndex = imageFile.Document.Media.IndexOf(recognizedResult);
+                medium = imageFile.Document.Media.FirstOrDefault(p => p.FileName == imageFile.FilePath) ?? imageFile.Document.Media.First(p => Path.GetFileNameWithoutExtension(p.FileName).StartsWith(Path.GetFileNameWithoutExtension(imageFile.FilePath), StringComparison.InvariantCultureIgnoreCase));
+                int mediumIndex = imageFile.Document.Media.IndexOf(medium);
                 List<OcrLine> offsetLines = null;
                 int removalColor = 0;
                 // With zone removal active, the lines of extraction alternatives on this medium
@@ -1187,7 +1187,7 @@ internal class WorkerThread
                                 p.IsRemoveZones) != null || field.ExtractionField.Name.ToLower().StartsWith("wl_"))
                         {
                             foreach (var data in field.Alternatives.Where(p =>
-                                         p.MediaIndex == recognizedImageIndex && p.Line != null &&
+                                         p.MediaIndex == mediumIndex && p.Line != null &&
                                          (p.Line.Left != 0 || p.Line.Right != 100 || p.Line.Top != 0 ||
                                           p.Line.Bottom != 100)))
                             {
@@ -1199,7 +1199,7 @@ internal class WorkerThread
                 // On success the counts from the engine are returned at once, which leaves the
                 // loop.
                 var ocrEngine = new OcrEngineAbbyy(Progress, 0, CancellationToken.None);
-                (licensedCount, unLicensedCount) = ocrEngine.ProcessDocument(imageFile.FilePath, writeDeskewedCoordinates, pdfExportSet, recognizedResult, null, imgMod, ocrSettings, barcodeSettings, cleanupAdvSettings, ocrEngineSettings, barcodeEngineSettings, null, ocrResult, barsResult, engine, true, offsetLines, removalColor, RecogSettings.MaxCpuUsage, RecogSettings.MaxMemUsage);
+                (licensedCount, unLicensedCount) = ocrEngine.ProcessDocument(imageFile.FilePath, writeDeskewedCoordinates, pdfExportSet, medium, null, imgMod, ocrSettings, barcodeSettings, cleanupAdvSettings, ocrEngineSettings, barcodeEngineSettings, null, ocrResult, barsResult, engine, true, offsetLines, removalColor, RecogSettings.MaxCpuUsage, RecogSettings.MaxMemUsage);
                 retryCount = retryLimit;
                 return (licensedCount, unLicensedCount);
 
@@ -1222,7 +1222,7 @@ internal class WorkerThread
                         {
                             imageFile.Document.DocumentState.State = DocumentState.DocumentStates.Error;
                             imageFile.Document.DocumentState.Note = e.Message;
-                            Progress.Report(new ProgressMessage("Error processing file: " + (recognizedResult?.FileName ?? imageFile.FilePath) + ". Document will be ignored from further processing. Message: " + e.Message, 0, ProgressTypes.Error));
+                            Progress.Report(new ProgressMessage("Error processing file: " + (medium?.FileName ?? imageFile.FilePath) + ". Document will be ignored from further processing. Message: " + e.Message, 0, ProgressTypes.Error));
                             retryCount = retryLimit;
                         }
                         else
@@ -1236,7 +1236,7 @@ internal class WorkerThread
                     // For an ordinary error with attempts left, the license key is set again on
                     // the same engine and the thread waits 2 seconds before the next attempt.
                     AbbyyEngine.SetEngineLicenseKey(engine);
-                    Progress.Report(new ProgressMessage($"Error processing file: {recognizedResult?.FileName ?? imageFile.FilePath}. Retrying in 2 seconds (Attempt {retryCount}) Message: {e.Message}", 0, ProgressTypes.Error));
+                    Progress.Report(new ProgressMessage($"Error processing file: {medium?.FileName ?? imageFile.FilePath}. Retrying in 2 seconds (Attempt {retryCount}) Message: {e.Message}", 0, ProgressTypes.Error));
                     Thread.Sleep(2000); // Wait before retrying
                     retryCount++;
                 }
@@ -1244,7 +1244,7 @@ internal class WorkerThread
                 {
                     imageFile.Document.DocumentState.State = DocumentState.DocumentStates.Error;
                     imageFile.Document.DocumentState.Note = e.Message;
-                    Progress.Report(new ProgressMessage("Error processing file: " + (recognizedResult?.FileName ?? imageFile.FilePath) + ". Document will be ignored from further processing. Message: " + e.Message, 0, ProgressTypes.Error));
+                    Progress.Report(new ProgressMessage("Error processing file: " + (medium?.FileName ?? imageFile.FilePath) + ". Document will be ignored from further processing. Message: " + e.Message, 0, ProgressTypes.Error));
                     retryCount = retryLimit;
                 }
                 else
