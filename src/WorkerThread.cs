@@ -625,8 +625,8 @@ internal class WorkerThread
                     // Every page gets an entry, even pages that are not searchable, so the page
                     // list stays aligned with page indices. Pages that are not searchable stay
                     // empty.
-                    var ocrWord = new OcrPage(OcrPage.OcrPageTypes.Structured);
-                    recogResult.Pages.Add(ocrWord);
+                    var ocrPage = new OcrPage(OcrPage.OcrPageTypes.Structured);
+                    recogResult.Pages.Add(ocrPage);
                     if (searchablePages.Contains(pageIndex))
                     {
                         for (int j = 0; j < Layout.Blocks.Count; j++)
@@ -644,7 +644,7 @@ internal class WorkerThread
                                     IParagraph paragraph = text.Paragraphs.Item(i);
                                     var word = paragraph.Text;
                                     var locField = clonedFields.First(p => p.Name.Equals(block.Name));
-                                    var ocrWordInner = new OcrWord
+                                    var ocrWord = new OcrWord
                                     {
                                         Text = word,
                                         Chars = new List<OcrChar>(),
@@ -660,7 +660,7 @@ internal class WorkerThread
                                         paragraph.GetCharParams(k, charParams);
                                         if (charParams.SelectedCharacterRecognitionVariant != null)
                                         {
-                                            ocrWordInner.Chars.Add(new OcrChar
+                                            ocrWord.Chars.Add(new OcrChar
                                             {
                                                 BlockIndex = j,
                                                 PageIndex = pageIndex,
@@ -671,24 +671,24 @@ internal class WorkerThread
                                                 Height = (double)(charParams.Bottom - charParams.Top) / pageHeights[pageIndex],
                                                 Width = (double)(charParams.Right - charParams.Left) / pageWidths[pageIndex],
                                                 Text = charParams.SelectedCharacterRecognitionVariant.Character,
-                                                CharIndex = ocrWordInner.Chars.Count
+                                                CharIndex = ocrWord.Chars.Count
                                             });
 
                                         }
                                         else
                                         {
-                                            ocrWordInner.Chars.Add(new OcrChar
+                                            ocrWord.Chars.Add(new OcrChar
                                             {
                                                 BlockIndex = j,
                                                 PageIndex = pageIndex,
                                                 Confidence = 100,
                                                 IsSuspicious = false,
-                                                Left = ocrWordInner.Chars.LastOrDefault()?.Right ?? 0,
-                                                Top = ocrWordInner.Chars.LastOrDefault()?.Top ?? 0,
-                                                Height = ocrWordInner.Chars.LastOrDefault()?.Height ?? 0,
-                                                Width = ocrWordInner.Chars.LastOrDefault()?.Width ?? 0,
+                                                Left = ocrWord.Chars.LastOrDefault()?.Right ?? 0,
+                                                Top = ocrWord.Chars.LastOrDefault()?.Top ?? 0,
+                                                Height = ocrWord.Chars.LastOrDefault()?.Height ?? 0,
+                                                Width = ocrWord.Chars.LastOrDefault()?.Width ?? 0,
                                                 Text = " ",
-                                                CharIndex = ocrWordInner.Chars.Count
+                                                CharIndex = ocrWord.Chars.Count
                                             });
 
                                         }
@@ -696,14 +696,14 @@ internal class WorkerThread
                                     // The word's box comes from the first rectangle of the block
                                     // region, that is the shifted zone, not from the character
                                     // boxes.
-                                    ocrWordInner.Height = (double)(block.Region.Bottom[0] - block.Region.Top[0]) / pageHeights[pageIndex];
-                                    ocrWordInner.Width = (double)(block.Region.Right[0] - block.Region.Left[0]) / pageWidths[pageIndex];
-                                    ocrWordInner.Left = (double)block.Region.Left[0] / pageWidths[pageIndex];
-                                    ocrWordInner.Top = (double)block.Region.Top[0] / pageHeights[pageIndex];
-                                    ocrLine.Words.Add(ocrWordInner);
-                                    ocrBlock.Words.Add(ocrWordInner);
-                                    ocrWord.Words.Add(ocrWordInner);
-                                    ocrWord.Lines.Add(ocrLine);
+                                    ocrWord.Height = (double)(block.Region.Bottom[0] - block.Region.Top[0]) / pageHeights[pageIndex];
+                                    ocrWord.Width = (double)(block.Region.Right[0] - block.Region.Left[0]) / pageWidths[pageIndex];
+                                    ocrWord.Left = (double)block.Region.Left[0] / pageWidths[pageIndex];
+                                    ocrWord.Top = (double)block.Region.Top[0] / pageHeights[pageIndex];
+                                    ocrLine.Words.Add(ocrWord);
+                                    ocrBlock.Words.Add(ocrWord);
+                                    ocrPage.Words.Add(ocrWord);
+                                    ocrPage.Lines.Add(ocrLine);
                                     Marshal.ReleaseComObject(paragraph);
                                 }
                                 Marshal.ReleaseComObject(text);
@@ -718,7 +718,7 @@ internal class WorkerThread
                                 var cmBlock = block.GetAsCheckmarkBlock();
                                 var threshold = cmBlock.BlackThreshold;
                                 var field = clonedFields.First(p => p.Name.Equals(block.Name)) as IZoneLocatorOmrField;
-                                var ocrWordInner = new OcrWord
+                                var ocrWord = new OcrWord
                                 {
                                     Text = (cmBlock.CheckmarkState == CheckmarkCheckStateEnum.CS_Checked) ? field.ReturnValueTrue : field.ReturnValueFalse,
                                     Height = (double)(cmBlock.Region.Bottom[0] - cmBlock.Region.Top[0]) / pageHeights[pageIndex],
@@ -735,19 +735,19 @@ internal class WorkerThread
                                     {
                                         if (cmBlock.AmountOfBlack >= omr.MinFillPerc)
                                         {
-                                            ocrWordInner.Text = field.ReturnValueTrue;
+                                            ocrWord.Text = field.ReturnValueTrue;
                                         }
                                         else
                                         {
-                                            ocrWordInner.Text = field.ReturnValueFalse;
+                                            ocrWord.Text = field.ReturnValueFalse;
                                         }
                                     }
                                 }
                                 Marshal.ReleaseComObject(cmBlock);
-                                ocrLine.Words.Add(ocrWordInner);
-                                ocrBlock.Words.Add(ocrWordInner);
-                                ocrWord.Words.Add(ocrWordInner);
-                                ocrWord.Lines.Add(ocrLine);
+                                ocrLine.Words.Add(ocrWord);
+                                ocrBlock.Words.Add(ocrWord);
+                                ocrPage.Words.Add(ocrWord);
+                                ocrPage.Lines.Add(ocrLine);
                             }
                             Marshal.ReleaseComObject(block);
                         }
@@ -760,7 +760,7 @@ internal class WorkerThread
                                 PageIndex = pageIndex
                             };
                             var ocrBlock = new OcrBlock();
-                            var ocrWordInner = new OcrWord
+                            var ocrWord = new OcrWord
                             {
                                 PageIndex = pageIndex,
                                 Left = (double)(allRegions[pageIndex][i].Left[0] / pageWidths[pageIndex]),
@@ -768,10 +768,10 @@ internal class WorkerThread
                                 Width = (double)(allRegions[pageIndex][i].Right[0] - allRegions[pageIndex][i].Left[0]) / pageWidths[pageIndex],
                                 Height = (double)(allRegions[pageIndex][i].Bottom[0] - allRegions[pageIndex][i].Top[0]) / pageHeights[pageIndex]
                             };
-                            ocrLine.Words.Add(ocrWordInner);
-                            ocrBlock.Words.Add(ocrWordInner);
-                            ocrWord.Words.Add(ocrWordInner);
-                            ocrWord.Lines.Add(ocrLine);
+                            ocrLine.Words.Add(ocrWord);
+                            ocrBlock.Words.Add(ocrWord);
+                            ocrPage.Words.Add(ocrWord);
+                            ocrPage.Lines.Add(ocrLine);
                         }
                         // A group's value joins the sub-fields' line texts in FieldIds order,
                         // adding the separator only between two non-blank parts. With parts "12",
@@ -785,7 +785,7 @@ internal class WorkerThread
                             foreach (var f in group.FieldIds)
                             {
                                 var subField = (IZoneLocatorItem)clonedFields.First(p => p.Id.Equals(f));
-                                var subOcrLine = ocrWord.Lines.FirstOrDefault(p => p.Words[0].Type == subField.Name);
+                                var subOcrLine = ocrPage.Lines.FirstOrDefault(p => p.Words[0].Type == subField.Name);
                                 groupValue = $"{groupValue}{((!string.IsNullOrWhiteSpace(groupValue) && !string.IsNullOrWhiteSpace(subOcrLine?.Text)) ? (group as IZoneLocatorGroupField).ConcatSeparator : "")}{subOcrLine?.Text}";
                             }
                             var groupField = group as IZoneLocatorGroupField;
@@ -807,8 +807,8 @@ internal class WorkerThread
                             };
                             ocrLineGroup.Words.Add(ocrWordGroup);
                             ocrBlockGroup.Words.Add(ocrWordGroup);
-                            ocrWord.Words.Add(ocrWordGroup);
-                            ocrWord.Lines.Add(ocrLineGroup);
+                            ocrPage.Words.Add(ocrWordGroup);
+                            ocrPage.Lines.Add(ocrLineGroup);
                         }
                         Marshal.ReleaseComObject(Layout);
                     }
