@@ -176,9 +176,9 @@ internal class WorkerThread
                     }
                     else
                     {
-                        var pf = ProcessImageFile(imageFile);
-                        licenseCount = pf.licensedCount;
-                        licenseFailCount = pf.unLicensedCount;
+                        var pageCounts = ProcessImageFile(imageFile);
+                        licenseCount = pageCounts.licensedCount;
+                        licenseFailCount = pageCounts.unLicensedCount;
                     }
                     // Counters are updated only when the chosen path returns normally. Thrown
                     // errors skip this and reach the catch below.
@@ -1031,7 +1031,7 @@ internal class WorkerThread
                 engine.MultiProcessingParams.MultiProcessingMode = MultiProcessingModeEnum.MPM_Auto;
                 var isEngineMultiProc = engine.MultiProcessingParams.MultiProcessingMode == MultiProcessingModeEnum.MPM_Auto;
                 var isEngineMultiProcCpuCore = engine.MultiProcessingParams.UseOnlyPhysicalCPUCores;
-                var engineMultiCount1 = engine.MultiProcessingParams.RecognitionProcessesCount;
+                var recognitionProcessesCount = engine.MultiProcessingParams.RecognitionProcessesCount;
 
 
 
