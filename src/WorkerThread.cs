@@ -666,8 +666,8 @@ internal class WorkerThread
                                                 PageIndex = pageIndex,
                                                 Confidence = charParams.SelectedCharacterRecognitionVariant.CharConfidence,
                                                 IsSuspicious = charParams.IsSuspicious,
-                                                Left = (double)(charParams.Left / pageWidths[pageIndex]),
-                                                Top = (double)(charParams.Top / pageHeights[pageIndex]),
+                                                Left = charParams.Left / pageWidths[pageIndex],
+                                                Top = charParams.Top / pageHeights[pageIndex],
                                                 Height = (double)(charParams.Bottom - charParams.Top) / pageHeights[pageIndex],
                                                 Width = (double)(charParams.Right - charParams.Left) / pageWidths[pageIndex],
                                                 Text = charParams.SelectedCharacterRecognitionVariant.Character,
@@ -763,8 +763,8 @@ internal class WorkerThread
                             var ocrWord = new OcrWord
                             {
                                 PageIndex = pageIndex,
-                                Left = (double)(allRegions[pageIndex][i].Left[0] / pageWidths[pageIndex]),
-                                Top = (double)(allRegions[pageIndex][i].Top[0] / pageHeights[pageIndex]),
+                                Left = allRegions[pageIndex][i].Left[0] / pageWidths[pageIndex],
+                                Top = allRegions[pageIndex][i].Top[0] / pageHeights[pageIndex],
                                 Width = (double)(allRegions[pageIndex][i].Right[0] - allRegions[pageIndex][i].Left[0]) / pageWidths[pageIndex],
                                 Height = (double)(allRegions[pageIndex][i].Bottom[0] - allRegions[pageIndex][i].Top[0]) / pageHeights[pageIndex]
                             };
@@ -784,9 +784,9 @@ internal class WorkerThread
                             var ocrBlockGroup = new OcrBlock();
                             foreach (var f in group.FieldIds)
                             {
-                                var subField = (IZoneLocatorItem)clonedFields.First(p => p.Id.Equals(f));
+                                var subField = clonedFields.First(p => p.Id.Equals(f));
                                 var subOcrLine = ocrPage.Lines.FirstOrDefault(p => p.Words[0].Type == subField.Name);
-                                groupValue = $"{groupValue}{((!string.IsNullOrWhiteSpace(groupValue) && !string.IsNullOrWhiteSpace(subOcrLine?.Text)) ? (group as IZoneLocatorGroupField).ConcatSeparator : "")}{subOcrLine?.Text}";
+                                groupValue = $"{groupValue}{((!string.IsNullOrWhiteSpace(groupValue) && !string.IsNullOrWhiteSpace(subOcrLine?.Text)) ? group.ConcatSeparator : "")}{subOcrLine?.Text}";
                             }
                             var groupField = group as IZoneLocatorGroupField;
                             // The group's box comes from its region percentages plus its first
@@ -907,11 +907,11 @@ internal class WorkerThread
                         // default, and the modification is dropped if that ratio is not below 1.
                         if (page.Layout.Width > 1500)
                         {
-                            mod.StretchRatio = (double)(1500.0f / page.Layout.Width);
+                            mod.StretchRatio = 1500.0f / page.Layout.Width;
                         }
                         if (page.Layout.Height > 1500)
                         {
-                            mod.StretchRatio = Math.Min((double)(1500.0f / page.Layout.Height), mod.StretchRatio);
+                            mod.StretchRatio = Math.Min(1500.0f / page.Layout.Height, mod.StretchRatio);
                         }
 
                         if (mod.StretchRatio >= 1)
@@ -1041,8 +1041,8 @@ internal class WorkerThread
                 // that again. Cleanup falls back to the OCR settings' cleanup, then the barcode
                 // settings'. For example, when only PDF export carries OCR settings, OCR comes
                 // from there and barcode from that OCR's included settings.
-                OcrSettings ocrSettings = (RecogSettings.OcrSettings.IsDefault) ? null : ((OcrSettings)(RecogSettings.OcrSettings as OcrSettings));
-                BarcodeSettings barcodeSettings = (RecogSettings.BarcodeSettings.IsDefault) ? null : ((BarcodeSettings)(RecogSettings.BarcodeSettings as BarcodeSettings));
+                OcrSettings ocrSettings = (RecogSettings.OcrSettings.IsDefault) ? null : (RecogSettings.OcrSettings as OcrSettings);
+                BarcodeSettings barcodeSettings = (RecogSettings.BarcodeSettings.IsDefault) ? null : (RecogSettings.BarcodeSettings as BarcodeSettings);
                 CleanupAdvancedSettings cleanupAdvSettings = ((RecogSettings.ImageCleanupAdvancedSettings as CleanupAdvancedSettings));
                 PdfExportTypeAbbyySettings pdfExportFormatAbbyySettings = (RecogSettings.PdfExportSettings.IsDefault) ? null : ((RecogSettings.PdfExportSettings as PdfExportSettings).PdfExportTypeSettings as PdfExportTypeAbbyySettings);
 
