@@ -48,13 +48,13 @@ namespace CEActRecognition
 
         public List<OcrResult> PerformOcr(string srcFile, OcrSettings ocrSettings, List<int> includedPages, IDocumentProcess docProcess, WorkflowDocument wfd, bool performRecognition = true)
         {
-            var serSrcFileNames = new List<string>() { srcFile };
+            var sourceFiles = new List<string>() { srcFile };
 
             if (ocrSettings.OcrEngineType == OcrEngineTypes.Abbyy)
             {
                 OcrEngineAbbyy engineAbbyy = new OcrEngineAbbyy(progress, processId, ct);
                 progress.Report(new ProgressMessage("Performing ocr (" + ocrSettings.Name + "): " + Path.GetFileName(srcFile), processId, ProgressTypes.Information));
-                return engineAbbyy.PerformRecog(serSrcFileNames, ocrSettings, ocrSettings.Region, includedPages, docProcess, wfd);
+                return engineAbbyy.PerformRecog(sourceFiles, ocrSettings, ocrSettings.Region, includedPages, docProcess, wfd);
             }
 
             throw new NotImplementedException("Unknown OcrEngineType: " + ocrSettings.OcrEngineType);
