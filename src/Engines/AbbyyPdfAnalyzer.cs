@@ -322,7 +322,7 @@ internal class AbbyyPdfAnalyzer
                 .ToList();
 
             // Build lookup: OCR word text → list of OCR bboxes containing that word.
-            var ocrExactDupLookup = allLayoutWords
+            var ocrBoxesByText = allLayoutWords
                 .GroupBy(b => b.Text, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
                     g => g.Key,
@@ -363,7 +363,7 @@ internal class AbbyyPdfAnalyzer
                     // Only segments with enough letters whose text matches a single OCR word
                     // are compared by position.
                     if (segText.Count(char.IsLetter) < MeaningfulWordMinLength
-                        || !ocrExactDupLookup.TryGetValue(segText, out var matchingOcrBoxes)
+                        || !ocrBoxesByText.TryGetValue(segText, out var matchingOcrBoxes)
                         || matchingOcrBoxes.Count > RogueSegmentMaxOcrDuplicates)
                     {
                         continue;
