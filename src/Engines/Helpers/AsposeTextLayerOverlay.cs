@@ -74,12 +74,12 @@ namespace CEActRecognition.Engines.Helpers
 
                             // ① normalised → device‑pixels
                             double dx = offX + w.Left * devW;
-                            double dwp = w.Height * devH; // glyph height ≈ word height
-                            double dww = w.Width * devW; // glyph width ≈ word width
+                            double wordHeight = w.Height * devH; // glyph height ≈ word height
+                            double wordWidth = w.Width * devW; // glyph width ≈ word width
                             double baseY = offY + (1.0f - w.Top - w.Height) * devH + 0;
 
                             // ② locate font for this run
-                            float charPx =  (float)Math.Max(1, Math.Min(dwp * 0.85, 72));
+                            float charPx =  (float)Math.Max(1, Math.Min(wordHeight * 0.85, 72));
 
                             // ③ run‑renderer: one run per word, identical for all pages
 
@@ -90,11 +90,11 @@ namespace CEActRecognition.Engines.Helpers
                             ts.ForegroundColor = Aspose.Pdf.Color.Transparent;
                             ts.RenderingMode = Aspose.Pdf.Text.TextRenderingMode.Invisible;
 
-                            if (dww > 0)
+                            if (wordWidth > 0)
                             {
                                 double mw = ts.MeasureString(w.Text); // width in px for FontSize
                                 if (mw > 0)
-                                    ts.HorizontalScaling = (float)((dww / mw) * 100.0);
+                                    ts.HorizontalScaling = (float)((wordWidth / mw) * 100.0);
                             }
 
                             tf.Position = new Aspose.Pdf.Text.Position(dx, baseY);
