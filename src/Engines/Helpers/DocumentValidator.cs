@@ -59,12 +59,12 @@ namespace CEActRecognition.Engines.Helpers
             List<Rectangle> rects = new List<Rectangle>();
 
             // Create ImagePlacementAbsorber object to visit images
-            ImagePlacementAbsorber abs = new ImagePlacementAbsorber();
+            ImagePlacementAbsorber imageAbsorber = new ImagePlacementAbsorber();
 
-            page.Accept(abs);
+            page.Accept(imageAbsorber);
 
             // After visiting is accomplished, you can get information usind following way.
-            foreach (var imagePlacement in abs.ImagePlacements)
+            foreach (var imagePlacement in imageAbsorber.ImagePlacements)
             {
                 rects.Add(imagePlacement.Rectangle);
             }
