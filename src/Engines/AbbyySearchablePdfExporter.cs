@@ -48,12 +48,12 @@ namespace CEActRecognition.Engines
             exportParams.Colority = PictureColorityModeEnum.PCM_Color;
             exportParams.MRCMode = PDFMRCModeEnum.PMRC_None;
 
-            var chosenCompressionParams = exportParams.PictureCompressionParams;
+            var compressionParams = exportParams.PictureCompressionParams;
 
-            chosenCompressionParams.BwPictureFormats = (int)PDFPictureCompressionFormatsEnum.PCP_AccurateGSfax;
-            chosenCompressionParams.ColorPictureFormats = (int)PDFPictureCompressionFormatsEnum.PCP_JPEG;
-            chosenCompressionParams.JpegQuality = 45;
-            chosenCompressionParams.GrayPictureFormats = (int)PDFPictureCompressionFormatsEnum.PCP_JPEG;
+            compressionParams.BwPictureFormats = (int)PDFPictureCompressionFormatsEnum.PCP_AccurateGSfax;
+            compressionParams.ColorPictureFormats = (int)PDFPictureCompressionFormatsEnum.PCP_JPEG;
+            compressionParams.JpegQuality = 45;
+            compressionParams.GrayPictureFormats = (int)PDFPictureCompressionFormatsEnum.PCP_JPEG;
 
             _progress.Report(new ProgressMessage("Using JPEG compression (color source).", _processId, ProgressTypes.Status));
 
@@ -73,9 +73,9 @@ namespace CEActRecognition.Engines
                 int dpi = Math.Max(1, img.XResolution);
                 double wIn = (double)img.Width / dpi;
                 double hIn = (double)img.Height / dpi;
-                double short_ = Math.Min(wIn, hIn);
-                double long_ = Math.Max(wIn, hIn);
-                return short_ > A4WidthInches + 2.0 || long_ > A4HeightInches + 2.0;
+                double shortSide = Math.Min(wIn, hIn);
+                double longSide = Math.Max(wIn, hIn);
+                return shortSide > A4WidthInches + 2.0 || longSide > A4HeightInches + 2.0;
             }
             catch { return false; }
         }
