@@ -82,13 +82,13 @@ namespace CEActRecognition.Engines
 
                 // ### RUN OCR ###
                 // Large pages ( > A4 ) → Book
-                AbbyyProfiles bwProf = AbbyySearchablePdfExporter.IsLargerThanA4(frDocument.Pages[0])
+                AbbyyProfiles ocrProfile = AbbyySearchablePdfExporter.IsLargerThanA4(frDocument.Pages[0])
                     ? AbbyyProfiles.DocumentConversion_Accuracy_Book
                     : AbbyyProfiles.DocumentConversion_Accuracy_SinglePage;
 
-                engine.LoadPredefinedProfile(bwProf.ToString());
+                engine.LoadPredefinedProfile(ocrProfile.ToString());
                 progress.Report(new ProgressMessage(
-                    $"Using OCR profile '{bwProf}' for '{Path.GetFileName(srcFile)}'.", processId, ProgressTypes.Status));
+                    $"Using OCR profile '{ocrProfile}' for '{Path.GetFileName(srcFile)}'.", processId, ProgressTypes.Status));
 
                 _ocrProcessor.PerformOcr(
                     currMedia, frDocument, srcFile, engine,
