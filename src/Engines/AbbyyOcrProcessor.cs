@@ -115,7 +115,7 @@ internal class AbbyyOcrProcessor
     public void ParseXmlResult(string xmlFile, OcrEngineAbbyySettings abbyyOcrSettings, OcrResult ocrResult)
     {
         var pageCountHolder = ocrResult.Pages.Count;
-        var lp = 0;
+        var chunkLineCount = 0;
         var xmlString = new StringBuilder();
 
         using (var file = File.Open(xmlFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -125,8 +125,8 @@ internal class AbbyyOcrProcessor
             string line;
             while ((line = sr.ReadLine()) != null)
             {
-                lp++;
-                if (lp > 50000 && line.StartsWith("<page width="))
+                chunkLineCount++;
+                if (chunkLineCount > 50000 && line.StartsWith("<page width="))
                 {
                     xmlString.AppendLine("</document>");
                     var parser = new AbbyyParser();
@@ -134,7 +134,7 @@ internal class AbbyyOcrProcessor
                     pageCountHolder = ocrResult.Pages.Count;
                     parser.ParseHOcr(fileChunk, ocrResult, null, pageCountHolder, abbyyOcrSettings?.WordSepExcludedChars, abbyyOcrSettings);
                     xmlString.Clear();
-                    lp = 0;
+                    chunkLineCount = 0;
                 }
 
                 xmlString.AppendLine(line);
@@ -207,7 +207,7 @@ internal class AbbyyOcrProcessor
             jpg.Quality = 75;
             for (var i = 0; i < frDocument.Pages.Count; i++)
             {
-                var np = path + i.ToString().PadLeft(5, '0') + ".jpg";
+                var imageFileName = path + i.ToString().PadLeft(5, '0') + ".jpg";
 
                 var modif = engine.CreateImageModification();
                 frDocument.Pages[i].Layout.Clean();
@@ -235,14 +235,14 @@ internal class AbbyyOcrProcessor
 
                 if (currMedia.IsForceHighQualityValidationImages)
                 {
-                    frDocument.Pages[i].ImageDocument.ColorImage.WriteToFile(np, ImageFileFormatEnum.IFF_PNG, null, null);
+                    frDocument.Pages[i].ImageDocument.ColorImage.WriteToFile(imageFileName, ImageFileFormatEnum.IFF_PNG, null, null);
                 }
                 else
                 {
-                    frDocument.Pages[i].ImageDocument.ColorImage.WriteToFile(np, ImageFileFormatEnum.IFF_JPEG, modif, jpg);
+                    frDocument.Pages[i].ImageDocument.ColorImage.WriteToFile(imageFileName, ImageFileFormatEnum.IFF_JPEG, modif, jpg);
                 }
 
-                currMedia.ValidationPages.Add(new ValidationPage(np, i));
+                currMedia.ValidationPages.Add(new ValidationPage(imageFileName, i));
             }
         }
     }
