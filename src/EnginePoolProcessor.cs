@@ -91,7 +91,7 @@ namespace CEActRecognition
             Exception exThread = null;
             // Zone-removal colour; stays 0 when zone removal is off and is passed to the engine
             // either way.
-            int shade = 0;
+            int removalColor = 0;
 
             // With only a few pages and plain OCR use single threaded OCR
             if (docProcess.CurrentExportDocuments.Sum(p => p.Media.Count()) < 4 && !settings.OcrSettings.IsDefault && settings.PdfExportSettings.IsDefault
@@ -103,14 +103,14 @@ namespace CEActRecognition
                 var ocrEngine = new OcrEngineAbbyy(progress, processId, ct);
                 foreach (var doc in docProcess.CurrentExportDocuments)
                 {
-                    List<OcrLine> docLines = null;
-                    // A null or default zone-removal profile leaves docLines null, so no zones are
+                    List<OcrLine> removalZones = null;
+                    // A null or default zone-removal profile leaves removalZones null, so no zones are
                     // blanked for this document.
                     if (settings.ZoneRemovalSettings != null && !settings.ZoneRemovalSettings.IsDefault)
                     {
                         CEActZoneRemoval.Settings.ZoneRemovalSettings zoneRemovalSettings = settings.ZoneRemovalSettings as CEActZoneRemoval.Settings.ZoneRemovalSettings;
-                        docLines = new List<OcrLine>();
-                        shade = zoneRemovalSettings.AbbyyRemovalColor;
+                        removalZones = new List<OcrLine>();
+                        removalColor = zoneRemovalSettings.AbbyyRemovalColor;
 
                         // Only fields with at least one extracted alternative can contribute
                         // zones.
@@ -128,7 +128,7 @@ namespace CEActRecognition
                                 // never blanked.
                                 foreach (var alt in field.Alternatives.Where(p => p.Line != null && !(p.Line.Left == 0 && p.Line.Right == 100 && p.Line.Top == 0 && p.Line.Bottom == 100)))
                                 {
-                                    docLines.Add(alt.Line);
+                                    removalZones.Add(alt.Line);
                                 }
                             }
                         }
@@ -141,7 +141,7 @@ namespace CEActRecognition
                         // Each page is recognised on its own with the OCR settings' region and
                         // this document's zone list; the results are appended to any already on
                         // the media before duplicates are removed.
-                        media.OcrResults.AddRange(ocrEngine.PerformRecogZoneRemoval(new List<string>{media.FileName}, settings.OcrSettings as Settings.OcrSettings, (settings.OcrSettings as Settings.OcrSettings).Region, null, docProcess, doc, docLines, shade));
+                        media.OcrResults.AddRange(ocrEngine.PerformRecogZoneRemoval(new List<string>{media.FileName}, settings.OcrSettings as Settings.OcrSettings, (settings.OcrSettings as Settings.OcrSettings).Region, null, docProcess, doc, removalZones, removalColor));
 
                         //Avoid duplicate OCR results on same doc
                         media.OcrResults = media.OcrResults.Distinct().ToList();
@@ -160,7 +160,7 @@ namespace CEActRecognition
 
                         // Documents split in this run, kept so that only they are merged back
                         // after recognition.
-                        List<WorkflowDocument> docsCpy = new List<WorkflowDocument>();
+                        List<WorkflowDocument> splitDocs = new List<WorkflowDocument>();
                         // Page files created by splitting, deleted once merging is done.
                         List<string> paths = new List<string>();
                         var ocrEngine = new OcrEngineAbbyy(progress, processId, ct);
@@ -189,7 +189,7 @@ namespace CEActRecognition
                                         {
                                             // Only documents that still have media after splitting
                                             // are merged and cleaned up later.
-                                            docsCpy.Add(doc);
+                                            splitDocs.Add(doc);
                                             paths.AddRange(doc.Media.Select(p => p.FileName));
                                         }
                                     }
@@ -216,7 +216,7 @@ namespace CEActRecognition
                             // run.
                             PerformRecog(docProcess.CurrentExportDocuments, settings, docProcess);
 
-                            foreach (var doc in docsCpy)
+                            foreach (var doc in splitDocs)
                             {
                                 try
                                 {
