@@ -290,8 +290,7 @@ namespace CEActRecognition
                 progress.Report(new ProgressMessage("Initializing engines pool...", processId, ProgressTypes.Status));
                 // Pool size is the smaller of CPU count and page count; e.g. 8 CPUs and 3 pages
                 // give 3 engines.
-                int numberOfCpus = Environment.ProcessorCount;
-                enginesPool = new EnginesPool(Math.Min(numberOfCpus, fileCount), AbbyyEngine.GetCustomerProjectId(), 120000)
+                enginesPool = new EnginesPool(Math.Min(Environment.ProcessorCount, fileCount), AbbyyEngine.GetCustomerProjectId(), 120000)
                 {
                     AutoRecycleUsageCount = 100
                 };
