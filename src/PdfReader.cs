@@ -132,9 +132,9 @@ namespace CEActRecognition
         {
 
 
-            int loops = pdfDocument.Pages.Count;
+            int pageCount = pdfDocument.Pages.Count;
 
-            for (int pageIndex = 1; pageIndex <= loops; pageIndex++)
+            for (int pageIndex = 1; pageIndex <= pageCount; pageIndex++)
             {
                 if (pagesToExtract == null || pagesToExtract.Contains(pageIndex + offset))
                 {
@@ -215,7 +215,7 @@ namespace CEActRecognition
                         {
                             var newLine = new OcrLine();
                             var avgWidth = l.Words.Select(p => p.Width).Average() / 2;
-                            var og = new OcrWord()
+                            var mergedWord = new OcrWord()
                             {
                                 Height = l.Words[0].Height,
                                 Width = l.Words[0].Width,
@@ -223,22 +223,22 @@ namespace CEActRecognition
                                 Text = l.Words[0].Text,
                                 Top = l.Words[0].Top
                             };
-                            newLine.Words.Add(og);
-                            newWords.Add(og);
+                            newLine.Words.Add(mergedWord);
+                            newWords.Add(mergedWord);
                             for (int i = 1; i < l.Words.Count; i++)
                             {
                                 var w = l.Words[i];
                                 // Merge words if the distance between them is low
-                                if (w.Left - og.Right < avgWidth)
+                                if (w.Left - mergedWord.Right < avgWidth)
                                 {
-                                    og.Width = w.Right - og.Left;
-                                    og.Text += w.Text;
-                                    og.Top = Math.Min(w.Top, og.Top);
+                                    mergedWord.Width = w.Right - mergedWord.Left;
+                                    mergedWord.Text += w.Text;
+                                    mergedWord.Top = Math.Min(w.Top, mergedWord.Top);
                                     continue;
                                 }
-                                og = new OcrWord() { Height = w.Height, Width = w.Width, Left = w.Left, Text = w.Text, Top = w.Top };
-                                newLine.Words.Add(og);
-                                newWords.Add(og);
+                                mergedWord = new OcrWord() { Height = w.Height, Width = w.Width, Left = w.Left, Text = w.Text, Top = w.Top };
+                                newLine.Words.Add(mergedWord);
+                                newWords.Add(mergedWord);
                             }
                             newLines.Add(newLine);
                         }
