@@ -88,8 +88,8 @@ namespace CEActRecognition.Settings
             {
                 if (barcodeLocatorId == default)
                 {
-                    IGuidIdentified profile = GetBarcodeLocator?.Invoke(barcodeLocatorId);
-                    barcodeLocatorId = profile?.Id ?? Guid.Empty;
+                    IGuidIdentified locator = GetBarcodeLocator?.Invoke(barcodeLocatorId);
+                    barcodeLocatorId = locator?.Id ?? Guid.Empty;
                 }
                 return barcodeLocatorId;
             }
@@ -104,8 +104,7 @@ namespace CEActRecognition.Settings
         {
             get
             {
-                Guid id = barcodeLocatorId;
-                if (id.Equals(default(Guid)))
+                if (barcodeLocatorId.Equals(default(Guid)))
                     return null;
                 if (GetBarcodeLocator != null)
                     return GetBarcodeLocator(barcodeLocatorId);
