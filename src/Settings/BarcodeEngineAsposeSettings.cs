@@ -65,9 +65,7 @@ namespace CEActRecognition.Settings
         /// <returns>Элемент, в котором хранятся настройки</returns>
         public override XmlElement SaveToXml(XmlDocument xml)
         {
-            XmlElement xnMain = base.SaveToXml(xml);
-
-            return xnMain;
+            return base.SaveToXml(xml);
         }
 
         /// <summary>

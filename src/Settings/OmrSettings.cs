@@ -45,8 +45,7 @@ namespace CEActRecognition.Settings
 
         override public List<ValidateResult> Validate()
         {
-            var listRet = new List<ValidateResult>();
-            return listRet;
+            return new List<ValidateResult>();
         }
 
     }

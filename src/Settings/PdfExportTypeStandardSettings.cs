@@ -32,8 +32,7 @@ namespace CEActRecognition.Settings
 
         public override XmlElement SaveToXml(XmlDocument xml)
         {
-            XmlElement xn = base.SaveToXml(xml);
-            return xn;
+            return base.SaveToXml(xml);
         }
 
         public override PdfExportTypeSettings LoadFromXml(XmlNode xnMain, bool optional)
