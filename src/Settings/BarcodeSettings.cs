@@ -198,10 +198,10 @@ namespace CEActRecognition.Settings
                 {
                     result.Add(new ValidateResult("WriteDeskewedCoordinates must be equal on the included OCR profile", ValidateResult.Weights.Error));
                 }
-                var cs = (this.IncludedOcrSettings as OcrSettings).ImageCleanupAdvancedSettings as CleanupAdvancedSettings;
-                if (cs != null && !cs.IsDefault)
+                var advancedCleanup = (this.IncludedOcrSettings as OcrSettings).ImageCleanupAdvancedSettings as CleanupAdvancedSettings;
+                if (advancedCleanup != null && !advancedCleanup.IsDefault)
                 {
-                    if (cs.ConvertToBw.IsEnabled || cs.CorrectResolution != -1 || cs.CropImage || cs.EnhanceLocalContrast || cs.EqualizeBrightness != CEActImageCleanup.Settings.AdvancedCleanupBrightness.Off || cs.NoiseRemoval.IsEnabled || cs.RemoveGarbage != -1 || cs.RemoveMotionBlur || cs.RemoveObjects.IsEnabled || cs.SmoothTexture)
+                    if (advancedCleanup.ConvertToBw.IsEnabled || advancedCleanup.CorrectResolution != -1 || advancedCleanup.CropImage || advancedCleanup.EnhanceLocalContrast || advancedCleanup.EqualizeBrightness != CEActImageCleanup.Settings.AdvancedCleanupBrightness.Off || advancedCleanup.NoiseRemoval.IsEnabled || advancedCleanup.RemoveGarbage != -1 || advancedCleanup.RemoveMotionBlur || advancedCleanup.RemoveObjects.IsEnabled || advancedCleanup.SmoothTexture)
                     {
                         result.Add(new ValidateResult("An Ocr profile included in a barcode profile has limited cleanup options allowed (only InvertImage, Deskew, CorrectGeometricalDistortions, AutoRotation). All other cleanup settings are executed during image preparation and applied once for both Barcode and Ocr Settings and must be set at the Barcode profile as it will always be executed first", ValidateResult.Weights.Error));
                     }

@@ -69,9 +69,9 @@ namespace CEActRecognition.Settings
         {
             XmlElement xn = base.SaveToXml(xml);
 
-            XmlElement xnRecognitionType = xml.CreateElement("OcrEngineType");
-            xnRecognitionType.InnerText = ((int)OcrEngineType).ToString();
-            xn.AppendChild(xnRecognitionType);
+            XmlElement xnOcrEngineType = xml.CreateElement("OcrEngineType");
+            xnOcrEngineType.InnerText = ((int)OcrEngineType).ToString();
+            xn.AppendChild(xnOcrEngineType);
 
             xn.AppendChild(OcrEngineSettings.SaveToXml(xml));
 
@@ -202,8 +202,8 @@ namespace CEActRecognition.Settings
                 if (!(Region.LocX == 0 && Region.LocY == 0 && Region.Width == 100 && Region.Height == 100) &&
                    ImageCleanupAdvancedSettings as CEActImageCleanup.Settings.CleanupAdvancedSettings != null)
                 {
-                    var tmp = ImageCleanupAdvancedSettings as CEActImageCleanup.Settings.CleanupAdvancedSettings;
-                    if (tmp.DeskewImage || tmp.CorrectGeometricalDistortions)
+                    var advancedCleanup = ImageCleanupAdvancedSettings as CEActImageCleanup.Settings.CleanupAdvancedSettings;
+                    if (advancedCleanup.DeskewImage || advancedCleanup.CorrectGeometricalDistortions)
                     {
                         results.Add(new CECommon.Interfaces.ValidateResult("Using a specific region is not allowed with cleanup containing Deskew or Correct geometrical distortions", CECommon.Interfaces.ValidateResult.Weights.Error));
                     }
@@ -212,12 +212,12 @@ namespace CEActRecognition.Settings
             }
             if (ImageCleanupAdvancedSettings.IsDefault == false && IncludedBarcodeSettings != null && IncludedBarcodeSettings.IsDefault == false)
             {
-                var tmp = ImageCleanupAdvancedSettings as CEActImageCleanup.Settings.CleanupAdvancedSettings;
-                if (tmp != null &&
-                    (tmp.ConvertToBw.IsEnabled || tmp.CorrectResolution != -1 || tmp.CropImage ||
-                    tmp.EnhanceLocalContrast || tmp.EqualizeBrightness != CEActImageCleanup.Settings.AdvancedCleanupBrightness.Off ||
-                    tmp.NoiseRemoval.IsEnabled || tmp.RemoveGarbage != -1 || tmp.RemoveMotionBlur ||
-                    tmp.RemoveObjects.IsEnabled || tmp.SmoothTexture))
+                var advancedCleanup = ImageCleanupAdvancedSettings as CEActImageCleanup.Settings.CleanupAdvancedSettings;
+                if (advancedCleanup != null &&
+                    (advancedCleanup.ConvertToBw.IsEnabled || advancedCleanup.CorrectResolution != -1 || advancedCleanup.CropImage ||
+                    advancedCleanup.EnhanceLocalContrast || advancedCleanup.EqualizeBrightness != CEActImageCleanup.Settings.AdvancedCleanupBrightness.Off ||
+                    advancedCleanup.NoiseRemoval.IsEnabled || advancedCleanup.RemoveGarbage != -1 || advancedCleanup.RemoveMotionBlur ||
+                    advancedCleanup.RemoveObjects.IsEnabled || advancedCleanup.SmoothTexture))
                 {
                     results.Add(new CECommon.Interfaces.ValidateResult("An Ocr profile containing an included barcode profile has limited cleanup options allowed (only InvertImage, Deskew, CorrectGeometricalDistortions, AutoRotation). All other cleanup settings are executed during image preparation and applied once for both Barcode and Ocr Settings and must be set at the Barcode profile as it will always be executed first", CECommon.Interfaces.ValidateResult.Weights.Error));
                 }
