@@ -106,7 +106,7 @@ namespace CEActRecognition.Settings
                 if (GetImageCleanupAdvancedSettings != null)
                     return GetImageCleanupAdvancedSettings(this.imageCleanupAdvancedSettingsId);
                 else
-                    return (SettingsProfile)StoredProfiles.FirstOrDefault(p => p is CleanupAdvancedSettings);
+                    return StoredProfiles.FirstOrDefault(p => p is CleanupAdvancedSettings);
             }
         }
         public Guid PdfExportSettingsId
@@ -127,7 +127,7 @@ namespace CEActRecognition.Settings
                 if (GetPdfExportSettings != null)
                     return GetPdfExportSettings(this.pdfExportSettingsId);
                 else
-                    return (SettingsProfile)StoredProfiles.FirstOrDefault(p => p is PdfExportSettings);
+                    return StoredProfiles.FirstOrDefault(p => p is PdfExportSettings);
             }
         }
         public Guid ZoneRemovalSettingsId
@@ -149,7 +149,7 @@ namespace CEActRecognition.Settings
                 if (GetZoneRemovalSettings != null)
                     return GetZoneRemovalSettings(this.zoneRemovalSettingsId);
                 else
-                    return (SettingsProfile)StoredProfiles.FirstOrDefault(p => p is ZoneRemovalSettings);
+                    return StoredProfiles.FirstOrDefault(p => p is ZoneRemovalSettings);
             }
         }
 
@@ -311,7 +311,7 @@ namespace CEActRecognition.Settings
                 }
                 if (this.PdfExportSettings?.IsDefault == false)
                 {
-                    if (this.PdfExportSettings is PdfExportSettings pdfOcrSettings && pdfOcrSettings.PdfExportType != PdfExportTypes.Abbyy)
+                    if (this.PdfExportSettings is PdfExportSettings pdfExportSettings && pdfExportSettings.PdfExportType != PdfExportTypes.Abbyy)
                         results.Add(new ValidateResult("Recognition activity can only be used with Advanced pdf export"));
                 }
 
@@ -323,9 +323,9 @@ namespace CEActRecognition.Settings
 
                 if (this.Locator != null)
                 {
-                    if (this.PdfExportSettings is PdfExportSettings pdfOcrSettings
-                        && pdfOcrSettings.PdfExportType == PdfExportTypes.Abbyy
-                        && !pdfOcrSettings.PdfExportTypeSettings.OcrSettings.IsDefault)
+                    if (this.PdfExportSettings is PdfExportSettings pdfExportSettings
+                        && pdfExportSettings.PdfExportType == PdfExportTypes.Abbyy
+                        && !pdfExportSettings.PdfExportTypeSettings.OcrSettings.IsDefault)
                     {
                         results.Add(new ValidateResult("A zone locator cannot be used in combination with searchable pdf generation"));
 
