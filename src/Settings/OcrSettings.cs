@@ -214,9 +214,9 @@ namespace CEActRecognition.Settings
             {
                 var advancedCleanup = ImageCleanupAdvancedSettings as CEActImageCleanup.Settings.CleanupAdvancedSettings;
                 if (advancedCleanup != null &&
-                    (advancedCleanup.ConvertToBw.IsEnabled || advancedCleanup.CorrectResolution != -1 || advancedCleanup.CropImage ||
+                    (advancedCleanup.ConvertToBw.IsEnabled || advancedCleanup.CorrectResolution != CEActImageCleanup.Settings.ResolutionCorrection.DontCorrect || advancedCleanup.CropImage ||
                     advancedCleanup.EnhanceLocalContrast || advancedCleanup.EqualizeBrightness != CEActImageCleanup.Settings.AdvancedCleanupBrightness.Off ||
-                    advancedCleanup.NoiseRemoval.IsEnabled || advancedCleanup.RemoveGarbage != -1 || advancedCleanup.RemoveMotionBlur ||
+                    advancedCleanup.NoiseRemoval.IsEnabled || advancedCleanup.RemoveGarbage != CEActImageCleanup.Settings.RemoveGarbage.Auto || advancedCleanup.RemoveMotionBlur ||
                     advancedCleanup.RemoveObjects.IsEnabled || advancedCleanup.SmoothTexture))
                 {
                     results.Add(new CECommon.Interfaces.ValidateResult("An Ocr profile containing an included barcode profile has limited cleanup options allowed (only InvertImage, Deskew, CorrectGeometricalDistortions, AutoRotation). All other cleanup settings are executed during image preparation and applied once for both Barcode and Ocr Settings and must be set at the Barcode profile as it will always be executed first", CECommon.Interfaces.ValidateResult.Weights.Error));
