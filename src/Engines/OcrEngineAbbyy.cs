@@ -728,7 +728,7 @@ namespace CEActRecognition.Engines
                             {
                                 if (pdfExportSettings.ResolutionLargeImage < 300)
                                 {
-                                    if (pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_ImageOnly || pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT)
+                                    if (pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_NOTEXT || pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT)
                                     {
                                         pdfExportParams.PictureCompressionParams.EnableSharpenFilter = true;
                                     }
@@ -743,7 +743,7 @@ namespace CEActRecognition.Engines
                             {
                                 if (pdfExportSettings.Resolution < 300)
                                 {
-                                    if (pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_ImageOnly || pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT)
+                                    if (pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_NOTEXT || pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT)
                                     {
                                         pdfExportParams.PictureCompressionParams.EnableSharpenFilter = true;
                                     }
