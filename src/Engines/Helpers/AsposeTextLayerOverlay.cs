@@ -76,7 +76,7 @@ namespace CEActRecognition.Engines.Helpers
                             double dx = offX + w.Left * devW;
                             double wordHeight = w.Height * devH; // glyph height ≈ word height
                             double wordWidth = w.Width * devW; // glyph width ≈ word width
-                            double baseY = offY + (1.0f - w.Top - w.Height) * devH + 0;
+                            double baseY = offY + (1.0f - w.Top - w.Height) * devH;
 
                             // ② locate font for this run
                             float charPx =  (float)Math.Max(1, Math.Min(wordHeight * 0.85, 72));
