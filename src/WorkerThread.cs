@@ -836,12 +836,12 @@ internal class WorkerThread
                             }
                         }
                     }
-                    PDFExportParams pDFExportParams = engine.CreatePDFExportParams();
-                    pDFExportParams.Colority = pdfExportFormatAbbyySettings.ColorModeAbbyy;
-                    pDFExportParams.CorrectColorDepth = true;
-                    pDFExportParams.MRCMode = pdfExportFormatAbbyySettings.MrcModeAbbyy;
-                    pDFExportParams.PDFAComplianceMode = pdfExportFormatAbbyySettings.PdfComplianceFormatAbbyy;
-                    pDFExportParams.TextExportMode = pdfExportFormatAbbyySettings.ExportModeAbbyy;
+                    PDFExportParams pdfExportParams = engine.CreatePDFExportParams();
+                    pdfExportParams.Colority = pdfExportFormatAbbyySettings.ColorModeAbbyy;
+                    pdfExportParams.CorrectColorDepth = true;
+                    pdfExportParams.MRCMode = pdfExportFormatAbbyySettings.MrcModeAbbyy;
+                    pdfExportParams.PDFAComplianceMode = pdfExportFormatAbbyySettings.PdfComplianceFormatAbbyy;
+                    pdfExportParams.TextExportMode = pdfExportFormatAbbyySettings.ExportModeAbbyy;
                     if (isAlternativeLargeImage)
                     {
                         // Below 300 resolution, and only in the PEM_CORRTEXT or PEM_NOTEXT text
@@ -849,39 +849,39 @@ internal class WorkerThread
                         // enables it.
                         if (pdfExportFormatAbbyySettings.ResolutionLargeImage < 300)
                         {
-                            if (pDFExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT ||
-                                pDFExportParams.TextExportMode == PDFExportModeEnum.PEM_NOTEXT)
+                            if (pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT ||
+                                pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_NOTEXT)
                             {
-                                pDFExportParams.PictureCompressionParams.EnableSharpenFilter = true;
+                                pdfExportParams.PictureCompressionParams.EnableSharpenFilter = true;
                             }
                         }
-                        pDFExportParams.Resolution = pdfExportFormatAbbyySettings.ResolutionLargeImage;
-                        pDFExportParams.PictureCompressionParams.JpegQuality = pdfExportFormatAbbyySettings.JpegQualityLargeImage;
-                        pDFExportParams.Scenario = pdfExportFormatAbbyySettings.ScenarioAbbyyLargeImage;
-                        pDFExportParams.PictureCompressionParams.ColorPictureFormats = (int)(pdfExportFormatAbbyySettings.ColorPictureFormatAbbyyLargeImage);
-                        pDFExportParams.PictureCompressionParams.BwPictureFormats = (int)pdfExportFormatAbbyySettings.BwPictureFormatAbbyyLargeImage;
+                        pdfExportParams.Resolution = pdfExportFormatAbbyySettings.ResolutionLargeImage;
+                        pdfExportParams.PictureCompressionParams.JpegQuality = pdfExportFormatAbbyySettings.JpegQualityLargeImage;
+                        pdfExportParams.Scenario = pdfExportFormatAbbyySettings.ScenarioAbbyyLargeImage;
+                        pdfExportParams.PictureCompressionParams.ColorPictureFormats = (int)(pdfExportFormatAbbyySettings.ColorPictureFormatAbbyyLargeImage);
+                        pdfExportParams.PictureCompressionParams.BwPictureFormats = (int)pdfExportFormatAbbyySettings.BwPictureFormatAbbyyLargeImage;
                     }
                     else
                     {
                         if (pdfExportFormatAbbyySettings.Resolution < 300)
                         {
-                            if (pDFExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT ||
-                                pDFExportParams.TextExportMode == PDFExportModeEnum.PEM_NOTEXT)
+                            if (pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_CORRTEXT ||
+                                pdfExportParams.TextExportMode == PDFExportModeEnum.PEM_NOTEXT)
                             {
-                                pDFExportParams.PictureCompressionParams.EnableSharpenFilter = true;
+                                pdfExportParams.PictureCompressionParams.EnableSharpenFilter = true;
                             }
                         }
-                        pDFExportParams.Resolution = pdfExportFormatAbbyySettings.Resolution;
-                        pDFExportParams.PictureCompressionParams.JpegQuality = pdfExportFormatAbbyySettings.JpegQuality;
-                        pDFExportParams.Scenario = pdfExportFormatAbbyySettings.ScenarioAbbyy;
-                        pDFExportParams.PictureCompressionParams.ColorPictureFormats = (int)(pdfExportFormatAbbyySettings.ColorPictureFormatAbbyy);
-                        pDFExportParams.PictureCompressionParams.BwPictureFormats = (int)pdfExportFormatAbbyySettings.BwPictureFormatAbbyy;
+                        pdfExportParams.Resolution = pdfExportFormatAbbyySettings.Resolution;
+                        pdfExportParams.PictureCompressionParams.JpegQuality = pdfExportFormatAbbyySettings.JpegQuality;
+                        pdfExportParams.Scenario = pdfExportFormatAbbyySettings.ScenarioAbbyy;
+                        pdfExportParams.PictureCompressionParams.ColorPictureFormats = (int)(pdfExportFormatAbbyySettings.ColorPictureFormatAbbyy);
+                        pdfExportParams.PictureCompressionParams.BwPictureFormats = (int)pdfExportFormatAbbyySettings.BwPictureFormatAbbyy;
                     }
                     // The PDF is written next to the image as the image's base name plus _cap.pdf.
                     // For example, scan_01.tif produces scan_01_cap.pdf. The medium's FileName is
                     // repointed to that PDF.
                     medium.FileName = Path.Combine(Path.GetDirectoryName(imageFile.FilePath), Path.GetFileNameWithoutExtension(imageFile.FilePath) + "_cap.pdf");
-                    frDocument.Export(medium.FileName, FileExportFormatEnum.FEF_PDF, pDFExportParams);
+                    frDocument.Export(medium.FileName, FileExportFormatEnum.FEF_PDF, pdfExportParams);
                 }
                 // Validation images are made only when the locator asks for them and this runs
                 // under the ActRecognition assembly. Earlier validation pages on the medium are
