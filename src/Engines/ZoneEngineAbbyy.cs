@@ -68,7 +68,7 @@ namespace CEActRecognition.Engines
                     clean.GeneratePrepareImageModeParams(pim, new CleanupAdvancedSettings()
                     {
                         DeskewImage = false,
-                        CorrectResolution = -1,
+                        CorrectResolution = ResolutionCorrection.DontCorrect,
                         CropImage = false,
                     }, false);
                     frDocument = AbbyyEngine.EngineLoader.Engine.CreateFRDocument();
