@@ -64,8 +64,8 @@ namespace CEActRecognition.Engines
 
                     // Create new document
                     var pim = AbbyyEngine.EngineLoader.Engine.CreatePrepareImageMode();
-                    var clean = new AbbyyImageModifier();
-                    clean.GeneratePrepareImageModeParams(pim, new CleanupAdvancedSettings()
+                    var imageModifier = new AbbyyImageModifier();
+                    imageModifier.GeneratePrepareImageModeParams(pim, new CleanupAdvancedSettings()
                     {
                         DeskewImage = false,
                         CorrectResolution = ResolutionCorrection.DontCorrect,
@@ -82,10 +82,10 @@ namespace CEActRecognition.Engines
                 region.AddRect((int)(field.Region.LocX * layout.Width / 100), (int)(field.Region.LocY * layout.Height / 100),
                     (int)((field.Region.LocX + field.Region.Width) * layout.Width / 100), (int)((field.Region.LocY + field.Region.Height) * layout.Height / 100));
 
-                var btmp = layout.Blocks.AddNew(BlockTypeEnum.BT_Text, region).GetAsTextBlock();
-                btmp.Name = field.Name;
-                btmp.RecognizerParams.TextTypes = (int)TextTypeEnum.TT_Normal;
-                btmp.RecognizerParams.FieldMarkingType = ocrSettings!.FieldMarkingType;
+                var textBlock = layout.Blocks.AddNew(BlockTypeEnum.BT_Text, region).GetAsTextBlock();
+                textBlock.Name = field.Name;
+                textBlock.RecognizerParams.TextTypes = (int)TextTypeEnum.TT_Normal;
+                textBlock.RecognizerParams.FieldMarkingType = ocrSettings!.FieldMarkingType;
                 ITextLanguage? language = null;
                 String? dictionaryLocalPath = ProjectsCollection.ParseRelativePath(ocrSettings.Dictionary?.ConnectionString, ocrSettings.Dictionary?.ProjectId ?? Guid.Empty);
                 if (ocrSettings.Languages.Any())
@@ -100,9 +100,9 @@ namespace CEActRecognition.Engines
                 }
                 if (language != null)
                 {
-                    btmp.RecognizerParams.TextLanguage = language;
+                    textBlock.RecognizerParams.TextLanguage = language;
                 }
-                btmp = null;
+                textBlock = null;
 
                 // Perform OCR on document
                 frDocument.Recognize(null, null);
@@ -110,15 +110,15 @@ namespace CEActRecognition.Engines
                 RegionF? pos = null;
 
                 // Process textual blocks
-                var l = layout.Blocks;
-                for (int i = 0; i < l.Count; i++)
+                var blocks = layout.Blocks;
+                for (int i = 0; i < blocks.Count; i++)
                 {
-                    if (l[i].Type == BlockTypeEnum.BT_Text)
+                    if (blocks[i].Type == BlockTypeEnum.BT_Text)
                     {
-                        IText textIfNeeded = l[i].GetAsTextBlock().Text;
-                        for (int j = 0; j < textIfNeeded.Paragraphs.Count; j++)
+                        IText blockText = blocks[i].GetAsTextBlock().Text;
+                        for (int j = 0; j < blockText.Paragraphs.Count; j++)
                         {
-                            IParagraph p = textIfNeeded.Paragraphs.Item(j);
+                            IParagraph p = blockText.Paragraphs.Item(j);
                             for (int k = 0; k < p.Words.Count; k++)
                             {
                                 IWord w = p.Words[k];
@@ -134,10 +134,10 @@ namespace CEActRecognition.Engines
                             }
                             sb.AppendLine();
                         }
-                        textIfNeeded = null;
+                        blockText = null;
                     }
                 }
-                l = null;
+                blocks = null;
 
                 layout = null;
                 region = null;
@@ -268,11 +268,11 @@ namespace CEActRecognition.Engines
                                 rgn.AddRect((int)(field.Region.LocX * width[page] / 100), (int)(field.Region.LocY * height[page] / 100),
                                     (int)((field.Region.LocX + field.Region.Width) * width[page] / 100), (int)((field.Region.LocY + field.Region.Height) * height[page] / 100));
 
-                                var btmp = layout.Blocks.AddNew(BlockTypeEnum.BT_Text, rgn).GetAsTextBlock();
-                                btmp.Name = field.Name;
-                                btmp.RecognizerParams.TextTypes = (int)TextTypeEnum.TT_Normal;
+                                var textBlock = layout.Blocks.AddNew(BlockTypeEnum.BT_Text, rgn).GetAsTextBlock();
+                                textBlock.Name = field.Name;
+                                textBlock.RecognizerParams.TextTypes = (int)TextTypeEnum.TT_Normal;
                                 var ocrSettings = field.OcrZoneSettings as OcrZoneSettings;
-                                btmp.RecognizerParams.FieldMarkingType = ocrSettings!.FieldMarkingType;
+                                textBlock.RecognizerParams.FieldMarkingType = ocrSettings!.FieldMarkingType;
                                 ITextLanguage? language = null;
                                 String? dictionaryLocalPath = ProjectsCollection.ParseRelativePath(ocrSettings.Dictionary?.ConnectionString, ocrSettings.Dictionary?.ProjectId ?? Guid.Empty);
                                 if (ocrSettings.Languages.Any())
@@ -287,9 +287,9 @@ namespace CEActRecognition.Engines
                                 }
                                 if (language != null)
                                 {
-                                    btmp.RecognizerParams.TextLanguage = language;
+                                    textBlock.RecognizerParams.TextLanguage = language;
                                 }
-                                btmp = null;
+                                textBlock = null;
                             }
                             layout = null;
                         }
@@ -310,12 +310,12 @@ namespace CEActRecognition.Engines
                                 IBlock block = blocks[i];
                                 if (block.Type == BlockTypeEnum.BT_Text)
                                 {
-                                    IText textIfNeeded = block.GetAsTextBlock().Text;
+                                    IText blockText = block.GetAsTextBlock().Text;
                                     var field = regFields.First(p => p.Name.Equals(block.Name));
                                     field.Results.Add(new List<IAlternative>());
-                                    for (int j = 0; j < textIfNeeded.Paragraphs.Count; j++)
+                                    for (int j = 0; j < blockText.Paragraphs.Count; j++)
                                     {
-                                        var words = textIfNeeded.Paragraphs.Item(j).Words;
+                                        var words = blockText.Paragraphs.Item(j).Words;
                                         for (int k = 0; k < words.Count; k++)
                                         {
                                             var word = words[k];
@@ -394,66 +394,66 @@ namespace CEActRecognition.Engines
                                     regions[page].Add(region);
                                     break;
                                 case ZoneLocatorFieldTypes.Omr:
-                                    var omtmp = blocks.AddNew(BlockTypeEnum.BT_Checkmark, region, 0).GetAsCheckmarkBlock();
-                                    omtmp.Name = sField.Name;
-                                    omtmp.CheckmarkType = ((sField as IZoneLocatorOmrField)!.OmrSettings as OmrSettings)!.CheckmarkType;
-                                    omtmp.IsCorrectionEnabled = false;
+                                    var checkmarkBlock = blocks.AddNew(BlockTypeEnum.BT_Checkmark, region, 0).GetAsCheckmarkBlock();
+                                    checkmarkBlock.Name = sField.Name;
+                                    checkmarkBlock.CheckmarkType = ((sField as IZoneLocatorOmrField)!.OmrSettings as OmrSettings)!.CheckmarkType;
+                                    checkmarkBlock.IsCorrectionEnabled = false;
                                     break;
                                 case ZoneLocatorFieldTypes.Text:
-                                    var btmp = blocks.AddNew(BlockTypeEnum.BT_Text, region, 0).GetAsTextBlock();
-                                    btmp.Name = sField.Name;
+                                    var textBlock = blocks.AddNew(BlockTypeEnum.BT_Text, region, 0).GetAsTextBlock();
+                                    textBlock.Name = sField.Name;
                                     if (!(sField as IZoneLocatorTextField)!.OcrZoneSettings.IsDefault)
                                     {
                                         var ocrSettings = (sField as IZoneLocatorTextField)!.OcrZoneSettings as OcrZoneSettings;
-                                        btmp.RecognizerParams.OneLinePerBlock = true;
-                                        btmp.RecognizerParams.FieldMarkingType = ocrSettings!.FieldMarkingType;
-                                        var mockBtmp = (sField as IZoneLocatorTextField)!.OcrZoneSettings as OcrZoneSettings;
+                                        textBlock.RecognizerParams.OneLinePerBlock = true;
+                                        textBlock.RecognizerParams.FieldMarkingType = ocrSettings!.FieldMarkingType;
+                                        var zoneSettings = (sField as IZoneLocatorTextField)!.OcrZoneSettings as OcrZoneSettings;
                                         ITextLanguage? language = null;
                                         if (!(String.IsNullOrWhiteSpace(ocrSettings.Pattern) && String.IsNullOrWhiteSpace(ocrSettings.CharSet)))
                                         {
                                             language = engine.CreateLanguageDatabase().CreateTextLanguage();
-                                            IBaseLanguage tmpBaseLang = language.BaseLanguages.AddNew();
-                                            tmpBaseLang.set_LetterSet(BaseLanguageLetterSetEnum.BLLS_Alphabet, ocrSettings.CharSet);
-                                            tmpBaseLang.IsNaturalLanguage = false;
-                                            tmpBaseLang.AllowWordsFromDictionaryOnly = true;
-                                            var regex = tmpBaseLang.DictionaryDescriptions.AddNew(DictionaryTypeEnum.DT_RegularExpression).GetAsRegExpDictionaryDescription();
+                                            IBaseLanguage baseLanguage = language.BaseLanguages.AddNew();
+                                            baseLanguage.set_LetterSet(BaseLanguageLetterSetEnum.BLLS_Alphabet, ocrSettings.CharSet);
+                                            baseLanguage.IsNaturalLanguage = false;
+                                            baseLanguage.AllowWordsFromDictionaryOnly = true;
+                                            var regex = baseLanguage.DictionaryDescriptions.AddNew(DictionaryTypeEnum.DT_RegularExpression).GetAsRegExpDictionaryDescription();
                                             regex.SetText(ocrSettings.Pattern);
                                         }
                                         else
                                         {
-                                            String? dictionaryLocalPath = ProjectsCollection.ParseRelativePath(mockBtmp?.Dictionary?.ConnectionString, mockBtmp?.Dictionary?.ProjectId ?? new Guid());
-                                            if (mockBtmp != null && mockBtmp.Languages.Any())
+                                            String? dictionaryLocalPath = ProjectsCollection.ParseRelativePath(zoneSettings?.Dictionary?.ConnectionString, zoneSettings?.Dictionary?.ProjectId ?? new Guid());
+                                            if (zoneSettings != null && zoneSettings.Languages.Any())
                                             {
-                                                AbbyyEngine.GenerateLanguages(mockBtmp.Languages, out var languageDB, out var finalLanguage, engine);
+                                                AbbyyEngine.GenerateLanguages(zoneSettings.Languages, out var languageDB, out var finalLanguage, engine);
                                                 language = languageDB.CreateCompoundTextLanguage(finalLanguage);
-                                                language = AbbyyEngine.GenerateDictionary(dictionaryLocalPath, language, mockBtmp.AllowWordsFromDictionaryOnly, engine);
+                                                language = AbbyyEngine.GenerateDictionary(dictionaryLocalPath, language, zoneSettings.AllowWordsFromDictionaryOnly, engine);
                                             }
                                             else
                                             {
-                                                language = AbbyyEngine.GenerateDictionary(dictionaryLocalPath, null, mockBtmp!.AllowWordsFromDictionaryOnly, engine);
+                                                language = AbbyyEngine.GenerateDictionary(dictionaryLocalPath, null, zoneSettings!.AllowWordsFromDictionaryOnly, engine);
                                             }
                                         }
                                         if (language != null)
                                         {
-                                            btmp.RecognizerParams.TextLanguage = language;
+                                            textBlock.RecognizerParams.TextLanguage = language;
                                         }
                                     }
                                     if (!(sField as IZoneLocatorTextField)!.IcrSettings.IsDefault)
                                     {
                                         var icrSettings = (((sField as IZoneLocatorTextField)!.IcrSettings as IcrSettings)?.RecoixnoMexSettings as IcrEngineAbbyySettings)!;
-                                        btmp.RecognizerParams.TextTypes = (int)TextTypeEnum.TT_Handprinted;
-                                        btmp.RecognizerParams.FieldMarkingType = icrSettings!.FieldMarkingType;
-                                        btmp.RecognizerParams.CellsCount = (sField as IZoneLocatorTextField)!.CellCount;
+                                        textBlock.RecognizerParams.TextTypes = (int)TextTypeEnum.TT_Handprinted;
+                                        textBlock.RecognizerParams.FieldMarkingType = icrSettings!.FieldMarkingType;
+                                        textBlock.RecognizerParams.CellsCount = (sField as IZoneLocatorTextField)!.CellCount;
                                         var language = engine.CreateLanguageDatabase().CreateTextLanguage();
-                                        var tmpBaseLang = language.BaseLanguages.AddNew();
-                                        tmpBaseLang.set_LetterSet(BaseLanguageLetterSetEnum.BLLS_Alphabet, icrSettings.CharSet);
-                                        tmpBaseLang.IsNaturalLanguage = false;
-                                        tmpBaseLang.AllowWordsFromDictionaryOnly = true;
-                                        var regex = tmpBaseLang.DictionaryDescriptions.AddNew(FREngine.DictionaryTypeEnum.DT_RegularExpression).GetAsRegExpDictionaryDescription();
+                                        var baseLanguage = language.BaseLanguages.AddNew();
+                                        baseLanguage.set_LetterSet(BaseLanguageLetterSetEnum.BLLS_Alphabet, icrSettings.CharSet);
+                                        baseLanguage.IsNaturalLanguage = false;
+                                        baseLanguage.AllowWordsFromDictionaryOnly = true;
+                                        var regex = baseLanguage.DictionaryDescriptions.AddNew(FREngine.DictionaryTypeEnum.DT_RegularExpression).GetAsRegExpDictionaryDescription();
                                         regex.SetText(icrSettings.Pattern);
-                                        btmp.RecognizerParams.TextLanguage = language;
+                                        textBlock.RecognizerParams.TextLanguage = language;
                                     }
-                                    btmp = null;
+                                    textBlock = null;
                                     break;
                             }
                             region = null;
@@ -484,12 +484,12 @@ namespace CEActRecognition.Engines
                             IBlock block = layout.Blocks[i];
                             if (block.Type == BlockTypeEnum.BT_Text)
                             {
-                                IText textIfNeeded = block.GetAsTextBlock().Text;
+                                IText blockText = block.GetAsTextBlock().Text;
                                 var field = fields.First(p => p.Name.Equals(block.Name))!;
                                 field.Results.Add(new List<IAlternative>());
-                                for (int j = 0; j < textIfNeeded.Paragraphs.Count; j++)
+                                for (int j = 0; j < blockText.Paragraphs.Count; j++)
                                 {
-                                    var paragraph = textIfNeeded.Paragraphs.Item(j);
+                                    var paragraph = blockText.Paragraphs.Item(j);
                                     var text = paragraph.Text;
                                     var ocrWord = new OcrWord
                                     {
