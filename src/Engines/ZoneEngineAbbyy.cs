@@ -246,8 +246,8 @@ namespace CEActRecognition.Engines
                 }
 
                
-                int zone = 0;
-                int page2 = 0;
+                int docPageIndex = 0;
+                int docIndex = 0;
 
                 //2025-08-25 Running in separate loop to avoid bug, where 2 zones having the same name.
                 if(regFields.Any())
@@ -302,8 +302,8 @@ namespace CEActRecognition.Engines
                     {
                         if (searchablePages.Contains(page))
                         {
-                            while (page >= startIndexes[page2 + 1]) page2++;
-                            zone = page - startIndexes[page2];
+                            while (page >= startIndexes[docIndex + 1]) docIndex++;
+                            docPageIndex = page - startIndexes[docIndex];
                             var blocks = frDocument.Pages[page].Layout.Blocks;
                             for (int i = 0; i < blocks.Count; i++)
                             {
@@ -325,7 +325,7 @@ namespace CEActRecognition.Engines
                                                 var ocrWord = new OcrWord
                                                 {
                                                     Text = word.Text,
-                                                    PageIndex = zone,
+                                                    PageIndex = docPageIndex,
                                                     Height = word.Region.BoundingRectangle.Height / height[page],
                                                     Width = word.Region.BoundingRectangle.Width / width[page],
                                                     Left = word.Region.BoundingRectangle.Left / width[page],
@@ -339,7 +339,7 @@ namespace CEActRecognition.Engines
                                                     OffsetY = (int)(word.Region.BoundingRectangle.Top - field.PositionY / 100 * height[page]),
                                                     Line = new OcrLine
                                                     {
-                                                        PageIndex = zone,
+                                                        PageIndex = docPageIndex,
                                                         Words = new List<OcrWord>
                                                         {
                                                             ocrWord
@@ -354,16 +354,16 @@ namespace CEActRecognition.Engines
                         }
                     }
                 }
-                zone = 0;
-                page2 = 0;
+                docPageIndex = 0;
+                docIndex = 0;
                 var regions = new List<List<IRegion>>();
                 for (int page = 0; page < pagesCount; page++)
                 {
                     regions.Add(new List<IRegion>());
                     if (searchablePages.Contains(page))
                     {
-                        while (page >= startIndexes[page2 + 1]) page2++;
-                        zone = page - startIndexes[page2];
+                        while (page >= startIndexes[docIndex + 1]) docIndex++;
+                        docPageIndex = page - startIndexes[docIndex];
                         var layout = frDocument.Pages[page].Layout;
                         var blocks = layout.Blocks;
                         width[page] = layout.Width;
@@ -371,17 +371,17 @@ namespace CEActRecognition.Engines
                         blocks.DeleteAll();
                         foreach (var sField in fields)
                         {
-                            IZoneLocatorRegField? tmpField = regFields.FirstOrDefault(q => q.Results[searchablePages.IndexOf(page)].Any());
-                            foreach (var tmp in regFields.Where(q => q.Results[searchablePages.IndexOf(page)].Any()))
+                            IZoneLocatorRegField? nearestRegField = regFields.FirstOrDefault(q => q.Results[searchablePages.IndexOf(page)].Any());
+                            foreach (var regField in regFields.Where(q => q.Results[searchablePages.IndexOf(page)].Any()))
                             {
-                                if (Math.Abs(tmp.PositionX - sField.Region.LocX) + Math.Abs(tmp.PositionY - sField.Region.LocY) < Math.Abs(tmpField!.PositionX - sField.Region.LocX) + Math.Abs(tmpField!.PositionY - sField.Region.LocY))
+                                if (Math.Abs(regField.PositionX - sField.Region.LocX) + Math.Abs(regField.PositionY - sField.Region.LocY) < Math.Abs(nearestRegField!.PositionX - sField.Region.LocX) + Math.Abs(nearestRegField!.PositionY - sField.Region.LocY))
                                 {
-                                    tmpField = tmp;
+                                    nearestRegField = regField;
                                 }
                             }
 
-                            var offsetX = tmpField != null && tmpField.Results[searchablePages.IndexOf(page)].Any() ? tmpField.Results[searchablePages.IndexOf(page)].First().OffsetX : 0;
-                            var offsetY = tmpField != null && tmpField.Results[searchablePages.IndexOf(page)].Any() ? tmpField.Results[searchablePages.IndexOf(page)].First().OffsetY : 0;
+                            var offsetX = nearestRegField != null && nearestRegField.Results[searchablePages.IndexOf(page)].Any() ? nearestRegField.Results[searchablePages.IndexOf(page)].First().OffsetX : 0;
+                            var offsetY = nearestRegField != null && nearestRegField.Results[searchablePages.IndexOf(page)].Any() ? nearestRegField.Results[searchablePages.IndexOf(page)].First().OffsetY : 0;
                             sField.OffsetsX.Add(offsetX);
                             sField.OffsetsY.Add(offsetY);
                             sField.Results.Clear();
@@ -466,18 +466,18 @@ namespace CEActRecognition.Engines
                 frDocument.RecognizePages(pagesToProcess, null, null);
 
                 var charParams = engine.CreateCharParams();
-                var tmpRegions = fields!.Where(p => p.Type == ZoneLocatorFieldTypes.Signature).ToArray();
+                var signatureFields = fields!.Where(p => p.Type == ZoneLocatorFieldTypes.Signature).ToArray();
 
-                zone = 0;
-                page2 = 0;
+                docPageIndex = 0;
+                docIndex = 0;
                 int prevPageIndexWithValue = -1;
                 for (int page = 0; page < pagesCount; page++)
                 {
                     if (searchablePages.Contains(page))
                     {
                         prevPageIndexWithValue++;
-                        while (page >= startIndexes[page2 + 1]) page2++;
-                        zone = page - startIndexes[page2];
+                        while (page >= startIndexes[docIndex + 1]) docIndex++;
+                        docPageIndex = page - startIndexes[docIndex];
                         var layout = frDocument.Pages[page].Layout;
                         for (int i = 0; i < layout.Blocks.Count; i++)
                         {
@@ -505,7 +505,7 @@ namespace CEActRecognition.Engines
                                             ocrWord.Chars.Add(new OcrChar
                                             {
                                                 BlockIndex = i,
-                                                PageIndex = zone,
+                                                PageIndex = docPageIndex,
                                                 Confidence = charParams.SelectedCharacterRecognitionVariant.CharConfidence,
                                                 IsSuspicious = charParams.IsSuspicious,
                                                 Left = charParams.Left / width[page],
@@ -521,7 +521,7 @@ namespace CEActRecognition.Engines
                                             ocrWord.Chars.Add(new OcrChar
                                             {
                                                 BlockIndex = i,
-                                                PageIndex = zone,
+                                                PageIndex = docPageIndex,
                                                 Confidence = 100,
                                                 IsSuspicious = false,
                                                 Left = ocrWord.Chars.LastOrDefault()?.Right ?? 0,
@@ -546,7 +546,7 @@ namespace CEActRecognition.Engines
                                         Value = ocrWord.Text,
                                         Line = new OcrLine
                                         {
-                                            PageIndex = zone,
+                                            PageIndex = docPageIndex,
                                             Words = new List<OcrWord>
                                             {
                                                 ocrWord
@@ -561,9 +561,9 @@ namespace CEActRecognition.Engines
                                 var blackThreshold = checkmarkBlock.BlackThreshold;
                                 var field = fields.First(p => p.Name.Equals(block.Name)) as IZoneLocatorOmrField;
                                 field!.Results.Add(new List<IAlternative>());
-                                var text = new OcrWord
+                                var ocrWord = new OcrWord
                                 {
-                                    PageIndex = zone,
+                                    PageIndex = docPageIndex,
                                     Text = checkmarkBlock.CheckmarkState == CheckmarkCheckStateEnum.CCS_Checked ? field.ReturnValueTrue : field.ReturnValueFalse,
                                     Height = (checkmarkBlock.Region.get_Bottom(0) - checkmarkBlock.Region.get_Top(0)) / height[page],
                                     Width = (checkmarkBlock.Region.get_Right(0) - checkmarkBlock.Region.get_Left(0)) / width[page],
@@ -578,11 +578,11 @@ namespace CEActRecognition.Engines
                                 {
                                     if (checkmarkBlock.AmountOfBlack >= omrSettings!.MinFillPerc)
                                     {
-                                        text.Text = field.ReturnValueTrue;
+                                        ocrWord.Text = field.ReturnValueTrue;
                                     }
                                     else
                                     {
-                                        text.Text = field.ReturnValueFalse;
+                                        ocrWord.Text = field.ReturnValueFalse;
                                     }
                                 }
                                 field.Results.Last().Add(new Alternative
@@ -591,11 +591,11 @@ namespace CEActRecognition.Engines
                                     OffsetX = field.OffsetsX[prevPageIndexWithValue],
                                     OffsetY = field.OffsetsY[prevPageIndexWithValue],
                                     Confidence = checkmarkBlock.IsSuspicious ? 50 : 100,
-                                    Value = text.Text,
+                                    Value = ocrWord.Text,
                                     Line = new OcrLine
                                     {
-                                        PageIndex = zone,
-                                        Words = new List<OcrWord> { text }
+                                        PageIndex = docPageIndex,
+                                        Words = new List<OcrWord> { ocrWord }
                                     }
                                 });
                             }
@@ -603,16 +603,16 @@ namespace CEActRecognition.Engines
 
                         for (int i = 0; i < regions[page].Count; i++)
                         {
-                            tmpRegions[i].Results.Add(new List<IAlternative>());
-                            tmpRegions[i].Results.Last().Add(new Alternative
+                            signatureFields[i].Results.Add(new List<IAlternative>());
+                            signatureFields[i].Results.Last().Add(new Alternative
                             {
                                 Line = new OcrLine
                                 {
-                                    PageIndex = zone,
+                                    PageIndex = docPageIndex,
                                     Words = new List<OcrWord> {
                                         new OcrWord
                                         {
-                                            PageIndex = zone,
+                                            PageIndex = docPageIndex,
                                             Left = regions[page][i].get_Left(0) / width[page],
                                             Top = regions[page][i].get_Top(0) / height[page],
                                             Width = (regions[page][i].get_Right(0) - regions[page][i].get_Left(0)) / width[page],
@@ -641,7 +641,7 @@ namespace CEActRecognition.Engines
                                 Value = conValue,
                                 Line = new OcrLine
                                 {
-                                    PageIndex = zone,
+                                    PageIndex = docPageIndex,
                                     Words = new List<OcrWord>() { new OcrWord
                                     {
                                         Text = conValue,
@@ -666,8 +666,8 @@ namespace CEActRecognition.Engines
                 {
                     var jpegParams = engine.CreateJpegExtendedParams();
                     jpegParams.Quality = 50;
-                    zone = 0;
-                    page2 = 0;
+                    docPageIndex = 0;
+                    docIndex = 0;
                     foreach (var doc in docs)
                     {
                         if (doc.Media.Count != 1) throw new Exception("Generating validation export images during zone locator extraction, requires each document to have exactly 1 medium");
@@ -675,13 +675,13 @@ namespace CEActRecognition.Engines
                     }
                     for (int page = 0; page < frDocument.Pages.Count; page++)
                     {
-                        if (page >= startIndexes[page2 + 1]) page2++;
-                        zone = page - startIndexes[page2];
-                        var medium = docs[page2].Media[0];
+                        if (page >= startIndexes[docIndex + 1]) docIndex++;
+                        docPageIndex = page - startIndexes[docIndex];
+                        var medium = docs[docIndex].Media[0];
                         var dirPath = Path.GetDirectoryName(medium.FileName);
                         var fName = Path.GetFileNameWithoutExtension(medium.FileName) + "_vc_" + Guid.NewGuid().ToString() + "_";
                         var path = Path.Combine(dirPath!, fName);
-                        var thumbnailPath = path + zone.ToString().PadLeft(5, '0') + ".jpg";
+                        var thumbnailPath = path + docPageIndex.ToString().PadLeft(5, '0') + ".jpg";
                         var imageModification = engine.CreateImageModification();
                         frDocument.Pages[page].Layout.Clean();
                         if (frDocument.Pages[page].Layout.Width > 1500) imageModification.StretchRatio = 1500f / frDocument.Pages[page].Layout.Width;
@@ -720,7 +720,7 @@ namespace CEActRecognition.Engines
                         {
                             var thumbDisplayPath = path + page.ToString().PadLeft(5, '0') + "_min.jpg";
                             frDocument.Pages[page].ImageDocument.PreviewImage.WriteToFile(thumbDisplayPath, ImageFileFormatEnum.IFF_RGB_PNG, null, null);
-                            medium.ValidationPages.Add(new ValidationPage(thumbnailPath, zone)
+                            medium.ValidationPages.Add(new ValidationPage(thumbnailPath, docPageIndex)
                             {
                                 Thumbnail = thumbDisplayPath,
                                 ThumbnailWidth = frDocument.Pages[page].ImageDocument.PreviewImage.Width,
@@ -745,14 +745,14 @@ namespace CEActRecognition.Engines
 
         private FRDocument CreateFRDocumentFromImages(List<string> imageFiles, PrepareImageMode? pim, List<int> startIndexes)
         {
-            var frDocument = AbbyyEngine.EngineLoader.Engine.CreateFRDocument();
+            var document = AbbyyEngine.EngineLoader.Engine.CreateFRDocument();
             startIndexes.Add(0);
             for (int i = 0; i < imageFiles.Count; i++)
             {
-                frDocument.AddImageFile(imageFiles[i], pim, null);
-                startIndexes.Add(frDocument.Pages.Count);
+                document.AddImageFile(imageFiles[i], pim, null);
+                startIndexes.Add(document.Pages.Count);
             }
-            return frDocument;
+            return document;
         }
     }
 }
