@@ -153,14 +153,14 @@ namespace CEActRecognition.Engines
                         {
                             if (region.LocX != 0 || region.LocY != 0 || region.Width != 100 || region.Height != 100)
                             {
-                                var xWidth = pdfDoc.Pages[processPages[i]].PageInfo.Width;
-                                var yWidth = pdfDoc.Pages[processPages[i]].PageInfo.Height;
+                                var pdfPageWidth = pdfDoc.Pages[processPages[i]].PageInfo.Width;
+                                var pdfPageHeight = pdfDoc.Pages[processPages[i]].PageInfo.Height;
 
-                                double x = xWidth / 100 * region.LocX;
-                                double y = (100 - region.LocY - region.Height) / 100 * yWidth;
+                                double x = pdfPageWidth / 100 * region.LocX;
+                                double y = (100 - region.LocY - region.Height) / 100 * pdfPageHeight;
 
-                                double x2 = x + region.Width / 100 * xWidth;
-                                double y2 = (100 - region.LocY) / 100 * yWidth;
+                                double x2 = x + region.Width / 100 * pdfPageWidth;
+                                double y2 = (100 - region.LocY) / 100 * pdfPageHeight;
 
                                 var rect = new Aspose.Pdf.Rectangle(x, y, x2, y2);
                                 pdfDoc.Pages[processPages[i]].CropBox = rect;
@@ -319,7 +319,7 @@ namespace CEActRecognition.Engines
                     ct.ThrowIfCancellationRequested();
                     progress.Report(new ProgressMessage("Recognizing page " + (i + 1) + " of " + searchablePages.Count, processId, ProgressTypes.DETAILED));
 
-                    Region reg2 = null;
+                    Region pixelRegion = null;
                     if (region.LocX != 0 || region.LocY != 0 || region.Width != 100 || region.Height != 100)
                     {
                         if (!cleanImageSet)
@@ -332,13 +332,13 @@ namespace CEActRecognition.Engines
                                 var startY = (int)(region.LocY / 100 * imageHeight);
                                 var width = (int)Math.Min(region.Width / 100 * imageWidth, imageWidth - startX - 1);
                                 var height = (int)Math.Min(region.Height / 100 * imageHeight, imageHeight - startY - 1);
-                                reg2 = new Region() { LocX = startX, LocY = startY, Width = width, Height = height };
+                                pixelRegion = new Region() { LocX = startX, LocY = startY, Width = width, Height = height };
                             }
                         }
                     }
 
                     var imageInfo = new ImageMagick.MagickImageInfo(imgstream);
-                    var tempResult = PerformRecog(imgstream, recogSettings, reg2);
+                    var tempResult = PerformRecog(imgstream, recogSettings, pixelRegion);
                     var resFact = imageInfo.Width / pageWidth * 100.0;
                     var resFact2 = imageInfo.Height / pageHeight * 100.0;
                     foreach (var line in tempResult.Pages[0].Lines)
@@ -363,7 +363,7 @@ namespace CEActRecognition.Engines
         /// <summary>
         /// Perform processing on an image
         /// </summary>
-        private OcrResult ProcessRecogImage(string srcFile, BaseRecognitionSettings settings, int iPage, Region region, List<int> searchablePages, List<int> includedPages)
+        private OcrResult ProcessRecogImage(string srcFile, BaseRecognitionSettings settings, int docIndex, Region region, List<int> searchablePages, List<int> includedPages)
         {
             var pageOffsetX = 0.0;
             var pageOffsetY = 0.0;
@@ -408,14 +408,14 @@ namespace CEActRecognition.Engines
                     catch (Exception)
                     {
                         magick.Write(srcFile + ".jpeg");
-                        using var magi = new ImageMagick.MagickImage(srcFile + ".jpeg");
-                        magi.Write(stream, MagickFormat.Jpg);
+                        using var jpegImage = new ImageMagick.MagickImage(srcFile + ".jpeg");
+                        jpegImage.Write(stream, MagickFormat.Jpg);
                         System.IO.File.Delete(srcFile + ".jpeg");
                     }
 
                     ct.ThrowIfCancellationRequested();
                     progress.Report(new ProgressMessage("Recognizing page " + (i + 1) + " of " + searchablePages.Count, processId, ProgressTypes.DETAILED));
-                    Region reg2 = null;
+                    Region pixelRegion = null;
                     if (region.LocX != 0 || region.LocY != 0 || region.Width != 100 || region.Height != 100)
                     {
                         if (!cleanImageSet)
@@ -426,7 +426,7 @@ namespace CEActRecognition.Engines
                             int startY = (int)(region.LocY / 100 * imageHeight);
                             int width = (int)Math.Min(region.Width / 100 * imageWidth, imageWidth - startX - 1);
                             int height = (int)Math.Min(region.Height / 100 * imageHeight, imageHeight - startY - 1);
-                            reg2 = new Region() { LocX = startX, LocY = startY, Width = width, Height = height };
+                            pixelRegion = new Region() { LocX = startX, LocY = startY, Width = width, Height = height };
                         }
                     }
 
@@ -434,7 +434,7 @@ namespace CEActRecognition.Engines
                     var mrs2 = new MagickReadSettings();
                     mrs2.Format = MagickFormat.Jpg;
                     ImageMagick.MagickImageInfo imageInfo = new ImageMagick.MagickImageInfo(stream);
-                    var tempResult = PerformRecog(stream, settings, reg2);
+                    var tempResult = PerformRecog(stream, settings, pixelRegion);
                     double resFact = (imageInfo.Width / pageWidth * 100);
                     double resFact2 = (imageInfo.Height) / pageHeight * 100;
                     foreach (var line in tempResult.Pages[0].Lines)
