@@ -431,8 +431,6 @@ namespace CEActRecognition.Engines
                     }
 
                     stream.Position = 0;
-                    var mrs2 = new MagickReadSettings();
-                    mrs2.Format = MagickFormat.Jpg;
                     ImageMagick.MagickImageInfo imageInfo = new ImageMagick.MagickImageInfo(stream);
                     var tempResult = PerformRecog(stream, settings, pixelRegion);
                     double resFact = (imageInfo.Width / pageWidth * 100);
