@@ -577,7 +577,7 @@ internal class WorkerThread
                                     // pattern language replace the OCR values.
                                     if (!((field as IZoneLocatorTextField).IcrSettings.IsDefault))
                                     {
-                                        var setting = ((field as IZoneLocatorTextField).IcrSettings as IcrSettings).RecoixnoMexSettings as IcrEngineAbbyySettings;
+                                        var setting = ((field as IZoneLocatorTextField).IcrSettings as IcrSettings).RecognitionEngineSettings as IcrEngineAbbyySettings;
                                         textBlock.RecognizerParams.TextTypes = (int)TextTypeEnum.TT_Handprinted;
                                         textBlock.RecognizerParams.FieldMarkingType = setting.FieldMarkingType;
                                         textBlock.RecognizerParams.CellsCount = (field as IZoneLocatorTextField).CellCount;
@@ -1077,8 +1077,8 @@ internal class WorkerThread
                 }
 
                 var imgMod = new AbbyyImageModifier();
-                OcrEngineAbbyySettings ocrEngineSettings = ocrSettings?.RecoixnoMexSettings as OcrEngineAbbyySettings;
-                BarcodeEngineAbbyySettings barcodeEngineSettings = barcodeSettings?.RecoixnoMexSettings as BarcodeEngineAbbyySettings;
+                OcrEngineAbbyySettings ocrEngineSettings = ocrSettings?.RecognitionEngineSettings as OcrEngineAbbyySettings;
+                BarcodeEngineAbbyySettings barcodeEngineSettings = barcodeSettings?.RecognitionEngineSettings as BarcodeEngineAbbyySettings;
 
                 // A result container is created only for the recognition types that are active.
                 // The engine receives null for the others.
@@ -1098,7 +1098,7 @@ internal class WorkerThread
                 // settings exist.
                 if (barcodeEngineSettings != null)
                 {
-                    engine.LoadPredefinedProfile((barcodeSettings.RecoixnoMexSettings as BarcodeEngineAbbyySettings).AbbyyProfile.ToString());
+                    engine.LoadPredefinedProfile((barcodeSettings.RecognitionEngineSettings as BarcodeEngineAbbyySettings).AbbyyProfile.ToString());
                 }
 
                 PrepareImageMode prepareImageMode = engine.CreatePrepareImageMode();

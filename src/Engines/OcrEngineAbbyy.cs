@@ -202,36 +202,36 @@ namespace CEActRecognition.Engines
                 ocrRecogSettings = recogSettings as OcrSettings;
                 barcodeRecogSettings = ocrRecogSettings.IncludedBarcodeSettings?.IsDefault ?? true ? null : ocrRecogSettings.IncludedBarcodeSettings as BarcodeSettings;
 
-                if ((ocrRecogSettings.RecoixnoMexSettings as OcrEngineAbbyySettings).AbbyyProfile == AbbyyProfiles.Default)
+                if ((ocrRecogSettings.RecognitionEngineSettings as OcrEngineAbbyySettings).AbbyyProfile == AbbyyProfiles.Default)
                 {
                     AbbyyEngine.EngineLoader.Engine.LoadPredefinedProfile(AbbyyProfiles.TextExtraction_Accuracy.ToString());
                 }
                 else
                 {
-                    AbbyyEngine.EngineLoader.Engine.LoadPredefinedProfile((ocrRecogSettings.RecoixnoMexSettings as OcrEngineAbbyySettings).AbbyyProfile.ToString());
+                    AbbyyEngine.EngineLoader.Engine.LoadPredefinedProfile((ocrRecogSettings.RecognitionEngineSettings as OcrEngineAbbyySettings).AbbyyProfile.ToString());
                 }
 
-                if ((ocrRecogSettings.RecoixnoMexSettings as OcrEngineAbbyySettings).MaxProcessors > 0)
+                if ((ocrRecogSettings.RecognitionEngineSettings as OcrEngineAbbyySettings).MaxProcessors > 0)
                 {
-                    AbbyyEngine.EngineLoader.Engine.MultiProcessingParams.RecognitionProcessesCount = (ocrRecogSettings.RecoixnoMexSettings as OcrEngineAbbyySettings).MaxProcessors;
+                    AbbyyEngine.EngineLoader.Engine.MultiProcessingParams.RecognitionProcessesCount = (ocrRecogSettings.RecognitionEngineSettings as OcrEngineAbbyySettings).MaxProcessors;
                 }
             }
             if (recogSettings is BarcodeSettings && !recogSettings.IsDefault)
             {
                 barcodeRecogSettings = recogSettings as BarcodeSettings;
                 ocrRecogSettings = barcodeRecogSettings.IncludedOcrSettings?.IsDefault ?? true ? null : barcodeRecogSettings.IncludedOcrSettings as OcrSettings;
-                if ((barcodeRecogSettings.RecoixnoMexSettings as BarcodeEngineAbbyySettings).AbbyyProfile == AbbyyProfiles.Default)
+                if ((barcodeRecogSettings.RecognitionEngineSettings as BarcodeEngineAbbyySettings).AbbyyProfile == AbbyyProfiles.Default)
                 {
                     AbbyyEngine.EngineLoader.Engine.LoadPredefinedProfile(AbbyyProfiles.BarcodeRecognition_Accuracy.ToString());
                 }
                 else
                 {
-                    AbbyyEngine.EngineLoader.Engine.LoadPredefinedProfile((barcodeRecogSettings.RecoixnoMexSettings as BarcodeEngineAbbyySettings).AbbyyProfile.ToString());
+                    AbbyyEngine.EngineLoader.Engine.LoadPredefinedProfile((barcodeRecogSettings.RecognitionEngineSettings as BarcodeEngineAbbyySettings).AbbyyProfile.ToString());
                 }
 
-                if ((barcodeRecogSettings.RecoixnoMexSettings as BarcodeEngineAbbyySettings).MaxProcessors > 0)
+                if ((barcodeRecogSettings.RecognitionEngineSettings as BarcodeEngineAbbyySettings).MaxProcessors > 0)
                 {
-                    AbbyyEngine.EngineLoader.Engine.MultiProcessingParams.RecognitionProcessesCount = (barcodeRecogSettings.RecoixnoMexSettings as BarcodeEngineAbbyySettings).MaxProcessors;
+                    AbbyyEngine.EngineLoader.Engine.MultiProcessingParams.RecognitionProcessesCount = (barcodeRecogSettings.RecognitionEngineSettings as BarcodeEngineAbbyySettings).MaxProcessors;
                 }
             }
 
@@ -242,11 +242,11 @@ namespace CEActRecognition.Engines
             {
                 cleanupSettings.CorrectOrientation = AdvancedCleanupOrientation.Automatic;
                 //default profile but with auto orientation 
-                AbbyyEngine.EngineLoader.Engine.LoadPredefinedProfile((barcodeRecogSettings.RecoixnoMexSettings as BarcodeEngineAbbyySettings).AbbyyProfile.ToString());
+                AbbyyEngine.EngineLoader.Engine.LoadPredefinedProfile((barcodeRecogSettings.RecognitionEngineSettings as BarcodeEngineAbbyySettings).AbbyyProfile.ToString());
             }
 
-            OcrEngineAbbyySettings ocrEngineRecogSettings = ocrRecogSettings?.RecoixnoMexSettings as OcrEngineAbbyySettings;
-            BarcodeEngineAbbyySettings barRecogSettings = barcodeRecogSettings?.RecoixnoMexSettings as BarcodeEngineAbbyySettings;
+            OcrEngineAbbyySettings ocrEngineRecogSettings = ocrRecogSettings?.RecognitionEngineSettings as OcrEngineAbbyySettings;
+            BarcodeEngineAbbyySettings barRecogSettings = barcodeRecogSettings?.RecognitionEngineSettings as BarcodeEngineAbbyySettings;
 
             OcrResult ocrResult = ocrRecogSettings == null ? null : new OcrResult { ProfileId = ocrRecogSettings.Id, ResultType = RecogResultTypes.Ocr };
             OcrResult barcodeResult = barcodeRecogSettings == null ? null : new OcrResult { ProfileId = barcodeRecogSettings.Id, ResultType = RecogResultTypes.Barcode };

@@ -106,7 +106,7 @@ namespace CEActRecognition.Engines
         /// <returns></returns>
         public virtual List<OcrResult> PerformRecog(List<string> srcFiles, BaseRecognitionSettings recogSettings, Region region, List<int> includedPages, IDocumentProcess docProcess, WorkflowDocument wfd)
         {
-            var engineSettings = recogSettings.RecoixnoMexSettings;
+            var engineSettings = recogSettings.RecognitionEngineSettings;
             var initializer = new ProcessInitializer(progress, processId, ct);
 
             if (engineSettings.MaxProcessors == 0)
@@ -267,7 +267,7 @@ namespace CEActRecognition.Engines
         /// <summary>
         /// Perform processing on a PDF file
         /// </summary>
-        private OcrResult ProcessRecogPdf(string srcFile, BaseRecognitionSettings recogSettings, BaseRecoixnoMexSettings engineSettings, CleanupSettings cleanupSettings, Region region, List<int> searchablePages, List<int> includedPages)
+        private OcrResult ProcessRecogPdf(string srcFile, BaseRecognitionSettings recogSettings, BaseRecognitionEngineSettings engineSettings, CleanupSettings cleanupSettings, Region region, List<int> searchablePages, List<int> includedPages)
         {
             var pageOffsetX = 0.0;
             var pageOffsetY = 0.0;

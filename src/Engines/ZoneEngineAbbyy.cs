@@ -440,7 +440,7 @@ namespace CEActRecognition.Engines
                                     }
                                     if (!(sField as IZoneLocatorTextField)!.IcrSettings.IsDefault)
                                     {
-                                        var icrSettings = (((sField as IZoneLocatorTextField)!.IcrSettings as IcrSettings)?.RecoixnoMexSettings as IcrEngineAbbyySettings)!;
+                                        var icrSettings = (((sField as IZoneLocatorTextField)!.IcrSettings as IcrSettings)?.RecognitionEngineSettings as IcrEngineAbbyySettings)!;
                                         textBlock.RecognizerParams.TextTypes = (int)TextTypeEnum.TT_Handprinted;
                                         textBlock.RecognizerParams.FieldMarkingType = icrSettings!.FieldMarkingType;
                                         textBlock.RecognizerParams.CellsCount = (sField as IZoneLocatorTextField)!.CellCount;

@@ -15,7 +15,7 @@ namespace CEActRecognition.Settings
     [Serializable]
     [XmlInclude(typeof(BarcodeEngineAsposeSettings))]
     [XmlInclude(typeof(BarcodeEngineAbbyySettings))]
-    public abstract class BarcodeEngineSettings : BaseRecoixnoMexSettings
+    public abstract class BarcodeEngineSettings : BaseRecognitionEngineSettings
     {
         /// <summary>
         /// Список поддерживаемых штрихкодов
@@ -99,7 +99,7 @@ namespace CEActRecognition.Settings
     /// Базовый класс для настроек движка
     /// </summary>
     [Serializable]
-    public abstract class BaseRecoixnoMexSettings : IValidate
+    public abstract class BaseRecognitionEngineSettings : IValidate
     {
         /// <summary>
         /// Количество процессоров

@@ -31,11 +31,11 @@ namespace CEActRecognition.Settings
 
         public BarcodeEngineSettings BarcodeEngineSettings
         {
-            get { return this.RecoixnoMexSettings as BarcodeEngineSettings; }
+            get { return this.RecognitionEngineSettings as BarcodeEngineSettings; }
             set
             {
-                this.RecoixnoMexSettings = value;
-                this.barcodeEngineType = (this.RecoixnoMexSettings as BarcodeEngineSettings).EngineType;
+                this.RecognitionEngineSettings = value;
+                this.barcodeEngineType = (this.RecognitionEngineSettings as BarcodeEngineSettings).EngineType;
             }
         }
 

@@ -197,7 +197,7 @@ namespace CEActRecognition.Settings
         /// <summary>
         /// Настройки движка распознавания
         /// </summary>
-        public BaseRecoixnoMexSettings RecoixnoMexSettings { get; set; }
+        public BaseRecognitionEngineSettings RecognitionEngineSettings { get; set; }
 
         /// <summary>
         /// Качество экспортируемого изображения
@@ -335,7 +335,7 @@ namespace CEActRecognition.Settings
         {
             List<ValidateResult> list = new List<ValidateResult>();
 
-            list.AddRange(RecoixnoMexSettings.Validate(null));
+            list.AddRange(RecognitionEngineSettings.Validate(null));
             list.AddRange(Region.Validate());
 
             return list;

@@ -14,7 +14,7 @@ namespace CEActRecognition.Settings
     /// </summary>
     [Serializable]
     [XmlInclude(typeof(IcrEngineAbbyySettings))]
-    public abstract class IcrEngineSettings : BaseRecoixnoMexSettings
+    public abstract class IcrEngineSettings : BaseRecognitionEngineSettings
     {
         /// <summary>
         /// Список поддерживаемых языков распознавания

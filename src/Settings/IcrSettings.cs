@@ -13,7 +13,7 @@ namespace CEActRecognition.Settings
             
         }
        
-        public IcrEngineSettings EngineSettings { get { return RecoixnoMexSettings as IcrEngineSettings; } set { RecoixnoMexSettings = value; engineType = (RecoixnoMexSettings as IcrEngineSettings).EngineType; } }
+        public IcrEngineSettings EngineSettings { get { return RecognitionEngineSettings as IcrEngineSettings; } set { RecognitionEngineSettings = value; engineType = (RecognitionEngineSettings as IcrEngineSettings).EngineType; } }
 
         IcrEngineTypes engineType;
         [XmlIgnore]
@@ -64,7 +64,7 @@ namespace CEActRecognition.Settings
         public override List<CECommon.Interfaces.ValidateResult> Validate()
         {
             List<CECommon.Interfaces.ValidateResult> result = new List<CECommon.Interfaces.ValidateResult>();
-            result.AddRange(RecoixnoMexSettings.Validate(null));
+            result.AddRange(RecognitionEngineSettings.Validate(null));
             return result;
         }
     }

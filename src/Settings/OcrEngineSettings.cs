@@ -9,7 +9,7 @@ namespace CEActRecognition.Settings
 {
     [Serializable]
     [XmlInclude(typeof(OcrEngineAbbyySettings))]
-    public abstract class OcrEngineSettings : BaseRecoixnoMexSettings
+    public abstract class OcrEngineSettings : BaseRecognitionEngineSettings
     {
         public OcrEngineSettings()
         {

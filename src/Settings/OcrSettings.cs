@@ -21,7 +21,7 @@ namespace CEActRecognition.Settings
 
         public OcrSettings() { }
 
-        public OcrEngineSettings OcrEngineSettings { get { return RecoixnoMexSettings as OcrEngineSettings; } set { RecoixnoMexSettings = value; ocrEngineType = (RecoixnoMexSettings as OcrEngineSettings).EngineType; } }
+        public OcrEngineSettings OcrEngineSettings { get { return RecognitionEngineSettings as OcrEngineSettings; } set { RecognitionEngineSettings = value; ocrEngineType = (RecognitionEngineSettings as OcrEngineSettings).EngineType; } }
 
         OcrEngineTypes ocrEngineType;
         [XmlIgnore]
