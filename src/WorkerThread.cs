@@ -716,7 +716,6 @@ internal class WorkerThread
                             if (block.Type == BlockTypeEnum.BT_Checkmark)
                             {
                                 var cmBlock = block.GetAsCheckmarkBlock();
-                                var threshold = cmBlock.BlackThreshold;
                                 var field = clonedFields.First(p => p.Name.Equals(block.Name)) as IZoneLocatorOmrField;
                                 var ocrWord = new OcrWord
                                 {
@@ -1029,9 +1028,6 @@ internal class WorkerThread
                 // The engine is set to choose multi-processing on its own before any settings are
                 // applied.
                 engine.MultiProcessingParams.MultiProcessingMode = MultiProcessingModeEnum.MPM_Auto;
-                var isEngineMultiProc = engine.MultiProcessingParams.MultiProcessingMode == MultiProcessingModeEnum.MPM_Auto;
-                var isEngineMultiProcCpuCore = engine.MultiProcessingParams.UseOnlyPhysicalCPUCores;
-                var recognitionProcessesCount = engine.MultiProcessingParams.RecognitionProcessesCount;
 
 
 
@@ -1115,10 +1111,6 @@ internal class WorkerThread
                     };
                 }
                 imgMod.GeneratePrepareImageModeParams(prepareImageMode, cleanupAdvSettings, true);
-
-                List<OcrResult> recogResults = new List<OcrResult>();
-
-                WorkflowDocument wfDocument = new WorkflowDocument("", "");
 
                 // Defaults to true. The OCR settings decide when present, otherwise the barcode
                 // settings do.

@@ -176,7 +176,7 @@ namespace CEActRecognition.Engines
 
                 // Create new document for the source file; the validation thumbnails need the preview images.
                 var pim = engine.CreatePrepareImageMode();
-                pim.CreatePreview = valExportQuality != ValidationExportQualities.None ? true : false;
+                pim.CreatePreview = valExportQuality != ValidationExportQualities.None;
                 //Issue #10025, added prepareImageMode with cleanup params for zone extraction.
                 if (cleanupSettings != null && !cleanupSettings.IsDefault)
                 {
@@ -558,7 +558,6 @@ namespace CEActRecognition.Engines
                             if (block.Type == BlockTypeEnum.BT_Checkmark)
                             {
                                 var checkmarkBlock = block.GetAsCheckmarkBlock();
-                                var blackThreshold = checkmarkBlock.BlackThreshold;
                                 var field = fields.First(p => p.Name.Equals(block.Name)) as IZoneLocatorOmrField;
                                 field!.Results.Add(new List<IAlternative>());
                                 var ocrWord = new OcrWord

@@ -38,7 +38,6 @@ namespace CEActRecognition.Settings
         public override PdfExportTypeSettings LoadFromXml(XmlNode xnMain, bool optional)
         {
             base.LoadFromXml(xnMain, optional);
-            XmlNode xn = xnMain.SelectSingleNode(GetType().Name);
             return this;
         }
     }

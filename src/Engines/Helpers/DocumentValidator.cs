@@ -24,15 +24,10 @@ namespace CEActRecognition.Engines.Helpers
             {
                 for (int pageIndex = 0; pageIndex < doc.Pages.Count; pageIndex++)
                 {
-                    double width = doc.Pages[pageIndex +1].CropBox.Width;
-                    double height = doc.Pages[pageIndex +1].CropBox.Height;
-
                     if (doc.Pages[pageIndex + 1].Rotate != 0)
                     {
                         throw new Exception(Resources.File_is_rotated);
                     }
-
-                    List<Rectangle> rects = new List<Rectangle>();
 
                     var hasText = HasPageText(ref absorber, doc.Pages[pageIndex + 1]);
 
