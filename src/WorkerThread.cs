@@ -1029,8 +1029,6 @@ internal class WorkerThread
                 // applied.
                 engine.MultiProcessingParams.MultiProcessingMode = MultiProcessingModeEnum.MPM_Auto;
 
-
-
                 // Each setting is null when left at its default, and then it is taken from a
                 // fallback. OCR can come from the barcode settings' included OCR, barcode from the
                 // OCR settings' included barcode, OCR from the PDF export's OCR, and barcode from
